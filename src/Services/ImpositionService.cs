@@ -1,0 +1,279 @@
+using System.Collections.Generic;
+using System.IO;
+using ArtworkFixPro.Models;
+using ImageMagick;
+using PdfSharp.Drawing;
+using PdfSharp.Pdf;
+
+namespace ArtworkFixPro.Services;
+
+public sealed class ImpositionOptions
+{
+    public double SheetWidthMm { get; set; } = 304.8d;  // 12 in
+    public double SheetHeightMm { get; set; } = 457.2d; // 18 in
+    public double MarginMm { get; set; } = 6.35d;       // 1/4 in
+    public double GutterMm { get; set; } = 3.175d;      // 1/8 in
+    /// <summary>Reserved strip at bottom of the printable area (gripper edge).</summary>
+    public double GripperMm { get; set; } = 12.7d; // 1/2 in
+    public ArtOrientation Orientation { get; set; } = ArtOrientation.Auto;
+    public bool FillLeftover { get; set; } = true;
+    public bool PerItemMarks { get; set; } = false;
+    public bool RegistrationMarks { get; set; } = false;
+}
+
+/// <summary>
+/// Computes grid layouts for uniform pieces on a press sheet (with gripper) and can export the
+/// layout as a single imposed PDF. Supports mixing two orientations to fill leftover sheet strips.
+/// </summary>
+public static class ImpositionService
+{
+    public static readonly (string Name, double W, double H)[] SheetPresets = new (string, double, double)[]
+    {
+        ("12 × 18 in", 304.8, 457.2),
+        ("13 × 19 in", 330.2, 482.6),
+        ("SRA3 (320 × 450 mm)", 320, 450),
+        ("11 × 17 in (Tabloid)", 279.4, 431.8),
+        ("Letter 8.5 × 11 in", 215.9, 279.4),
+        ("Legal 8.5 × 14 in", 215.9, 355.6),
+        ("A4 (210 × 297 mm)", 210, 297),
+        ("A3 (297 × 420 mm)", 297, 420),
+        ("20 × 26 in", 508, 660.4),
+        ("24 × 36 in", 609.6, 914.4),
+        ("Custom…", 0, 0)
+    };
+
+    /// <summary>First-fit grid count along each axis for a given orientation pair.</summary>
+    private static (int cols, int rows) GridCount(double iw, double ih, ref Space h)
+        => ((int)System.Math.Floor((h.availW + h.o.GutterMm + 0.15) / (iw + h.o.GutterMm)),
+            (int)System.Math.Floor((h.availH + h.o.GutterMm + 0.15) / (ih + h.o.GutterMm)));
+
+    /// <summary>
+    /// Same first-fit formula as GridCount for one axis. Adding one gutter to the space lets n
+    /// items fit with only n-1 gutters, e.g. (290+3.175+0.15)/(50+3.175) floors to 5; the 0.15 mm
+    /// absorbs rounding when a size fits exactly.
+    /// </summary>
+    private static int Cnt(double space, double item, ref Space h)
+        => (int)System.Math.Floor((space + h.o.GutterMm + 0.15) / (item + h.o.GutterMm));
+
+    /// <summary>
+    /// Returns a layout with no items when either piece side is zero or negative, when margins and
+    /// gripper leave no printable area, or when not even one copy fits in the chosen orientation.
+    /// </summary>
+    public static ImpositionLayout Compute(double itemWmm, double itemHmm, ImpositionOptions o)
+    {
+        var result = new ImpositionLayout { ItemWmm = itemWmm, ItemHmm = itemHmm, SheetWmm = o.SheetWidthMm, SheetHmm = o.SheetHeightMm };
+        if (itemWmm <= 0 || itemHmm <= 0) return result;
+
+        var h = new Space { o = o };
+        h.availW = o.SheetWidthMm - 2 * o.MarginMm;
+        // The gripper strip is taken only from the height, so the sheet's long feed edge loses
+        // both margins plus the gripper.
+        h.availH = o.SheetHeightMm - 2 * o.MarginMm - o.GripperMm;
+        if (h.availW <= 0 || h.availH <= 0) return result;
+
+        var (colsA, rowsA) = GridCount(itemWmm, itemHmm, ref h);
+        int capA = System.Math.Max(0, colsA) * System.Math.Max(0, rowsA);
+        var (colsB, rowsB) = GridCount(itemHmm, itemWmm, ref h); // rotated 90°
+        int capB = System.Math.Max(0, colsB) * System.Math.Max(0, rowsB);
+
+        // Auto picks the rotated grid only when it holds strictly more; a tie keeps the artwork as
+        // drawn.
+        bool rotated = o.Orientation switch
+        {
+            ArtOrientation.AsIs => false,
+            ArtOrientation.Rotated => true,
+            _ => capB > capA
+        };
+        double iw = rotated ? itemHmm : itemWmm;
+        double ih = rotated ? itemWmm : itemHmm;
+        int cols = rotated ? colsB : colsA;
+        int rows = rotated ? rowsB : rowsA;
+        if (cols <= 0 || rows <= 0) return result;
+
+        double blockW = cols * iw + (cols - 1) * o.GutterMm;
+        double blockH = rows * ih + (rows - 1) * o.GutterMm;
+
+        int extraCols = 0, extraRows = 0;
+        bool sideStrip = false;
+        // Leftover copies always use the orientation opposite the main grid, so their width is the
+        // main item's height.
+        double extraIw = ih;
+        double extraIh = iw;
+        // Leftover filling only runs in Auto mode; forcing AsIs or Rotated keeps every copy in one
+        // orientation.
+        if (o.FillLeftover && o.Orientation == ArtOrientation.Auto)
+        {
+            // The strip beside or below the block starts after one more gutter, so it can be
+            // negative when the block nearly fills the area; the size test before Cnt then yields
+            // zero.
+            double stripW = h.availW - blockW - o.GutterMm;
+            double stripH = h.availH - blockH - o.GutterMm;
+            int sideCount = stripW + 0.15 >= extraIw ? Cnt(stripW, extraIw, ref h) * Cnt(h.availH, extraIh, ref h) : 0;
+            int rowCount = stripH + 0.15 >= extraIh ? Cnt(h.availW, extraIw, ref h) * Cnt(stripH, extraIh, ref h) : 0;
+            // Only one strip is filled, never both; on equal counts the side strip wins. The side
+            // strip spans the full available height and the bottom strip the full available width.
+            if (sideCount >= rowCount && sideCount > 0) { sideStrip = true; extraCols = Cnt(stripW, extraIw, ref h); extraRows = Cnt(h.availH, extraIh, ref h); }
+            else if (rowCount > 0) { extraCols = Cnt(h.availW, extraIw, ref h); extraRows = Cnt(stripH, extraIh, ref h); }
+        }
+
+        // The combined block is centred as a whole, so main grid and strip keep exactly one gutter
+        // between them.
+        double totalW = (sideStrip && extraCols > 0) ? blockW + o.GutterMm + extraCols * extraIw + (extraCols - 1) * o.GutterMm : blockW;
+        double totalH = (!sideStrip && extraRows > 0) ? blockH + o.GutterMm + extraRows * extraIh + (extraRows - 1) * o.GutterMm : blockH;
+        // Max(0, …) keeps the block pinned to the margin if it is ever wider than the available
+        // area instead of shifting it into the margin.
+        double startX = o.MarginMm + System.Math.Max(0, (h.availW - totalW) / 2);
+        // Centring uses the available height, so the gripper strip stays below the block at the
+        // bottom of the sheet.
+        double startY = o.MarginMm + System.Math.Max(0, (h.availH - totalH) / 2);
+
+        for (int r = 0; r < rows; r++)
+            for (int c = 0; c < cols; c++)
+                result.Items.Add(new PlacedItem { Xmm = startX + c * (iw + o.GutterMm), Ymm = startY + r * (ih + o.GutterMm), Wmm = iw, Hmm = ih, Rotated = rotated });
+
+        for (int r = 0; r < extraRows; r++)
+            for (int c = 0; c < extraCols; c++)
+            {
+                double x = sideStrip ? startX + blockW + o.GutterMm + c * (extraIw + o.GutterMm) : startX + c * (extraIw + o.GutterMm);
+                double y = sideStrip ? startY + r * (extraIh + o.GutterMm) : startY + blockH + o.GutterMm + r * (extraIh + o.GutterMm);
+                // Extra copies are flagged with the opposite rotation, which ExportPdf uses to
+                // draw them turned 90°.
+                result.Items.Add(new PlacedItem { Xmm = x, Ymm = y, Wmm = extraIw, Hmm = extraIh, Rotated = !rotated });
+            }
+
+        return result;
+    }
+
+    /// <summary>
+    /// Rounds up so a partial last sheet is counted, e.g. 100 copies at 8-up gives 13 sheets;
+    /// returns 0 for an empty layout or non-positive quantity.
+    /// </summary>
+    public static int SheetsFor(int quantity, ImpositionLayout layout)
+        => layout.Count > 0 && quantity > 0 ? (int)System.Math.Ceiling(quantity / (double)layout.Count) : 0;
+
+    public static void ExportPdf(ArtworkDocument doc, ProductPreset preset, ImpositionOptions o, ImpositionLayout layout, string path, bool trialWatermark)
+    {
+        double Pt(double mm) => XUnit.FromMillimeter(mm).Point;
+        WindowsFontResolver.Register();
+        if (layout.Count == 0) throw new System.InvalidOperationException("Nothing fits on the sheet — enlarge the sheet or reduce margins.");
+
+        using var pdf = new PdfDocument();
+        pdf.Info.Title = $"{Path.GetFileNameWithoutExtension(doc.SourcePath)} – imposed {layout.Count}-up";
+        pdf.Info.Creator = "MIMEZA ArtworkFix Pro";
+        var page = pdf.AddPage();
+        page.Width = XUnit.FromMillimeter(o.SheetWidthMm);
+        page.Height = XUnit.FromMillimeter(o.SheetHeightMm);
+        using var g = XGraphics.FromPdfPage(page);
+
+        var png = RenderArtwork(doc.Working);
+        using var ms = new MemoryStream(png);
+        using var art = XImage.FromStream(ms);
+        var markPen = new XPen(XColors.Black, 0.35);
+        // Mark ticks are pulled in by the bleed only when preflight passes; otherwise they sit on
+        // the placed edges.
+        double bleed = PreflightService.Classify(doc, preset, false) == PreflightStatus.Pass ? preset.BleedMm : 0;
+
+        foreach (var it in layout.Items)
+        {
+            double x = Pt(it.Xmm), y = Pt(it.Ymm), w = Pt(it.Wmm), hh = Pt(it.Hmm);
+            if (!it.Rotated) g.DrawImage(art, x, y, w, hh);
+            else
+            {
+                var state = g.Save();
+                // Rotation is about the slot centre, so the art is drawn with swapped width and
+                // height centred at the origin and lands inside the slot after turning 90°.
+                g.TranslateTransform(x + w / 2, y + hh / 2);
+                g.RotateTransform(90);
+                g.DrawImage(art, -hh / 2, -w / 2, hh, w);
+                g.Restore(state);
+            }
+
+            if (o.PerItemMarks)
+            {
+                // Tick length follows the gutter but is held between 1.2 and 2.5 mm, e.g. a 3.175
+                // mm gutter gives 2.22 mm.
+                double inset = Pt(bleed), tick = Pt(System.Math.Min(2.5, System.Math.Max(1.2, o.GutterMm * 0.7))), pad = Pt(0.5);
+                foreach (double tx in new[] { x + inset, x + w - inset })
+                {
+                    g.DrawLine(markPen, tx, y - pad - tick, tx, y - pad);
+                    g.DrawLine(markPen, tx, y + hh + pad, tx, y + hh + pad + tick);
+                }
+                foreach (double ty in new[] { y + inset, y + hh - inset })
+                {
+                    g.DrawLine(markPen, x - pad - tick, ty, x - pad, ty);
+                    g.DrawLine(markPen, x + w + pad, ty, x + w + pad + tick, ty);
+                }
+            }
+        }
+
+        // Registration targets are skipped on margins under 4 mm because they are placed inside
+        // the margin band.
+        if (o.RegistrationMarks && o.MarginMm >= 4) DrawRegistrationMarks(g, o, Pt);
+
+        var tiny = new XFont("Arial", 7);
+        string footer = $"MIMEZA ArtworkFix Pro · {Path.GetFileName(doc.SourcePath)} · {preset.Name} · {layout.Count}-up · " +
+                        $"sheet {o.SheetWidthMm:0.#}×{o.SheetHeightMm:0.#} mm · utilization {layout.UtilizationPct:0.#}% · {System.DateTime.Now:yyyy-MM-dd HH:mm}";
+        g.DrawString(footer, tiny, XBrushes.Gray, new XPoint(Pt(o.MarginMm), page.Height.Point - Pt(o.MarginMm + 2)));
+
+        if (trialWatermark)
+        {
+            var wfont = new XFont("Arial", System.Math.Max(18, page.Width.Point / 14), XFontStyleEx.Bold);
+            var brush = new XSolidBrush(XColor.FromArgb(60, 128, 128, 128));
+            var state = g.Save();
+            g.TranslateTransform(page.Width.Point / 2, page.Height.Point / 2);
+            g.RotateTransform(-45);
+            g.DrawString("TRIAL – NOT FOR PRODUCTION", wfont, brush, new XPoint(0, 0), XStringFormats.Center);
+            g.Restore(state);
+        }
+
+        pdf.Save(path);
+    }
+
+    private static void DrawRegistrationMarks(XGraphics g, ImpositionOptions o, System.Func<double, double> Pt)
+    {
+        var pen = new XPen(XColors.Black, 0.35);
+        double ringR = Pt(1.5), crossExt = Pt(2.4);
+        void Target(double cxMm, double cyMm)
+        {
+            double cx = Pt(cxMm), cy = Pt(cyMm);
+            g.DrawEllipse(pen, cx - ringR, cy - ringR, 2 * ringR, 2 * ringR);
+            g.DrawLine(pen, cx - crossExt, cy, cx + crossExt, cy);
+            g.DrawLine(pen, cx, cy - crossExt, cx, cy + crossExt);
+        }
+        double inset = o.MarginMm / 2;
+        // Bottom targets sit above the gripper strip instead of at the sheet edge.
+        double bottomY = o.SheetHeightMm - o.GripperMm - inset; // just above the gripper strip
+        Target(inset + 1.5, inset + 1.5);
+        Target(o.SheetWidthMm - inset - 1.5, inset + 1.5);
+        Target(inset + 1.5, bottomY);
+        Target(o.SheetWidthMm - inset - 1.5, bottomY);
+        Target(o.SheetWidthMm / 2, inset + 1.5);
+    }
+
+    private static byte[] RenderArtwork(MagickImage working)
+    {
+        using var img = (MagickImage)working.Clone();
+        // Converted to sRGB and flattened on white before JPEG encoding, so transparent areas
+        // print white rather than black.
+        if (img.ColorSpace == ColorSpace.CMYK) img.ColorSpace = ColorSpace.sRGB;
+        if (img.HasAlpha)
+        {
+            img.BackgroundColor = MagickColors.White;
+            img.Alpha(AlphaOption.Remove);
+            img.Alpha(AlphaOption.Off);
+        }
+
+        img.Quality = 95;
+        return img.ToByteArray(MagickFormat.Jpeg);
+    }
+
+    /// <summary>
+    /// Bundles the printable area with the options so the counting helpers read the same values.
+    /// </summary>
+    private struct Space
+    {
+        public double availW;
+        public ImpositionOptions o;
+        public double availH;
+    }
+}
