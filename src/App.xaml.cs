@@ -95,7 +95,7 @@ public partial class App : Application
             int rc = 0;
             try
             {
-                var objs = PdfObjects.Scan(e.Args[dob + 1]);
+                var objs = PdfObjects.Scan(e.Args[dob + 1], 0);
                 // exercise the writer too: tag a couple of objects, then apply to a new file
                 var ops = new Dictionary<int, ObjectOp>();
                 if (objs.Count > 0) ops[0] = new ObjectOp { Delete = true };
@@ -140,12 +140,12 @@ public partial class App : Application
             int rc = 0;
             try
             {
-                var paras = PdfReflow.Scan(e.Args[pt + 1]);
+                var paras = PdfReflow.Scan(e.Args[pt + 1], 0);
                 // ToDictionary throws on duplicate paragraph Ids, which turns the whole run into a
                 // CRASH with exit code 2.
                 var reps = paras.Where(q => q.Editable).ToDictionary(q => q.Id, q => q.Text + " and a few more words added at the end to make it longer");
                 var rep = PdfReflow.Apply(e.Args[pt + 1], 0, reps, e.Args[pt + 2]);
-                var after = PdfReflow.Scan(e.Args[pt + 2]);
+                var after = PdfReflow.Scan(e.Args[pt + 2], 0);
                 string rp = e.Args[pt + 2] + ".txt";
                 System.IO.File.WriteAllText(rp, $"OK paragraphs={paras.Count} editable={paras.Count(q => q.Editable)} reflowed={rep.TextsReplaced} refused={rep.Refused.Count} linesBefore={paras.Sum(q => q.Lines)} paragraphsAfter={after.Count} first={(paras.Count > 0 ? paras[0].Text.Substring(0, Math.Min(50, paras[0].Text.Length)) : "")}");
             }
@@ -161,7 +161,7 @@ public partial class App : Application
             int rc = 0;
             try
             {
-                var (uses, runs) = PdfEdit.Scan(e.Args[edt + 1]);
+                var (uses, runs) = PdfEdit.Scan(e.Args[edt + 1], 0);
                 var swaps = new List<ColourSwap>();
                 var cmyk = uses.FirstOrDefault(u => u.Kind != "gray");
                 if (cmyk != null) swaps.Add(new ColourSwap { Key = cmyk.Key, To = (0, 1, 1, 0) }); // turn a colour red
@@ -210,7 +210,7 @@ public partial class App : Application
                 if (e.Args.Contains("--smartfix")) doc.SmartFix(preset, BleedMode.Mirror);
                 else doc.BestFit(preset, BleedMode.Mirror);
                 bool contour = e.Args.Contains("--contour");
-                var cut = new CutOptions { Shape = contour ? CutShape.ContourPath : CutShape.RoundedRect, AlsoTrim = e.Args.Contains("--trim"),
+                var cut = new CutOptions { Shape = contour ? CutShape.Contour : CutShape.RoundedRectangle, AlsoTrim = e.Args.Contains("--trim"),
                     OffsetMm = Opt("--offset", contour ? 3.175 : 0), SimplifyMm = Opt("--simplify", 0.12) };
                 // The trial watermark is added whenever no licence is loaded.
                 var res = ExportService.ExportPdf(doc, preset, e.Args[ci + 2], new PdfExportOptions { CropMarks = true, PreserveVector = false, TrialWatermark = !LicenseService.IsLicensed, Cut = cut });

@@ -119,7 +119,7 @@ public partial class HotFolderWindow : Window
         var batch = new BatchOptions
         {
             Preset = ((ProductPreset)PresetBox.SelectedItem).Clone(),
-            Fix = FixBox.SelectedIndex == 1 ? BatchFix.Extend : BatchFix.Grade,
+            Fix = FixBox.SelectedIndex == 1 ? BatchFix.SmartFix : BatchFix.CheckOnly,
             BleedMode = BleedMode.Mirror,
             Export = pdf,
             AllPages = true,

@@ -138,7 +138,7 @@ public partial class ImpositionWindow : Window
         };
         _layout = ImpositionService.Compute(_itemWmm, _itemHmm, _options);
 
-        string itemKind = PreflightService.Classify(_doc, _preset, placeAtCenter: false) == PlacementVerdict.Place
+        string itemKind = PreflightService.Classify(_doc, _preset, original: false) == PreflightService.ArtFit.Bleed
             ? "with bleed" : "trim size, no bleed";
         ItemInfo.Text = $"Artwork ({itemKind}): {_itemWmm / 25.4:0.##} × {_itemHmm / 25.4:0.##} in  ({_itemWmm:0.#} × {_itemHmm:0.#} mm)";
         string stats = _layout.Summary;
@@ -276,7 +276,7 @@ public partial class ImpositionWindow : Window
         {
             Mouse.SetCursor(Cursors.Wait);
             ImpositionService.ExportPdf(_doc, _preset, _options, _layout, dlg.FileName,
-                addWatermark: !LicenseService.IsLicensed);
+                trialWatermark: !LicenseService.IsLicensed);
             // The cursor is reset before the message box, and the catch resets it too, so a failed
             // export does not leave the wait cursor on.
             Mouse.SetCursor(Cursors.Arrow);

@@ -625,7 +625,7 @@ public partial class MainWindow : Window
             FixHint = i.FixHint,
             Dot = i.Severity switch
             {
-                IssueSeverity.Critical => (Brush)FindResource("Bad"),
+                IssueSeverity.Problem => (Brush)FindResource("Bad"),
                 IssueSeverity.Warning => (Brush)FindResource("Warn"),
                 _ => (Brush)FindResource("FgDim")
             }

@@ -158,7 +158,7 @@ public class ArtworkDocument : IDisposable
                 // Thresholding at 96% turns near-white pixels white and everything else black. The
                 // mean then measures the share of ink pixels, not how dark they are.
                 p.Threshold(new Percentage(96));
-                double meanGray = p.Statistics().Composite().Mean / 65535d;
+                double meanGray = p.Statistics().Composite().Mean / Quantum.Max;
                 // More than 0.2% ink pixels in any one band counts as ink touching the edge. The
                 // check stops at the first band that qualifies.
                 if (1 - meanGray > 0.002) return true;
@@ -185,8 +185,8 @@ public class ArtworkDocument : IDisposable
             using var a = (MagickImage)img.Clone();
             a.Alpha(AlphaOption.Extract);
             // Alpha is extracted as a grey image, so its minimum is the most transparent pixel. A
-            // value below 65534 out of 65535 means at least one pixel is not fully opaque.
-            return a.Statistics().Composite().Minimum < 65534;
+            // value below 254 out of 255 means at least one pixel is not fully opaque.
+            return a.Statistics().Composite().Minimum < Quantum.Max - 1;
         }
         catch { return true; }
     }
@@ -432,7 +432,7 @@ public class ArtworkDocument : IDisposable
         if (mode == BleedMode.EdgeColor)
         {
             // One-pixel average of the whole artwork = its average colour.
-            IMagickColor<ushort> avg;
+            IMagickColor<byte> avg;
             using (var tiny = (MagickImage)Working.Clone())
             {
                 tiny.Resize(1, 1);
@@ -458,8 +458,8 @@ public class ArtworkDocument : IDisposable
         canvas.Composite(Working, (int)b, (int)b, CompositeOperator.Copy);
         // Place disposes each band after compositing it. Band clones are therefore owned here and
         // must not be reused.
-        void Place(IMagickImage<ushort> part, int x, int y) { canvas.Composite(part, x, y, CompositeOperator.Copy); part.Dispose(); }
-        IMagickImage<ushort> Band(int x, int y, uint bw, uint bh, bool flop, bool flip)
+        void Place(IMagickImage<byte> part, int x, int y) { canvas.Composite(part, x, y, CompositeOperator.Copy); part.Dispose(); }
+        IMagickImage<byte> Band(int x, int y, uint bw, uint bh, bool flop, bool flip)
         {
             var smallT = Working.Clone();
             smallT.Crop(new MagickGeometry(x, y, bw, bh));
@@ -490,7 +490,7 @@ public class ArtworkDocument : IDisposable
     /// <summary>
     /// New canvas of the given colour and size, with the density, format and colour space of <paramref name="like"/>.
     /// </summary>
-    private static MagickImage NewCanvas(IMagickColor<ushort> color, uint w, uint h, MagickImage like)
+    private static MagickImage NewCanvas(IMagickColor<byte> color, uint w, uint h, MagickImage like)
     {
         var canvas = new MagickImage(color, w, h) { Density = like.Density, Format = like.Format };
         MatchColorSpace(canvas, like);
@@ -613,7 +613,7 @@ public class ArtworkDocument : IDisposable
         if (noEdgeInk && artFit != PreflightService.ArtFit.Other && KeepLayoutNoBleed(preset, artFit)) return;
 
         // Artwork that already includes the bleed: nothing to add.
-        if (artFit == PreflightService.ArtFit.IsTheBox && preset.BleedMm > 0) { KeepAsIs(preset); return; }
+        if (artFit == PreflightService.ArtFit.Bleed && preset.BleedMm > 0) { KeepAsIs(preset); return; }
 
         // All work is done on clones. If trimming fails, the code restarts from the current state
         // and leaves Working untouched until the end.
@@ -807,7 +807,7 @@ public class ArtworkDocument : IDisposable
                 p.Grayscale();
                 // The darkest pixel must be at least 96% grey. A single dark pixel in any corner
                 // rules out paper.
-                if (p.Statistics().Composite().Minimum / 65535d < 0.96) return false;
+                if (p.Statistics().Composite().Minimum / Quantum.Max < 0.96) return false;
             }
             return true;
         }
@@ -825,7 +825,7 @@ public class ArtworkDocument : IDisposable
         int tRaw = ProductPreset.MmToPx(preset.TrimHeightMm, dpi);
         // Bleed is kept only when the artwork already spans the bleed box. Otherwise the canvas is
         // the trim size.
-        uint bleedPx = (uint)(fit == PreflightService.ArtFit.IsTheBox ? ProductPreset.MmToPx(preset.BleedMm, dpi) : 0);
+        uint bleedPx = (uint)(fit == PreflightService.ArtFit.Bleed ? ProductPreset.MmToPx(preset.BleedMm, dpi) : 0);
         uint canvasW = trimW + 2 * bleedPx, canvasH = (uint)tRaw + 2 * bleedPx;
         // Content must stay this far from each canvas edge: the bleed, then the safe margin, then
         // 1 px.
@@ -903,7 +903,7 @@ public class ArtworkDocument : IDisposable
                 new MagickGeometry(0, 0, band, keys.Height),
                 new MagickGeometry((int)(keys.Width - band), 0, band, keys.Height),
             };
-            var colors = new IMagickColor<ushort>[4];
+            var colors = new IMagickColor<byte>[4];
             var values = new double[4][];
             for (int i = 0; i < 4; i++)
             {
@@ -923,7 +923,7 @@ public class ArtworkDocument : IDisposable
             if (content.ColorSpace == ColorSpace.CMYK) return null;
 
             var canvas = NewCanvas(colors[0], canvasW, canvasH, content);
-            void Poly(IMagickColor<ushort> col, PointD[] pts) => new Drawables().FillColor(col).StrokeColor(col).StrokeWidth(1).Polygon(pts).Draw(canvas);
+            void Poly(IMagickColor<byte> col, PointD[] pts) => new Drawables().FillColor(col).StrokeColor(col).StrokeWidth(1).Polygon(pts).Draw(canvas);
             double iw = content.Width, ih = content.Height;
             double l = Math.Floor((canvasW - iw) / 2), t = Math.Floor((canvasH - ih) / 2), r = canvasW, b = canvasH;
             // Each side is a trapezoid running from the canvas edge to the content's edge, so the
@@ -945,7 +945,7 @@ public class ArtworkDocument : IDisposable
         return Math.Sqrt(s / Math.Max(1, a.Length));
     }
 
-    private static bool DominantColor(MagickImage strip, out IMagickColor<ushort>? color, out double[]? values, out double share)
+    private static bool DominantColor(MagickImage strip, out IMagickColor<byte>? color, out double[]? values, out double share)
     {
         color = null; values = null; share = 0;
         var data = strip.GetPixels().ToArray();
@@ -967,7 +967,7 @@ public class ArtworkDocument : IDisposable
             for (int j = 0; j < n; j += stride)
             {
                 double d = 0;
-                for (int c = 0; c < coord; c++) { double diff = (data[i * channels + c] - data[j * channels + c]) / 65535.0; d += diff * diff; }
+                for (int c = 0; c < coord; c++) { double diff = (data[i * channels + c] - data[j * channels + c]) / (double)Quantum.Max; d += diff * diff; }
                 if (Math.Sqrt(d / coord) <= tol) cnt++;
             }
             if (cnt > best) { best = cnt; bestI = i; }
@@ -976,7 +976,7 @@ public class ArtworkDocument : IDisposable
         int px = bestI % (int)strip.Width, py = bestI / (int)strip.Width;
         color = strip.GetPixels().GetPixel(px, py).ToColor();
         values = new double[coord];
-        for (int c = 0; c < coord; c++) values[c] = data[bestI * channels + c] / 65535.0;
+        for (int c = 0; c < coord; c++) values[c] = data[bestI * channels + c] / (double)Quantum.Max;
         // The share is the best candidate's match count divided by the number of samples: 1800
         // matches out of 3000 gives 0.6.
         share = sampled == 0 ? 0 : (double)best / sampled;
@@ -1001,7 +1001,7 @@ public class ArtworkDocument : IDisposable
                 using var part = img.Clone();
                 part.Crop(g);
                 part.ResetPage();
-                double sd = part.Statistics().Composite().StandardDeviation / 65535.0;
+                double sd = part.Statistics().Composite().StandardDeviation / Quantum.Max;
                 spread = Math.Max(spread, sd);
             }
             // The edges count as flat only when no strip's standard deviation is 5% or more.

@@ -170,10 +170,10 @@ public static class Audit
                         });
                 }
                 Step($"{tag}: export proof pdf", () =>
-                    ExportService.ExportPdf(doc!, preset, stem + "-proof.pdf", proof: true, trialWatermark: false));
-                Step($"{tag}: export jpg", () => ExportService.ExportRaster(doc!, stem + ".jpg", "jpg"));
-                Step($"{tag}: export tiff", () => ExportService.ExportRaster(doc!, stem + ".tif", "tiff"));
-                Step($"{tag}: export png", () => ExportService.ExportRaster(doc!, stem + ".png", "png"));
+                    ExportService.ExportPdf(doc!, preset, stem + "-proof.pdf", cropMarks: false, proof: true, trialWatermark: false));
+                Step($"{tag}: export jpg", () => ExportService.ExportRaster(doc!, stem + ".jpg", "jpg", trialWatermark: false));
+                Step($"{tag}: export tiff", () => ExportService.ExportRaster(doc!, stem + ".tif", "tiff", trialWatermark: false));
+                Step($"{tag}: export png", () => ExportService.ExportRaster(doc!, stem + ".png", "png", trialWatermark: false));
 
                 // Alignment edits on vector artwork.
                 if (doc.Vector is not null)
@@ -200,7 +200,7 @@ public static class Audit
                     Alignment("addbleed-zoom", () => doc!.AddBleed(3, BleedMode.Zoom));
                     Alignment("rotate", () => { doc!.Rotate90(); doc.SmartFix(preset, BleedMode.Mirror); });
                     // Integer halving: 1001x701 becomes 500x350.
-                    Alignment("trim-resize", () => { doc!.TrimBorders(); doc.ResizeTo(doc.PixelWidth / 2, doc.PixelHeight / 2); doc.SmartFix(preset, BleedMode.Mirror); });
+                    Alignment("trim-resize", () => { doc!.TrimBorders(); doc.ResizeTo(doc.PixelWidth / 2, doc.PixelHeight / 2, keepAspect: true); doc.SmartFix(preset, BleedMode.Mirror); });
                 }
 
                 Step($"{tag}: undo all", () => doc!.ResetToOriginal());

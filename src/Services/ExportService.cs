@@ -1245,15 +1245,15 @@ public static class ExportService
             new Drawables()
                 .FontPointSize(size)
                 .Font("Arial")
-                .FillColor(new MagickColor((ushort)128, (ushort)128, (ushort)128, (ushort)23130))
+                .FillColor(new MagickColor((byte)128, (byte)128, (byte)128, (byte)90))
                 .Gravity(Gravity.Center)
                 .Text(0, 0, "TRIAL – MIMEZA ArtworkFix Pro")
                 .Draw(img);
         }
         catch
         {
-            IDrawables<ushort> drawn = new Drawables()
-                .StrokeColor(new MagickColor((ushort)128, (ushort)128, (ushort)128, (ushort)17990))
+            IDrawables<byte> drawn = new Drawables()
+                .StrokeColor(new MagickColor((byte)128, (byte)128, (byte)128, (byte)70))
                 .StrokeWidth(3);
             const int repeats = 4;
             for (int row = -repeats; row <= repeats; row++)

@@ -2,7 +2,7 @@ using System.Collections.Generic;
 
 namespace ArtworkFixPro.Services;
 
-public enum ArtOrientation { Auto, Portrait, Landscape }
+public enum ArtOrientation { Auto, Portrait, Landscape, AsIs, Rotated }
 
 public class ImpositionOptions
 {

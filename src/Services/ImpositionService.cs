@@ -7,20 +7,6 @@ using PdfSharp.Pdf;
 
 namespace ArtworkFixPro.Services;
 
-public sealed class ImpositionOptions
-{
-    public double SheetWidthMm { get; set; } = 304.8d;  // 12 in
-    public double SheetHeightMm { get; set; } = 457.2d; // 18 in
-    public double MarginMm { get; set; } = 6.35d;       // 1/4 in
-    public double GutterMm { get; set; } = 3.175d;      // 1/8 in
-    /// <summary>Reserved strip at bottom of the printable area (gripper edge).</summary>
-    public double GripperMm { get; set; } = 12.7d; // 1/2 in
-    public ArtOrientation Orientation { get; set; } = ArtOrientation.Auto;
-    public bool FillLeftover { get; set; } = true;
-    public bool PerItemMarks { get; set; } = false;
-    public bool RegistrationMarks { get; set; } = false;
-}
-
 /// <summary>
 /// Computes grid layouts for uniform pieces on a press sheet (with gripper) and can export the
 /// layout as a single imposed PDF. Supports mixing two orientations to fill leftover sheet strips.
@@ -171,7 +157,7 @@ public static class ImpositionService
         var markPen = new XPen(XColors.Black, 0.35);
         // Mark ticks are pulled in by the bleed only when preflight passes; otherwise they sit on
         // the placed edges.
-        double bleed = PreflightService.Classify(doc, preset, false) == PreflightStatus.Pass ? preset.BleedMm : 0;
+        double bleed = PreflightService.Classify(doc, preset, original: false) == PreflightService.ArtFit.Bleed ? preset.BleedMm : 0;
 
         foreach (var it in layout.Items)
         {

@@ -1,4 +1,3 @@
-using ArtworkFixPro.Imaging;
 using PdfSharp.Fonts;
 using PdfSharp.Drawing;
 using PdfSharp.Pdf;

@@ -188,7 +188,7 @@ public static class PdfObjects
             {
                 // The form's own stream is rewritten in place, and its bounds are widened to
                 // cover the edited objects.
-                level.Owner.Elements.Remove(PdfSharp.Pdf.PdfStream.Keys.Filter);
+                level.Owner.Elements.Remove(PdfSharp.Pdf.PdfDictionary.PdfStream.Keys.Filter);
                 level.Owner.Elements.Remove("/DecodeParms");
                 level.Owner.Stream.Value = System.Text.Encoding.Latin1.GetBytes(newContent);
                 var b = PdfFunc.Nums(level.Owner.Elements["/BBox"]);

@@ -326,7 +326,7 @@ public static class PreflightService
         var boxes = original || doc.IsPristine ? doc.Boxes : null;
         if (boxes?.Trim is not { } trim) return false;
         // PDF boxes are in points, at 72 per inch. 595 pt is about 209.9 mm.
-        double trimWMm = trim.Width / 72.0 * 25.4, trimHMm = trim.Height / 72.0 * 25.4;
+        double trimWMm = trim.W / 72.0 * 25.4, trimHMm = trim.H / 72.0 * 25.4;
         // A 2% tolerance absorbs rounding in the declared sizes. Only the upright orientation is
         // accepted here.
         if (PreflightService.RelDiff(trimWMm, preset.TrimWidthMm) >= 0.02 ||
@@ -392,12 +392,12 @@ public static class PreflightService
         var boxes = original || doc.IsPristine ? doc.Boxes : null;
         if (boxes?.Trim is { } trim)
         {
-            double trimWMm = trim.Width / 72.0 * 25.4, trimHMm = trim.Height / 72.0 * 25.4;
+            double trimWMm = trim.W / 72.0 * 25.4, trimHMm = trim.H / 72.0 * 25.4;
             double margin = 0;
             if (boxes.Bleed is { } bleed)
                 margin = Math.Max(0, Math.Min(
-                    Math.Min(trim.X - bleed.X, bleed.X + bleed.Width - (trim.X + trim.Width)),
-                    Math.Min(trim.Y - bleed.Y, bleed.Y + bleed.Height - (trim.Y + trim.Height))) / 72.0 * 25.4);
+                    Math.Min(trim.X - bleed.X, bleed.X + bleed.W - (trim.X + trim.W)),
+                    Math.Min(trim.Y - bleed.Y, bleed.Y + bleed.H - (trim.Y + trim.H))) / 72.0 * 25.4);
             bool portraitOk = RelDiff(trimWMm, preset.TrimWidthMm) < 0.02 && RelDiff(trimHMm, preset.TrimHeightMm) < 0.02;
             bool landscapeOk = !portraitOk && RelDiff(trimWMm, preset.TrimHeightMm) < 0.02 && RelDiff(trimHMm, preset.TrimWidthMm) < 0.02;
             // A trim box that matches only when turned 90° marks the artwork as turned the wrong
@@ -475,10 +475,9 @@ public static class PreflightService
                 // gives values near zero.
                 band.Composite(blurred, CompositeOperator.Difference);
                 var stats = band.Statistics().Composite();
-                // Statistics are scaled by 65535, the quantum range this code assumes, to get a
-                // range of 0 to 1.
-                double mean = stats.Mean / 65535.0;
-                double sd = stats.StandardDeviation / 65535.0;
+                // Statistics are divided by the 8-bit quantum range (255) to get a range of 0 to 1.
+                double mean = stats.Mean / Quantum.Max;
+                double sd = stats.StandardDeviation / Quantum.Max;
                 // The mean is weighted three times over the spread, so widespread detail outranks
                 // a few sharp pixels.
                 double detail = mean * 3 + sd; // detail energy
@@ -518,7 +517,7 @@ public static class PreflightService
             foreach (var ch in new[] { PixelChannel.Red, PixelChannel.Green, PixelChannel.Blue, PixelChannel.Black })
             {
                 var cs = stats.GetChannel(ch);
-                if (cs != null) total += (cs.Mean / 65535.0) * 100.0;
+                if (cs != null) total += (cs.Mean / Quantum.Max) * 100.0;
             }
             // These are per-channel averages, so only a file whose mean coverage is above 300%
             // gets flagged.

@@ -4,11 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using ArtworkFixPro.Models;
-using ArtworkFixPro.Models.Jobs;
 using ArtworkFixPro.Services;
-using ArtworkFixPro.Services.Colour;
-using ArtworkFixPro.Services.JobEngine;
-using ArtworkFixPro.Services.WebLink;
 
 namespace ArtworkFixPro.Services;
 
@@ -293,9 +289,9 @@ public static partial class SelfTest
     {
         var px = d.Working.GetPixels().GetPixel(x, y);
         var c = px.ToColor();
-        // Working pixels are read as 16-bit channels (0–65535), so these bounds mean roughly above
+        // Working pixels are read as 8-bit channels (0–255), so these bounds mean roughly above
         // 92% red and below 9% green.
-        return c is not null && c.R > 60000 && c.G < 6000;
+        return c is not null && c.R > 234 && c.G < 23;
     }
 
     // ---- licensing helpers ----

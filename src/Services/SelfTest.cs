@@ -8,5 +8,7 @@ namespace ArtworkFixPro.Services
         /// Recomputed on every access, so it follows the current AppDataDir value.
         /// </summary>
         public static string ResultPath => Path.Combine(SettingsService.AppDataDir, "selftest-result.txt");
+
+        public static int Run() => throw new NotImplementedException();
     }
 }

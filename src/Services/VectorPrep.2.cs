@@ -11,29 +11,6 @@ using pdf = PdfSharp.Pdf;
 namespace ArtworkFixPro.Services;
 
 /// <summary>
-/// Settings for one run. InkLimit is a percentage of total ink (300 means 300%), and zero or below
-/// turns the limit off. RichBlackMinAreaPt2 is the smallest device-space bounding-box area, in
-/// square points, that gets rich black.
-/// </summary>
-public sealed record VectorPrepOptions(
-    OutputColor Profile, double InkLimit,
-    bool ConvertRgb, bool ConvertSpot, bool RichBlack,
-    bool OverprintBlack, bool FixWhiteOverprint, bool EmbedFonts,
-    double RichBlackMinAreaPt2);
-
-/// <summary>
-/// Counts and messages gathered during one run. Unconverted holds each distinct message once.
-/// </summary>
-public sealed class VectorPrepReport
-{
-    public string Path;
-    public int Images, Gradients, RgbColours, SpotColours, InkLimited;
-    public int RichBlackAreas, OverprintSet, WhiteOverprintRemoved, Fonts;
-    public List<string> Unconverted = new();
-    public List<string> Notes = new();
-}
-
-/// <summary>
 /// Rewrites one page in place. Content streams are edited as text, and colour spaces, shadings,
 /// pictures and fonts are changed through the resource dictionaries.
 /// </summary>
@@ -284,13 +261,13 @@ public static class VectorPrep
             try
             {
                 using var px = new MagickImage(new MagickColor(
-                    (ushort)Math.Round(r * 65535), (ushort)Math.Round(g * 65535), (ushort)Math.Round(b * 65535)), 1, 1);
+                    (byte)Math.Round(r * Quantum.Max), (byte)Math.Round(g * Quantum.Max), (byte)Math.Round(b * Quantum.Max)), 1, 1);
                 var dst = _o.Profile == OutputColor.CmykFogra ? ColorProfiles.CoatedFOGRA39 : ColorProfiles.USWebCoatedSWOP;
                 px.TransformColorSpace(ColorProfiles.SRGB, dst);
                 using var pix = px.GetPixels();
                 var p = pix.GetPixel(0, 0);
-                // Channels are read in C, M, Y, K order and scaled from 16-bit quantum to 0..1.
-                outv = (p.GetChannel(0) / 65535.0, p.GetChannel(1) / 65535.0, p.GetChannel(2) / 65535.0, p.GetChannel(3) / 65535.0);
+                // Channels are read in C, M, Y, K order and scaled from the 8-bit quantum to 0..1.
+                outv = (p.GetChannel(0) / (double)Quantum.Max, p.GetChannel(1) / (double)Quantum.Max, p.GetChannel(2) / (double)Quantum.Max, p.GetChannel(3) / (double)Quantum.Max);
             }
             catch
             {

@@ -1,0 +1,29 @@
+using System.Text;
+using PdfSharp.Pdf;
+using PdfSharp.Pdf.IO;
+
+namespace ArtworkFixPro.Tests;
+
+/// <summary>Scratch folders and small readers shared by the tests.</summary>
+internal static class Temp
+{
+    public static string Dir()
+    {
+        string d = Path.Combine(Path.GetTempPath(), "afp-tests", Guid.NewGuid().ToString("N")[..10]);
+        Directory.CreateDirectory(d);
+        return d;
+    }
+
+    /// <summary>The decoded content streams of a PDF page, joined.</summary>
+    public static string PageContent(string pdf, int page = 0)
+    {
+        using var doc = PdfReader.Open(pdf, PdfDocumentOpenMode.Import);
+        var sb = new StringBuilder();
+        foreach (var item in doc.Pages[page].Contents.Elements)
+        {
+            var d = (item is PdfSharp.Pdf.Advanced.PdfReference r ? r.Value : item) as PdfDictionary;
+            if (d?.Stream != null) sb.Append(Encoding.Latin1.GetString(d.Stream.UnfilteredValue)).Append('\n');
+        }
+        return sb.ToString();
+    }
+}
