@@ -14,6 +14,13 @@ internal static class Temp
         return d;
     }
 
+    /// <summary>The page's resource dictionary as PDF text.</summary>
+    public static string PageResources(string pdf, int page = 0)
+    {
+        using var doc = PdfReader.Open(pdf, PdfDocumentOpenMode.Import);
+        return doc.Pages[page].Elements.GetDictionary("/Resources")!.ToString();
+    }
+
     /// <summary>The decoded content streams of a PDF page, joined.</summary>
     public static string PageContent(string pdf, int page = 0)
     {
