@@ -1025,15 +1025,11 @@ public static class ExportService
 
     private static double Pt(double mm) => XUnit.FromMillimeter(mm).Point;
 
-    // Text drawn as a filled outline path rather than a live font.
+    // Text of the marks and stamps. PDFsharp's platform-neutral build leaves a path made by
+    // XGraphicsPath.AddString empty, so the text is drawn with the font, which PDFsharp embeds.
     private static void DrawOutlinedText(XGraphics g, string text, double sizePt, XBrush brush, XPoint at,
         XStringFormat format, bool bold = false)
-    {
-        var path = new XGraphicsPath();
-        // Drawing text as a path needs no font in the file, so nothing has to be embedded.
-        path.AddString(text, new XFontFamily("Arial"), bold ? XFontStyleEx.Bold : XFontStyleEx.Regular, sizePt, at, format);
-        g.DrawPath(brush, path);
-    }
+        => g.DrawString(text, new XFont("Arial", sizePt, bold ? XFontStyleEx.Bold : XFontStyleEx.Regular), brush, at, format);
 
     private static void DrawCropMarks(XGraphics g, ProductPreset preset, double marginMm)
     {
@@ -1158,7 +1154,7 @@ public static class ExportService
             // When even the job name alone is too wide, it is cut to its first 14 characters.
             text = job.Length > 14 ? job[..14] : job;
         }
-        // The job slug is drawn as outlines in registration colour.
+        // The job slug is drawn in registration colour.
         DrawOutlinedText(g, text, 6, new XSolidBrush(Registration), new XPoint(left, top * 0.4), XStringFormats.TopLeft);
     }
 
