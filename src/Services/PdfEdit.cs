@@ -233,17 +233,23 @@ public static class PdfEdit
                 c.DefaultW = fd.Elements.GetInteger("/MissingWidth");
 
             // No widths recorded at all: take them from Arial rather than from a flat guess.
-            if (c.Widths.Count == 0)
-            {
-                var gtf = Arial();
-                if (gtf is not null)
-                    foreach (var kv in c.ToUni)
-                        if (gtf.CharacterToGlyphMap.TryGetValue(kv.Value, out var gi)
-                            && gtf.AdvanceWidths.TryGetValue(gi, out var aw))
-                            c.Widths[kv.Key] = aw * 1000;
-            }
+            if (c.Widths.Count == 0) ArialWidths(c);
         }
         catch { }
+    }
+
+    /// <summary>
+    /// Apart from LoadWidths, so that a font with widths of its own never needs the WPF font
+    /// types, which are only there where the Windows desktop runtime is.
+    /// </summary>
+    static void ArialWidths(Codec c)
+    {
+        var gtf = Arial();
+        if (gtf is not null)
+            foreach (var kv in c.ToUni)
+                if (gtf.CharacterToGlyphMap.TryGetValue(kv.Value, out var gi)
+                    && gtf.AdvanceWidths.TryGetValue(gi, out var aw))
+                    c.Widths[kv.Key] = aw * 1000;
     }
     /// <summary>
     /// Anything that is not a number counts as 0.

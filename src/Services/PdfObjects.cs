@@ -20,7 +20,7 @@ public static class PdfObjects
     public static List<PageObject> Scan(string srcPdf, int pageIndex,
         IReadOnlyList<string>? groupPath = null)
     {
-        using var src = PdfSharp.Pdf.IO.PdfReader.Open(srcPdf, PdfSharp.Pdf.IO.PdfDocumentOpenMode.ReadOnly);
+        using var src = PdfSharp.Pdf.IO.PdfReader.Open(srcPdf, PdfSharp.Pdf.IO.PdfDocumentOpenMode.Import);
         using var doc = new PdfSharp.Pdf.PdfDocument();
         // Out-of-range page numbers are clamped to the first or last page rather than failing; an
         // empty document still throws.
@@ -98,7 +98,7 @@ public static class PdfObjects
         IReadOnlyDictionary<int, ObjectOp> ops, string outPdf)
     {
         var report = new PdfEditReport();
-        using var src = PdfSharp.Pdf.IO.PdfReader.Open(srcPdf, PdfSharp.Pdf.IO.PdfDocumentOpenMode.ReadOnly);
+        using var src = PdfSharp.Pdf.IO.PdfReader.Open(srcPdf, PdfSharp.Pdf.IO.PdfDocumentOpenMode.Import);
         using var doc = new PdfSharp.Pdf.PdfDocument();
         // Compression is off so the rewritten content streams are saved as the plain text written
         // here.

@@ -7,6 +7,13 @@ namespace ArtworkFixPro.Tests;
 /// <summary>Scratch folders and small readers shared by the tests.</summary>
 internal static class Temp
 {
+    /// <summary>
+    /// The program keeps settings, licence and trial files under the user's application data
+    /// folder; the tests get a folder of their own (on Linux that folder follows XDG_CONFIG_HOME).
+    /// </summary>
+    [System.Runtime.CompilerServices.ModuleInitializer]
+    internal static void OwnAppData() => Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Dir());
+
     public static string Dir()
     {
         string d = Path.Combine(Path.GetTempPath(), "afp-tests", Guid.NewGuid().ToString("N")[..10]);
