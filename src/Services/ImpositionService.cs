@@ -155,8 +155,8 @@ public static class ImpositionService
         using var ms = new MemoryStream(png);
         using var art = XImage.FromStream(ms);
         var markPen = new XPen(XColors.Black, 0.35);
-        // Mark ticks are pulled in by the bleed only when preflight passes; otherwise they sit on
-        // the placed edges.
+        // Mark ticks are pulled in by the bleed only when the artwork carries its bleed; otherwise
+        // they sit on the placed edges.
         double bleed = PreflightService.Classify(doc, preset, original: false) == PreflightService.ArtFit.Bleed ? preset.BleedMm : 0;
 
         foreach (var it in layout.Items)
