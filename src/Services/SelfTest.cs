@@ -63,8 +63,6 @@ namespace ArtworkFixPro.Services
             return path;
         }
 
-        private static (bool, string) Figure(bool ok, string figure) => (ok, figure);
-
         private static List<(string Name, Func<(bool Ok, string Figure)> Check)> Checks(string dir)
         {
             var preset = PresetService.Custom(TrimW, TrimH, 3.175, 3.175, 300, false);
@@ -88,7 +86,7 @@ namespace ArtworkFixPro.Services
                     var cards = ImpositionService.Compute(88.9, 50.8, new ImpositionOptions());
                     using var doc = ArtworkDocument.Load(redBlue);
                     bool refused = Throws(() => ImpositionService.ExportPdf(doc, preset, new ImpositionOptions(), LayoutWithItems(0), Path.Combine(dir, "none.pdf"), false));
-                    return Figure(LayoutWithItems(8).Summary.StartsWith("8-up") && LayoutWithItems(0).Count == 0 && refused
+                    return (LayoutWithItems(8).Summary.StartsWith("8-up") && LayoutWithItems(0).Count == 0 && refused
                                   && cards.Count > 0 && ImpositionService.SheetsFor(100, cards) == (int)Math.Ceiling(100.0 / cards.Count),
                         $"{cards.Summary}; empty layout refused: {refused}");
                 }),
@@ -99,13 +97,13 @@ namespace ArtworkFixPro.Services
                     v.Rotate90Cw(3300);
                     v.Translate(10, 20);
                     var b = TransformPoint(v, 72, 72);
-                    return Figure(Near(a.X, 300) && Near(a.Y, 300) && Near(b.X, 3010) && Near(b.Y, 320), $"(72,72) pt -> {a} px, rotated and moved -> {b}");
+                    return (Near(a.X, 300) && Near(a.Y, 300) && Near(b.X, 3010) && Near(b.Y, 320), $"(72,72) pt -> {a} px, rotated and moved -> {b}");
                 }),
                 ("Picture placed on the print page", () =>
                 {
                     string pdf = Export("placed.pdf", new PdfExportOptions { CropMarks = true });
                     var red = InkBox(pdf, IsRed); var blue = InkBox(pdf, IsBlue);
-                    return Figure(red is { } r && blue is { } b && NearLoose(r.xMin, trimLeft) && NearLoose(r.xMax + 1, trimMid)
+                    return (red is { } r && blue is { } b && NearLoose(r.xMin, trimLeft) && NearLoose(r.xMax + 1, trimMid)
                                   && NearLoose(b.xMin, trimMid) && NearLoose(b.xMax + 1, trimRight),
                         $"red {red}, blue {blue}; trim at {trimLeft:0.#}..{trimRight:0.#} px");
                 }),
@@ -113,7 +111,7 @@ namespace ArtworkFixPro.Services
                 {
                     string pdf = Export("cmyk.pdf", new PdfExportOptions { CropMarks = true, Color = OutputColor.CmykSwop });
                     var red = OutputInkBox(pdf, IsOutputRed);
-                    return Figure(red is { } r && NearLoose(r.xMin, trimLeft) && NearLoose(r.xMax + 1, trimMid)
+                    return (red is { } r && NearLoose(r.xMin, trimLeft) && NearLoose(r.xMax + 1, trimMid)
                                   && OutputInkBox(pdf, IsOutputBlue) is null, $"red {red}; blue prints as process blue");
                 }),
                 ("Crop marks and colour bars", () =>
@@ -125,7 +123,7 @@ namespace ArtworkFixPro.Services
                     var yellow = MarkInkBox(print, IsYellow);
                     double bottomSlug = Px72(14 + preset.BleedBoxHeightMm);
                     double middle = Px72(14 + preset.BleedBoxWidthMm / 2);
-                    return Figure(marks > 0 && NearLoose(sumX / (double)marks, middle) && DarkPixelsInRows(proof, 0, 3).count == 0
+                    return (marks > 0 && NearLoose(sumX / (double)marks, middle) && DarkPixelsInRows(proof, 0, 3).count == 0
                                   && yellow is { } y && y.yMin >= bottomSlug - 1,
                         $"{marks} mark pixels centred at {sumX / Math.Max(1, marks)} px; yellow bar {yellow}");
                 }),
@@ -134,13 +132,13 @@ namespace ArtworkFixPro.Services
                     string pdf = Export("pixel.pdf", new PdfExportOptions { CropMarks = false });
                     double mm = 3.175 + TrimW / 4;
                     var (r, g, b) = RenderedPixel(pdf, (int)(mm * pxPerMm), (int)((3.175 + TrimH / 2) * pxPerMm));
-                    return Figure(IsRed((byte)r, (byte)g, (byte)b), $"({r}, {g}, {b}) at the middle of the red half");
+                    return (IsRed((byte)r, (byte)g, (byte)b), $"({r}, {g}, {b}) at the middle of the red half");
                 }),
                 ("Exported file carries its boxes and cut line", () =>
                 {
                     string pdf = Export("boxes.pdf", new PdfExportOptions { CropMarks = true, Cut = new CutOptions { Shape = CutShape.Rectangle, OffsetMm = 0 } });
                     string text = ReadPdfText(pdf);
-                    return Figure(text.Contains("/TrimBox") && text.Contains("/BleedBox") && text.Contains("/Separation/CutContour"),
+                    return (text.Contains("/TrimBox") && text.Contains("/BleedBox") && text.Contains("/Separation/CutContour"),
                         $"{text.Length} bytes");
                 }),
                 ("Before and after renders", () =>
@@ -150,7 +148,7 @@ namespace ArtworkFixPro.Services
                     string flipped = Export("flip.pdf", new PdfExportOptions { CropMarks = false }, d => d.Flip(true));
                     string cmyk = Export("a-cmyk.pdf", new PdfExportOptions { CropMarks = false, Color = OutputColor.CmykSwop });
                     double unchanged = MeanRgbDiff(a, same), changed = MeanRgbDiff(a, flipped), red = MeanRedDiff(a, cmyk);
-                    return Figure(unchanged < 1 && changed > 30 && red < 40, $"same {unchanged:0.##}, mirrored {changed:0.#}, red through CMYK {red:0.#}");
+                    return (unchanged < 1 && changed > 30 && red < 40, $"same {unchanged:0.##}, mirrored {changed:0.#}, red through CMYK {red:0.#}");
                 }),
                 ("Large-format panels", () =>
                 {
@@ -160,7 +158,7 @@ namespace ArtworkFixPro.Services
                     string panels = Path.Combine(dir, "panels.pdf");
                     var (layout, _) = LargeFormat.ExportPanels(doc, banner, panels, new PdfExportOptions(), new FinishingOptions(), new TilingOptions { MaxWidthMm = 30, OverlapMm = 5 });
                     var first = SampleRow(0, 2, 20, 8, panels); var second = SampleRow(1, 10, 28, 8, panels);
-                    return Figure(layout.Count == 2 && first.All(c => IsGreen(c.r, c.g, c.b) && IsOutputGreen(c.r, c.g, c.b)) && second.All(c => IsBlue(c.r, c.g, c.b)),
+                    return (layout.Count == 2 && first.All(c => IsGreen(c.r, c.g, c.b) && IsOutputGreen(c.r, c.g, c.b)) && second.All(c => IsBlue(c.r, c.g, c.b)),
                         $"{layout.Count} panels; first {first.Length} samples green, second {second.Length} blue");
                 }),
                 ("Cut contour of a circle", () =>
@@ -168,14 +166,14 @@ namespace ArtworkFixPro.Services
                     using var disc = CircleImage(600, 600, 300, 300, 200, alpha: true);
                     var path = CutContour.Build(disc, 10, new CutOptions { OffsetMm = 2 });
                     var (min, max) = RadialExtent(path, 300, 300);
-                    return Figure(path.Loops.Count == 1 && Math.Abs(min - 220) < 3 && Math.Abs(max - 220) < 3, $"{path.Loops.Count} loop, radius {min:0.#}..{max:0.#} px (220 wanted)");
+                    return (path.Loops.Count == 1 && Math.Abs(min - 220) < 3 && Math.Abs(max - 220) < 3, $"{path.Loops.Count} loop, radius {min:0.#}..{max:0.#} px (220 wanted)");
                 }),
                 ("Cut detail", () =>
                 {
                     using var disc = CircleImage(600, 600, 300, 300, 200, alpha: false);
                     int full = SvgCommandCount(CutContour.Build(disc, 10, new CutOptions { SimplifyMm = CutOptions.SimplifyForDetail(0), Smooth = false }));
                     int smooth = SvgCommandCount(CutContour.Build(disc, 10, new CutOptions { SimplifyMm = CutOptions.SimplifyForDetail(2), Smooth = false }));
-                    return Figure(smooth < full && smooth > 8, $"{full} commands at full detail, {smooth} at smooth");
+                    return (smooth < full && smooth > 8, $"{full} commands at full detail, {smooth} at smooth");
                 }),
                 ("Cut holes and islands", () =>
                 {
@@ -184,7 +182,7 @@ namespace ArtworkFixPro.Services
                     int holes = CutContour.Build(ring, 10, new CutOptions { KeepHoles = true }).Loops.Count;
                     int filled = CutContour.Build(ring, 10, new CutOptions()).Loops.Count;
                     int twins = CutContour.Build(dots, 10, new CutOptions { OffsetMm = 0.3 }).Loops.Count;
-                    return Figure(holes == 2 && filled == 1 && twins == 2, $"ring {holes} loops with holes, {filled} without; two dots {twins} loops");
+                    return (holes == 2 && filled == 1 && twins == 2, $"ring {holes} loops with holes, {filled} without; two dots {twins} loops");
                 }),
                 ("Window inside a ring", () =>
                 {
@@ -196,13 +194,13 @@ namespace ArtworkFixPro.Services
                     });
                     var path = CutContour.Build(ring, 10, new CutOptions { Shape = CutShape.Windows, OffsetMm = 0 });
                     var (min, max) = RadialExtent(path, 300, 110);
-                    return Figure(path.Loops.Count == 1 && Math.Abs(min - 55) < 2 && Math.Abs(max - 55) < 2, $"{path.Loops.Count} window, radius {min:0.#}..{max:0.#} px: {path.Note}");
+                    return (path.Loops.Count == 1 && Math.Abs(min - 55) < 2 && Math.Abs(max - 55) < 2, $"{path.Loops.Count} window, radius {min:0.#}..{max:0.#} px: {path.Note}");
                 }),
                 ("Rectangle around the artwork", () =>
                 {
                     using var block = ImageFromPixels(600, 400, (x, y) => InCentralRect(x, y) ? ((byte)0, (byte)150, (byte)0, (byte)255) : ((byte)255, (byte)255, (byte)255, (byte)255));
                     var (x1, y1, x2, y2) = CutContour.Build(block, 10, new CutOptions { Shape = CutShape.Rectangle, OffsetMm = 1 }).Bounds();
-                    return Figure(Near(x1, 90) && Near(y1, 70) && Near(x2, 510) && Near(y2, 330), $"({x1:0.#}, {y1:0.#}) to ({x2:0.#}, {y2:0.#})");
+                    return (Near(x1, 90) && Near(y1, 70) && Near(x2, 510) && Near(y2, 330), $"({x1:0.#}, {y1:0.#}) to ({x2:0.#}, {y2:0.#})");
                 }),
                 ("Artwork carried into a window", () =>
                 {
@@ -210,7 +208,7 @@ namespace ArtworkFixPro.Services
                     using var grown = CutContour.ExtendIntoWindows(art, 15, 0.1, out string note);
                     byte[] px = grown!.GetPixels().ToByteArray(PixelMapping.RGBA)!;
                     var left = PixelAt(105, 200, px); var right = PixelAt(494, 200, px); var mid = PixelAt(300, 200, px);
-                    return Figure(left.r > 150 && left.b < 80 && right.b > 150 && right.r < 80 && mid.r > 240 && mid.g > 240,
+                    return (left.r > 150 && left.b < 80 && right.b > 150 && right.r < 80 && mid.r > 240 && mid.g > 240,
                         $"edge {left} and {right}, middle {mid}: {note}");
                 }),
                 ("Working picture edits", () =>
@@ -220,7 +218,7 @@ namespace ArtworkFixPro.Services
                     doc.Flip(true);
                     bool flipped = IsRedPixel(doc, 10, 10);
                     doc.Undo();
-                    return Figure(before && !flipped && IsRedPixel(doc, 10, 10), $"red at (10,10): {before}, mirrored: {flipped}, after undo: {IsRedPixel(doc, 10, 10)}");
+                    return (before && !flipped && IsRedPixel(doc, 10, 10), $"red at (10,10): {before}, mirrored: {flipped}, after undo: {IsRedPixel(doc, 10, 10)}");
                 }),
                 ("Licence keys", () =>
                 {
@@ -239,7 +237,7 @@ namespace ArtworkFixPro.Services
                         LicenseService.Verify(MakeLicenseKey("ABCDE-12345-ABCDE-12345", "2026-01-01", key), "ABCDE-12345-ABCDE-12345", pub, now, out _),
                         LicenseService.Verify(tampered, "ABCDE-12345-ABCDE-12345", pub, now, out _),
                     };
-                    return Figure(results.SequenceEqual(new[] { KeyResult.Ok, KeyResult.WrongMachine, KeyResult.Expired, KeyResult.BadSignature }), string.Join(", ", results));
+                    return (results.SequenceEqual(new[] { KeyResult.Ok, KeyResult.WrongMachine, KeyResult.Expired, KeyResult.BadSignature }), string.Join(", ", results));
                 }),
                 ("Signed update check", () =>
                 {
@@ -250,7 +248,7 @@ namespace ArtworkFixPro.Services
                     var info = RunSync(() => UpdateService.CheckAsync(UpdateService.BaseUrl, "1.0.0", Convert.ToBase64String(key.ExportSubjectPublicKeyInfo()), server));
                     using var other = ECDsa.Create(ECCurve.NamedCurves.nistP256);
                     bool refused = Throws(() => RunSync(() => UpdateService.CheckAsync(UpdateService.BaseUrl, "1.0.0", Convert.ToBase64String(other.ExportSubjectPublicKeyInfo()), server)));
-                    return Figure(info.Available && info.Latest == "9.9.9" && refused, $"latest {info.Latest}, newer: {info.Available}; other key refused: {refused}");
+                    return (info.Available && info.Latest == "9.9.9" && refused, $"latest {info.Latest}, newer: {info.Available}; other key refused: {refused}");
                 }),
             };
         }
