@@ -144,17 +144,18 @@ public static class AiUpscaler
         string dir = Path.Combine(SettingsService.TempDir, "ai-" + Guid.NewGuid().ToString("N")[..8]);
         Directory.CreateDirectory(dir);
         string inPng = Path.Combine(dir, "in.png"), outPng = Path.Combine(dir, "out.png");
+        // The alpha channel cannot be upscaled by the model. It is carried through separately on a
+        // white ground and put back afterwards, so transparent edges stay crisp instead of fringing.
+        MagickImage? alpha = null;
         try
         {
-            // The alpha channel cannot be upscaled by the model. It is carried through separately on a
-            // white ground and put back afterwards, so transparent edges stay crisp instead of fringing.
-            MagickImage? alpha = null;
             if (src.HasAlpha)
             {
                 var ch = src.Separate(Channels.Alpha);
                 // The alpha plane is cloned before flattening, because flattening removes it from
-                // the copy.
+                // the copy; the separated planes are then released.
                 alpha = (MagickImage)ch.First().Clone();
+                foreach (var plane in ch) plane.Dispose();
             }
             using (var flat = (MagickImage)src.Clone())
             {
@@ -197,11 +198,14 @@ public static class AiUpscaler
                 alpha.Resize(new MagickGeometry(outW, outH) { IgnoreAspectRatio = true });
                 result.Alpha(AlphaOption.Off);
                 result.Composite(alpha, CompositeOperator.CopyAlpha);
-                alpha.Dispose();
             }
             progress?.Report(1.0);
             return result;
         }
-        finally { try { Directory.Delete(dir, true); } catch { } }
+        finally
+        {
+            alpha?.Dispose();
+            try { Directory.Delete(dir, true); } catch { }
+        }
     }
 }

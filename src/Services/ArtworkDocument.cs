@@ -272,6 +272,8 @@ public class ArtworkDocument : IDisposable
         _redo.Clear();
         IsModified = true;
         _pristine = false;
+        // An edit may change Working in place, so its transparency is checked again.
+        _alphaChecked = null;
         AppliedFixes.Add(description);
     }
 
@@ -279,7 +281,8 @@ public class ArtworkDocument : IDisposable
     {
         if (Vector == null) return;
         Vector = null;
-        AppliedFixes.Add($"Vector layer dropped ({why}): the exported PDF will contain a picture of the artwork.");
+        // Joined to the entry of the edit that dropped it, so an undo takes both back.
+        AppliedFixes[^1] += $"; vector layer dropped ({why}): the exported PDF will contain a picture of the artwork.";
     }
 
     public void Undo()

@@ -121,8 +121,9 @@ public static class BatchService
                     catch (Exception ex)
                     {
                         // If joining fails, every non-failed page of this file is marked failed,
-                        // since no output exists for any of them.
-                        foreach (var r in rows.Where(r => r.File == Path.GetFileName(file) && !r.Failed))
+                        // since no output exists for any of them. Rows of an earlier same-named file
+                        // already hold their output.
+                        foreach (var r in rows.Where(r => r.File == Path.GetFileName(file) && string.IsNullOrEmpty(r.Output) && !r.Failed))
                         { r.Failed = true; r.Result = "FAILED to join pages: " + ex.Message; }
                     }
                 }

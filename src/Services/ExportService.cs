@@ -228,9 +228,10 @@ public static class ExportService
             if (pre.Count > 0)
             {
                 // Without permission to flatten, the export stops here, before any file is
-                // written.
+                // written, and the prepared temp file is removed.
                 if (!o.PdfXFlattenIfNeeded)
                 {
+                    if (preparedPath is not null) { try { File.Delete(preparedPath); } catch { } }
                     throw new PdfXException(
                         PdfXChecker.Name(std) + " is not possible with this artwork as live vector: " +
                         string.Join(" ", pre.Select(p => p.Message)), pre);
@@ -330,13 +331,20 @@ public static class ExportService
                 catch (Exception ex)
                 {
                     result.Notes.Add($"The original PDF page could not be placed as vector ({ex.GetType().Name}); a picture of it was used instead.");
-                    // A CMYK raster is already on the page, so only an RGB one needs drawing
-                    // again.
+                    // The raster was kept out of the clip, so it is drawn again in full: an RGB one
+                    // here, a CMYK one as a stream of its own, moved under everything drawn here.
                     if (!raster.Cmyk)
                     {
                         using var ms = new MemoryStream(raster.Jpeg);
                         using var img = XImage.FromStream(ms);
                         g.DrawImage(img, ax, ay, aw, ah);
+                    }
+                    else if (knockout.HasValue)
+                    {
+                        AddCmykJpeg(pdf, page, "AfxRaster", raster.Jpeg, raster.PixelW, raster.PixelH, ax, ay, aw, ah, null);
+                        PdfArray.ArrayElements streams = page.Contents.Elements;
+                        streams.Insert(0, streams[^1]);
+                        streams.RemoveAt(streams.Count - 1);
                     }
                 }
             }
@@ -435,6 +443,7 @@ public static class ExportService
                 {
                     try { File.Delete(path); } catch { }
                 }
+                if (preparedPath is not null) { try { File.Delete(preparedPath); } catch { } }
                 throw new PdfXException(
                     "The file could not be made " + PdfXChecker.Name(std) + ": " +
                     string.Join(" ", check.Select(p => p.Message)), check);
@@ -447,8 +456,7 @@ public static class ExportService
         }
         if (preparedPath is not null)
         {
-            // The temp file is removed only on success. When an exception is thrown above, it
-            // stays in the temp folder.
+            // The temp file is removed on success here, and before a failed check throws above.
             try { File.Delete(preparedPath); } catch { }
         }
         return result;
@@ -1008,7 +1016,7 @@ public static class ExportService
     // layer's clip rectangle.
     private static void DrawVector(XGraphics g, VectorLayer v, double dx, double dy, double sx, double sy)
     {
-        var form = XPdfForm.FromFile(v.PdfPath);
+        using var form = XPdfForm.FromFile(v.PdfPath);
         form.PageIndex = v.PageIndex;
         // The layer's transform maps vector page space into layout (y-down) space; the
         // destination scale (sx, sy) then lands it in the artwork's placed rectangle.
@@ -1019,8 +1027,6 @@ public static class ExportService
         g.MultiplyTransform(mapTransform, XMatrixOrder.Prepend);
         g.DrawImage(form, new XRect(0, 0, form.PointWidth, form.PointHeight));
         g.Restore(state);
-        // The form is not disposed if drawing throws.
-        form.Dispose();
     }
 
     private static double Pt(double mm) => XUnit.FromMillimeter(mm).Point;

@@ -74,9 +74,9 @@ public static class Ghostscript
                 {
                     using var key = root.OpenSubKey(path);
                     if (key == null) continue;
-                    // Subkeys are version names, tried in descending name order. The first whose
-                    // GS_DLL file really exists wins.
-                    foreach (var versionName in key.GetSubKeyNames().OrderByDescending(v => v))
+                    // Subkeys are version names, tried newest version first (10.x before 9.x). The
+                    // first whose GS_DLL file really exists wins.
+                    foreach (var versionName in key.GetSubKeyNames().OrderByDescending(v => Version.TryParse(v, out var n) ? n : null))
                     {
                         using var v = key.OpenSubKey(versionName);
                         var dll = v?.GetValue("GS_DLL") as string;
@@ -100,9 +100,10 @@ public static class Ghostscript
             {
                 var gsRoot = System.IO.Path.Combine(root, "gs");
                 if (!System.IO.Directory.Exists(gsRoot)) continue;
-                // Folders under gs are version folders, tried in descending name order. Only a bin
-                // folder holding gsdll64.dll is accepted.
-                foreach (var dir in System.IO.Directory.GetDirectories(gsRoot).OrderByDescending(d => d))
+                // Folders under gs are version folders (gs10.02.1), tried newest version first. Only
+                // a bin folder holding gsdll64.dll is accepted.
+                foreach (var dir in System.IO.Directory.GetDirectories(gsRoot)
+                             .OrderByDescending(d => Version.TryParse(System.IO.Path.GetFileName(d).TrimStart('g', 's'), out var n) ? n : null))
                 {
                     var bin = System.IO.Path.Combine(dir, "bin");
                     if (System.IO.File.Exists(System.IO.Path.Combine(bin, "gsdll64.dll")))

@@ -167,9 +167,9 @@ namespace ArtworkFixPro.Services
                                         TileLayout layout, FinishingOptions fin,
                                         TilingOptions til, ArtworkDocument doc)
         {
-            // The slug is at least 8 mm so the labels, ticks and crop marks placed above the panel
-            // have room.
-            double slug = Math.Max(8, til.SlugMm);
+            // The slug is at least 12 mm so the labels, ticks and crop marks placed above the panel
+            // have room: the header's bottom sits 8 mm above the panel.
+            double slug = Math.Max(12, til.SlugMm);
             double bleed = preset.BleedMm;
             using var outDoc = new PdfDocument();
             // Streams are left uncompressed in the output.

@@ -42,9 +42,9 @@ public static class PreflightService
         // Turned the wrong way: either the PDF's trim box is the product turned 90°, or the artwork matches the turned trim much better.
         var trimBoxFit = isBoxFit || (!firstTrimFits && !hasBleed && trimAspect != 1 && relTrimRot < relTrim * 0.5);
         // Effective DPI is pixels across divided by the printed width. With bleed that is the
-        // bleed-box width, and when turned the artwork's width spans the trim height. For example,
-        // 2480 px over 8.27 in gives about 300 DPI.
-        var basisW = hasBleed ? bleedWIn : (trimBoxFit ? trimHIn : trimWIn);
+        // bleed-box width, and when turned the artwork's width spans the product's height. For
+        // example, 2480 px over 8.27 in gives about 300 DPI.
+        var basisW = hasBleed ? (trimBoxFit ? bleedHIn : bleedWIn) : (trimBoxFit ? trimHIn : trimWIn);
         var effDpiNow = img.Width / basisW;
         report.EffectiveDpi = effDpiNow;
 
@@ -100,7 +100,7 @@ public static class PreflightService
             var origAspect = (double)origImg.Width / origImg.Height;
             bool origTrimBoxFit = origIsBoxFit || (!origTrimFits && !origHasBleed && trimAspect != 1 &&
                 RelDiff(origAspect, 1.0 / trimAspect) < RelDiff(origAspect, trimAspect) * 0.5);
-            double origBasisW = origHasBleed ? bleedWIn : (origTrimBoxFit ? trimHIn : trimWIn);
+            double origBasisW = origHasBleed ? (origTrimBoxFit ? bleedHIn : bleedWIn) : (origTrimBoxFit ? trimHIn : trimWIn);
             double origDpi = origImg.Width / origBasisW;
             // This fires only when the original is below the minimum and the working copy is more
             // than 25% denser, meaning it was enlarged. Below 60% of the minimum it is a Problem;

@@ -178,12 +178,18 @@ public static partial class SelfTest
         var draw = new ImageMagick.Drawing.Drawables()
             .FillColor(ImageMagick.MagickColors.RoyalBlue)
             .Circle(cx, cy, cx + r, cy);
-        // The hole is painted over the filled disc in the background colour, so with alpha it
-        // becomes transparent again and the image reads as a ring.
-        if (hole > 0)
-            draw.FillColor(alpha ? ImageMagick.MagickColors.Transparent : ImageMagick.MagickColors.White)
+        // The hole is painted over the filled disc in white; with alpha, transparent paint would
+        // change nothing, so the hole is cut out of the disc instead and the image reads as a ring.
+        if (hole > 0 && !alpha)
+            draw.FillColor(ImageMagick.MagickColors.White)
                 .Circle(cx, cy, cx + hole, cy);
         img.Draw(draw);
+        if (hole > 0 && alpha)
+        {
+            using var cut = new ImageMagick.MagickImage(ImageMagick.MagickColors.Transparent, (uint)w, (uint)h);
+            cut.Draw(new ImageMagick.Drawing.Drawables().FillColor(ImageMagick.MagickColors.Black).Circle(cx, cy, cx + hole, cy));
+            img.Composite(cut, ImageMagick.CompositeOperator.DstOut);
+        }
         return img;
     }
 
