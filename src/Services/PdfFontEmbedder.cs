@@ -227,13 +227,31 @@ internal static class PdfFontEmbedder
 			first = Math.Clamp(first, 0, 255);
 			last = Math.Clamp(last, 0, 255);
 			Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
-			Encoding latin1 = Encoding.GetEncoding(1252);
+			// Each code is read in the font's own encoding: its text map where it has one, else a
+			// Differences name that spells its character (A, uni20AC), else Mac Roman or
+			// Windows-1252 (the WinAnsi encoding set below) as the encoding names. Codes with no
+			// character or glyph get width 0.
+			PdfSharp.Pdf.PdfItem? enc = R(font.Elements["/Encoding"]);
+			string baseEnc = enc is PdfSharp.Pdf.PdfName en ? en.Value : enc is PdfSharp.Pdf.PdfDictionary ed ? ed.Elements.GetName("/BaseEncoding") : "";
+			Encoding codePage = Encoding.GetEncoding(baseEnc == "/MacRomanEncoding" ? 10000 : 1252);
+			Dictionary<int, int> named = R(font.Elements["/ToUnicode"]) is PdfSharp.Pdf.PdfDictionary tu && tu.Stream is not null
+				? ParseToUnicode(Encoding.Latin1.GetString(tu.Stream.UnfilteredValue)) : new();
+			if (enc is PdfSharp.Pdf.PdfDictionary diffs && R(diffs.Elements["/Differences"]) is PdfSharp.Pdf.PdfArray da)
+			{
+				int at = 0;
+				foreach (PdfSharp.Pdf.PdfItem item in da.Elements)
+				{
+					if (item is PdfSharp.Pdf.PdfInteger start) { at = start.Value; continue; }
+					string g = item is PdfSharp.Pdf.PdfName gn ? gn.Value[1..] : "";
+					if (g.Length == 1) { named.TryAdd(at, g[0]); }
+					else if (g.Length == 7 && g.StartsWith("uni") && int.TryParse(g[3..], System.Globalization.NumberStyles.HexNumber, null, out int u)) { named.TryAdd(at, u); }
+					at++;
+				}
+			}
 			PdfSharp.Pdf.PdfArray arr = new(doc);
-			// Each code is decoded as Windows-1252, matching the WinAnsi encoding set below. Codes
-			// with no character or glyph get width 0.
 			for (int code = first; code <= last; code++)
 			{
-				string ch = latin1.GetString(new[] { (byte)code });
+				string ch = named.TryGetValue(code, out int uni) ? ((char)uni).ToString() : codePage.GetString(new[] { (byte)code });
 				double w = 0;
 				if (ch.Length > 0 && gt.CharacterToGlyphMap.TryGetValue(ch[0], out ushort gid) &&
 					gt.AdvanceWidths.TryGetValue(gid, out double adv))

@@ -373,9 +373,13 @@ public static class PdfReflow
                         if (!inText) break;
                         ShowString(op, tok.End);
                         break;
-                    // The ' and " operators move to a new line and show text at once. They are not
-                    // measured, so they only end the current paragraph.
-                    case "'": case "\"": EndPara(); break; // line show: conservatively a break
+                    // The ' and " operators move to a new line (" setting the word and character
+                    // spacing first) and show text at once. The text is not measured, so they also
+                    // end the current paragraph.
+                    case "'": case "\"":
+                        if (op == "\"" && operands.Count == 3 && !double.IsNaN(Num2(0)) && !double.IsNaN(Num2(1))) { g.Tw = Num2(0); g.Tc = Num2(1); }
+                        tlm = Mul(new[] { 1.0, 0, 0, 1, 0, -g.Tl }, tlm); tm = (double[])tlm.Clone();
+                        EndPara(); break; // line show: conservatively a break
                     // painting, colour, state and XObject operators separate runs
                     case "sc": case "f*": case "B*": case "b*": case "rg": case "RG": case "SC": case "cs":
                     case "gs": case "CS": case "Tr": case "sh": case "Do": case "scn": case "SCN": case "B":

@@ -242,7 +242,7 @@ namespace ArtworkFixPro.Services
             // gives 120 data bytes.
             var m = Regex.Match(dict, @"/(?:L|Length)\s+(\d+)");
             if (m.Success && int.TryParse(m.Groups[1].Value, out int dataLen)
-                && dataStart + dataLen <= n)
+                && dataLen <= n - dataStart)
             {
                 // This is a plain ordinal search, so the first EI at or after the advertised end
                 // wins even without whitespace around it.

@@ -246,7 +246,6 @@ public static class PdfTrap
         var operands = new List<Tok>();
         int pathStart = -1; bool clip = false; int pathOps = 0;
         double minX = double.MaxValue, minY = double.MaxValue, maxX = double.MinValue, maxY = double.MinValue;
-        string cs = "gray";
 
         void Seg(double x, double y)
         {
@@ -278,13 +277,13 @@ public static class PdfTrap
                 case "k": if (All(4)) Fill("cmyk", N(0), N(1), N(2), N(3)); else Fill("other"); break;
                 // Only names that resolve to gray, RGB or CMYK are trapped. Spot, pattern and
                 // other spaces become "other" and are never trapped.
-                case "cs": cs = operands.Count == 1 && operands[0].Kind == TokKind.Name ? Cs(s[operands[0].Start..operands[0].End]) : "other";
+                case "cs": st.Cs = operands.Count == 1 && operands[0].Kind == TokKind.Name ? Cs(s[operands[0].Start..operands[0].End]) : "other";
                            // Selecting a colour space resets the colour to that space's initial
                            // value, which is black.
-                           Fill(cs, cs == "cmyk" ? new double[] { 0, 0, 0, 1 } : cs == "rgb" ? new double[3] : cs == "gray" ? new double[1] : Array.Empty<double>()); break;
+                           Fill(st.Cs, st.Cs == "cmyk" ? new double[] { 0, 0, 0, 1 } : st.Cs == "rgb" ? new double[3] : st.Cs == "gray" ? new double[1] : Array.Empty<double>()); break;
                 case "sc": case "scn":
-                    if (operands.Count > 0 && operands.All(o => o.Kind == TokKind.Number) && (cs == "cmyk" || cs == "rgb" || cs == "gray"))
-                        Fill(cs, operands.Select((_, i) => N(i)).ToArray());
+                    if (operands.Count > 0 && operands.All(o => o.Kind == TokKind.Number) && (st.Cs == "cmyk" || st.Cs == "rgb" || st.Cs == "gray"))
+                        Fill(st.Cs, operands.Select((_, i) => N(i)).ToArray());
                     else Fill("other"); break;
                 case "l": case "m": isPath = true; if (All(2)) Seg(N(0), N(1)); break;
                 case "c": isPath = true; if (All(6)) { Seg(N(0), N(1)); Seg(N(2), N(3)); Seg(N(4), N(5)); } break;
@@ -368,6 +367,8 @@ public static class PdfTrap
     {
         public double[] Ctm = { 1, 0, 0, 1, 0, 0 };
         public string Kind = "gray"; public double[] Vals = new double[1];
+        // The fill colour space, part of the graphics state, so Q brings back the one saved by q.
+        public string Cs = "gray";
         /// <summary>
         /// The CTM array is cloned so that changes after q do not leak back into the saved state.
         /// Vals is only ever replaced, never mutated.

@@ -44,11 +44,13 @@ public sealed class PrepressReport
 public static class PrepressScanner
 {
     /// <summary>
-    /// Removes literal strings (with escaped characters), hex strings and comments, so their
-    /// contents are never read as operators or operands.
+    /// Removes literal strings (with escaped characters and balanced inner parentheses), hex
+    /// strings and comments, so their contents are never read as operators or operands.
     /// </summary>
-    static readonly Regex Strip = new(@"\((?:\\.|[^\\()])*\)|<[0-9A-Fa-f\s]*>|%[^\r\n]*", RegexOptions.Compiled);
+    static readonly Regex Strip = new(@"\((?>\\.|[^\\()]|(?<d>\()|(?<-d>\)))*(?(d)(?!))\)|<[0-9A-Fa-f\s]*>|%[^\r\n]*", RegexOptions.Compiled);
     static readonly Regex Ws = new(@"\s+", RegexOptions.Compiled);
+    /// <summary>Array brackets and the start of a name are delimiters: "]TJ" is two tokens.</summary>
+    static readonly Regex Delim = new(@"[\[\]]|(?=/)", RegexOptions.Compiled);
 
     /// <summary>
     /// Scans one page only. The index is clamped to the page range, so -1 gives the first page and
@@ -65,10 +67,10 @@ public static class PrepressScanner
             var page = doc.Pages[Math.Min(Math.Max(0, pageIndex), doc.Pages.Count - 1)];
 
             // Trapped flag lives on the info dictionary
-            var trapped = doc.Info.Elements.GetName("/Trapped");
-            // Some writers store /Trapped as a string (true/false) instead of a name, so both
-            // forms are tried.
-            if (string.IsNullOrEmpty(trapped)) trapped = doc.Info.Elements.GetString("/Trapped");
+            var trappedItem = Resolve(doc.Info.Elements["/Trapped"]);
+            // Some writers store /Trapped as a string or a boolean (true/false) instead of a name,
+            // so each form is read.
+            var trapped = trappedItem is PdfName tn ? tn.Value : trappedItem is PdfString ts ? ts.Value : trappedItem?.ToString() ?? "";
             rep.Trapped = trapped.TrimStart('/');
 
             // Reference equality stops a dictionary that is shared or self-referencing from being
@@ -84,12 +86,10 @@ public static class PrepressScanner
                 if (Resolve(it) is PdfDictionary stream && stream.Stream != null)
                     top.Append(Decode(stream)).Append('\n');
             }
-            // Painting is analysed before resources are walked, so the form XObjects drawn here go
-            // into the shared seen set first.
+            // Painting is analysed before resources are walked; a form XObject is in the shared
+            // seen set only while it runs.
             RunContent(top.ToString(), res, rep, new State(), seen, 0);
 
-            // Forms already run by RunContent are in the seen set, so their nested resources are
-            // skipped here.
             if (res != null) Resources(res, rep, seen, 0);
         }
         catch { rep.Readable = false; }
@@ -192,7 +192,7 @@ public static class PrepressScanner
         // Depth 8 limits form XObjects nested inside forms.
         if (string.IsNullOrEmpty(content) || depth > 8) return;
 
-        var toks = Ws.Split(Strip.Replace(content, " ").Trim());
+        var toks = Ws.Split(Delim.Replace(Strip.Replace(content, " "), " $0 ").Trim());
         var stack = new Stack<State>();
         var st = start.Copy();
         var operands = new List<string>();
@@ -288,6 +288,9 @@ public static class PrepressScanner
                         // form do not leak back to this stream. A form with no resources of its
                         // own uses the caller's.
                         RunContent(Decode(xo), fr, rep, st, seen, depth + 1);
+                        // Out of the set again, so a later placement of the same form is counted
+                        // too; it stays there only while it runs, which stops a form drawing itself.
+                        seen.Remove(xo);
                     }
                     break;
             }

@@ -98,6 +98,8 @@ public static class VectorPrep
         /// </summary>
         readonly Dictionary<int, (double c, double m, double y, double k)> _cache = new();
         readonly HashSet<string> _unconvertedKeys = new();
+        // Colour space names that the rewritten content still selects; their resources stay.
+        readonly HashSet<string> _keptSpaces = new();
         /// <summary>
         /// Per Type0 font, the 2-byte character codes seen in text operators. These are used to
         /// subset the font when it is embedded.
@@ -506,6 +508,7 @@ public static class VectorPrep
                             }
                             else
                             {
+                                _keptSpaces.Add(nm);
                                 if (ci.Kind == CsKind.Rgb) Unconverted("RGB colour was left as it is");
                                 // A newly selected CMYK space starts at black. For any other space
                                 // the colour is unknown.
@@ -590,6 +593,7 @@ public static class VectorPrep
                             // The space is set again before the original operator, because an
                             // earlier cs may have been replaced by a plain k/K.
                             Emit(opStart, t.End, preserved + (stroke ? " CS " : " cs ") + s.Substring(opStart, t.End - opStart));
+                            _keptSpaces.Add(preserved);
                             Unconverted(ci.Kind == CsKind.Rgb ? "an RGB colour with unusual values" : "a spot colour that could not be converted");
                             SetColor(stroke, null);
                         }
@@ -687,16 +691,6 @@ public static class VectorPrep
                     if (R(fonts.Elements[k]) is pdf.PdfDictionary fd && _seen.Add(fd))
                         _pendingFonts.Add(fd);
 
-            if (R(res.Elements["/ColorSpace"]) is pdf.PdfDictionary cs)
-                foreach (var k in cs.Elements.Keys.ToList())
-                {
-                    var ci = Resolve(cs.Elements[k], res);
-                    if ((ci.Kind == CsKind.Rgb && _o.ConvertRgb) || (ci.Kind == CsKind.Spot && _o.ConvertSpot))
-                        // kept while some RGB colour was left as it is
-                        if (!_rep.Unconverted.Any(u => u.StartsWith("RGB colour was left", StringComparison.Ordinal)))
-                            cs.Elements.Remove(k);
-                }
-
             if (R(res.Elements["/Shading"]) is pdf.PdfDictionary sh)
                 foreach (var k in sh.Elements.Keys.ToList())
                     if (R(sh.Elements[k]) is pdf.PdfDictionary d) ConvertShading(d, res);
@@ -744,6 +738,18 @@ public static class VectorPrep
                                 }
                                 break;
                         }
+
+            // Colour spaces go last, once the forms, patterns and shadings that may name them
+            // from these resources have been converted.
+            if (R(res.Elements["/ColorSpace"]) is pdf.PdfDictionary cs)
+                foreach (var k in cs.Elements.Keys.ToList())
+                {
+                    var ci = Resolve(cs.Elements[k], res);
+                    if ((ci.Kind == CsKind.Rgb && _o.ConvertRgb) || (ci.Kind == CsKind.Spot && _o.ConvertSpot))
+                        // kept while the content still selects it, or some RGB colour was left as it is
+                        if (!_keptSpaces.Contains(k) && !_rep.Unconverted.Any(u => u.StartsWith("RGB colour was left", StringComparison.Ordinal)))
+                            cs.Elements.Remove(k);
+                }
         }
 
         void RewriteStream(pdf.PdfDictionary d, pdf.PdfDictionary? res)

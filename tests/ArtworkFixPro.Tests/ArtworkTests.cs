@@ -101,6 +101,19 @@ public class ArtworkTests
         Assert.Contains($"SCORE: {bad.Score}/100 — Not ready", report);
         Assert.Contains("[PROBLEM] Resolution too low", report);
         Assert.Contains("[WARNING] Missing bleed", report);
+
+        // A vector page's prepress scan counts text shown right after an array, and takes a Trapped
+        // entry written as a boolean.
+        string pdf = Pdfs.Make(Path.Combine(dir, "inks.pdf"), "/Op gs 0 0 0 1 k BT /F1 12 Tf 72 700 Td [(Hi)]TJ [(you)]TJ ET\n");
+        using (var edit = PdfSharp.Pdf.IO.PdfReader.Open(pdf, PdfSharp.Pdf.IO.PdfDocumentOpenMode.Modify))
+        {
+            edit.Info.Elements["/Trapped"] = new PdfSharp.Pdf.PdfBoolean(true);
+            edit.Save(pdf);
+        }
+        var scan = PrepressScanner.Scan(pdf, 0);
+        Assert.True(scan.Readable);
+        Assert.Equal(2, scan.OverprintObjects);
+        Assert.Equal("True", scan.Trapped);
     }
 
     [Fact]

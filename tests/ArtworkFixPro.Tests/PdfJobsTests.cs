@@ -1,5 +1,8 @@
 using ArtworkFixPro.Services;
 using PdfSharp.Drawing;
+using PdfSharp.Pdf;
+using PdfSharp.Pdf.Advanced;
+using PdfSharp.Pdf.IO;
 
 namespace ArtworkFixPro.Tests;
 
@@ -31,6 +34,16 @@ public class PdfJobsTests
         Assert.Contains("0 0.2 0.8 0.1 k", content);
         Assert.Contains("0.6667 0.6667 0.6667 1 k", content);
         Assert.Contains("q 0.6 0.4 0.4 1 k 50 300 300 200 re f Q", content);
+
+        // A form that names the page's RGB space is converted too, while the page still holds that space.
+        string nested = Pdfs.Make(Path.Combine(dir, "nested.pdf"), "/Fm0 Do\n", form: "/Rgb cs 1 0 0 sc 10 10 100 100 re f\n");
+        string nestedOut = Path.Combine(dir, "nested-prep.pdf");
+        VectorPrep.Prepare(nested, 0, new VectorPrepOptions { ConvertRgb = true }, nestedOut);
+        using var prepped = PdfReader.Open(nestedOut, PdfDocumentOpenMode.Import);
+        var form = (PdfDictionary)((PdfReference)prepped.Pages[0].Resources.Elements.GetDictionary("/XObject")!.Elements["/Fm0"]!).Value;
+        string formContent = System.Text.Encoding.Latin1.GetString(form.Stream.UnfilteredValue);
+        Assert.DoesNotContain("/Rgb", formContent);
+        Assert.Contains(" k", formContent);
     }
 
     /// <summary>A path, a line of text and a picture, in that order.</summary>
@@ -99,6 +112,18 @@ public class PdfJobsTests
         var q = Assert.Single(after);
         Assert.EndsWith("added at the end to make it longer", q.Text);
         Assert.True(q.Lines > 3);
+
+        // A line shown with ' moves the line matrix on, so the lines added under a later paragraph follow its last line.
+        string[] lines = { "Heading", "A subtitle shown with the quote operator", p.Text[..55], "and the second line of this paragraph runs on with a few",
+                           "to a third line that ends the paragraph here." };
+        string quoted = Pdfs.Make(Path.Combine(dir, "quoted.pdf"), draw: Pdfs.Text(12, lines)), moved = Path.Combine(dir, "quoted-reflowed.pdf");
+        var bytes = System.Text.Encoding.Latin1.GetString(File.ReadAllBytes(quoted));
+        string tj = $"0 -15.6 Td\n({lines[1]}) Tj";
+        Assert.Contains(tj, bytes);
+        File.WriteAllBytes(quoted, System.Text.Encoding.Latin1.GetBytes(bytes.Replace(tj, $"15.6 TL   \n({lines[1]}) ' ")));
+        var para = Assert.Single(PdfReflow.Scan(quoted, 0));
+        PdfReflow.Apply(quoted, 0, new Dictionary<int, string> { [para.Id] = para.Text + " and a few more words added at the end to make it longer" }, moved);
+        Assert.Contains("1 0 0 1 72 614 Tm", Temp.PageContent(moved));   // 692 less five lines of 15.6
     }
 
     [Fact]
