@@ -234,11 +234,11 @@ namespace ArtworkFixPro
             ApplyBtn.IsEnabled = false;
             StatusText.Text = "Applying…";
             PdfEditReport? rep = null, repPara = null;      // colour/text pass, paragraph pass
+            string? tmpPara = null;
             try
             {
                 // Paragraph pass first, then the colour/text pass.
                 var from = _src.PdfPath; int pg = _src.PageIndex;
-                string? tmpPara = null;
                 if (_paraEdits.Count > 0)
                 {
                     // The GUID name avoids clashes with other runs in the shared Edited folder.
@@ -265,12 +265,12 @@ namespace ArtworkFixPro
                     File.Copy(from, outPath, overwrite: true);
                     rep = new PdfEditReport();
                 }
-                // The temporary file is removed only on success; if either pass throws, it stays
-                // in the Edited folder.
+                // The temporary file is removed here, or in the catch when either pass throws.
                 if (tmpPara != null) try { File.Delete(tmpPara); } catch { }
             }
             catch (Exception ex)
             {
+                if (tmpPara != null) try { File.Delete(tmpPara); } catch { }
                 StatusText.Text = "";
                 ApplyBtn.IsEnabled = true;
                 MessageBox.Show(this, "The edit could not be applied (" + ex.GetType().Name +

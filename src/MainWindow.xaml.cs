@@ -234,9 +234,12 @@ public partial class MainWindow : Window
             async () =>
             {
                 App.Settings.PushRecent(App.Settings.RecentProjects, path);
+                RebuildRecentMenu();
                 EmptyHint.Visibility = Visibility.Collapsed;
                 PageBorder.Visibility = Visibility.Visible;
                 LegendBar.Visibility = Visibility.Visible;
+                // The project's product is its own choice, not an automatic one.
+                _autoNote = null;
                 // Reselects the matching list entry without firing the selection handler. Its Id
                 // may not be in the list, and then nothing is selected.
                 SyncPresetSelection();
@@ -274,6 +277,7 @@ public partial class MainWindow : Window
             () =>
             {
                 App.Settings.PushRecent(App.Settings.RecentProjects, path);
+                RebuildRecentMenu();
                 SetStatus("Project saved: " + path);
                 return Task.CompletedTask;
             });
@@ -728,9 +732,12 @@ public partial class MainWindow : Window
             () => _doc!.UpscaleToDpi(_preset), AfterEdit);
     }
 
-    private void AiUpscale_Click(object sender, RoutedEventArgs e)
+    private async void AiUpscale_Click(object sender, RoutedEventArgs e)
     {
         if (!RequireDoc()) return;
+        // The upscale replaces and disposes the working picture, which a preview render or cut
+        // trace may still read.
+        await _reads;
         // Vector artwork has no pixels to upscale.
         if (_doc!.Vector != null)
         {
@@ -791,6 +798,8 @@ public partial class MainWindow : Window
     private async void Reset_Click(object sender, RoutedEventArgs e)
     {
         if (!RequireDoc()) return;
+        // The reset disposes the working picture, which a preview render or cut trace may still read.
+        await _reads;
         _doc!.ResetToOriginal();
         await RefreshPreviewAsync();
         await AnalyzeAsync();
@@ -1034,13 +1043,13 @@ public partial class MainWindow : Window
         App.Settings.LfHemSides = Sides((ChkHemT.IsChecked == true, 'T'), (ChkHemB.IsChecked == true, 'B'), (ChkHemL.IsChecked == true, 'L'), (ChkHemR.IsChecked == true, 'R'));
         App.Settings.LfGrommets = ChkLfGrommets.IsChecked == true;
         if (ParseMm(LfGromDiaBox.Text, out var gd)) App.Settings.LfGrommetDia = gd;
-        if (ParseMm(LfGromSpaceBox.Text, out var gs)) App.Settings.LfGrommetSpacing = gs;
+        if (ParseMm(LfGromSpaceBox.Text, out var gs, double.PositiveInfinity)) App.Settings.LfGrommetSpacing = gs;
         if (ParseMm(LfGromInsetBox.Text, out var gin)) App.Settings.LfGrommetInset = gin;
         App.Settings.LfGrommetSides = Sides((ChkGromT.IsChecked == true, 'T'), (ChkGromB.IsChecked == true, 'B'), (ChkGromL.IsChecked == true, 'L'), (ChkGromR.IsChecked == true, 'R'));
         if (ParseMm(LfPocketTopBox.Text, out var pt)) App.Settings.LfPocketTop = pt;
         if (ParseMm(LfPocketBottomBox.Text, out var pb)) App.Settings.LfPocketBottom = pb;
         App.Settings.LfRoll = LfRollBox.SelectedIndex;
-        if (ParseMm(LfMaxLenBox.Text, out var ml)) App.Settings.LfMaxLength = ml;
+        if (ParseMm(LfMaxLenBox.Text, out var ml, double.PositiveInfinity)) App.Settings.LfMaxLength = ml;
         if (ParseMm(LfOverlapBox.Text, out var ov)) App.Settings.LfOverlap = ov;
         App.Settings.LfShow = ChkLfShow.IsChecked == true;
         if (ParseMm(CutOffsetBox.Text, out var off)) App.Settings.CutOffset = off;
@@ -1178,13 +1187,15 @@ public partial class MainWindow : Window
         // Captured before the await, so a document swapped during rendering is not read half-way.
         var doc = _doc;
         BitmapSource? working = null, original = null;
-        await Task.Run(() =>
+        var render = Task.Run(() =>
         {
             // Renders on a pool thread. RenderPreview freezes its bitmap so it can be handed back
             // to the UI thread.
             working = RenderPreview(doc.Working);
             if (alsoOriginal) original = RenderPreview(doc.Original);
         });
+        Reading(render);
+        await render;
         _workingPreview = working;
         if (alsoOriginal) _originalPreview = original;
         // Shows whichever side the compare toggle selects. The original is only re-rendered when
@@ -1611,13 +1622,14 @@ public partial class MainWindow : Window
     private readonly System.Windows.Threading.DispatcherTimer _cutTimer = new() { Interval = TimeSpan.FromMilliseconds(300) };
 
     /// <summary>
-    /// Accepts both "2.5" and "2,5", in any culture. Values whose size is 500 or more are rejected,
-    /// and so are NaN and infinity, since infinity fails the under-500 test. On failure v may still
-    /// hold a parsed number, so callers that ignore the result get 0 or that number.
+    /// Accepts both "2.5" and "2,5", in any culture. Values whose size is 500 or more (or the
+    /// given max, which panel lengths and eyelet spacing raise) are rejected, and so are NaN and
+    /// infinity, since infinity fails the under-max test. On failure v may still hold a parsed
+    /// number, so callers that ignore the result get 0 or that number.
     /// </summary>
-    private static bool ParseMm(string text, out double v)
+    private static bool ParseMm(string text, out double v, double max = 500)
         => double.TryParse(text.Trim().Replace(',', '.'), System.Globalization.NumberStyles.Float,
-            System.Globalization.CultureInfo.InvariantCulture, out v) && !double.IsNaN(v) && Math.Abs(v) < 500;
+            System.Globalization.CultureInfo.InvariantCulture, out v) && !double.IsNaN(v) && Math.Abs(v) < max;
 
     private CutOptions CutOptionsFromUi()
     {
@@ -1690,6 +1702,8 @@ public partial class MainWindow : Window
     private async void CutTimer_Tick(object? sender, EventArgs e)
     {
         _cutTimer.Stop();
+        // A job may be changing the document: the trace waits for another tick.
+        if (_busy) { _cutTimer.Start(); return; }
         await RebuildCutAsync();
     }
 
@@ -1711,7 +1725,9 @@ public partial class MainWindow : Window
         CutPath? path = null; string? err = null;
         // Tracing can throw on unusual artwork. Only the exception type name is kept, for the
         // note.
-        try { path = await Task.Run(() => ExportService.BuildCutPathMm(doc, preset, opts)); }
+        var trace = Task.Run(() => ExportService.BuildCutPathMm(doc, preset, opts));
+        Reading(trace);
+        try { path = await trace; }
         catch (Exception ex) { err = ex.GetType().Name; }
         // When a newer request has started since this one, its result wins. This stale result is
         // dropped without touching _cutPath or the note.
@@ -2135,6 +2151,9 @@ public partial class MainWindow : Window
         SetStatus(status);
         try
         {
+            // The work may change or dispose the document, so it waits for the preview renders
+            // and cut traces still reading it.
+            await _reads;
             // Task.Run so long Magick or PDF work does not freeze the UI thread. The await brings
             // execution back to the UI thread for the lines after it.
             await Task.Run(work);
@@ -2154,6 +2173,11 @@ public partial class MainWindow : Window
             ShowError(ex);
         }
     }
+
+    // Preview renders and cut traces read the document on pool threads. What changes or disposes
+    // it (RunBusy's work, a reset) waits for them; their own errors are handled where they run.
+    private Task _reads = Task.CompletedTask;
+    private void Reading(Task read) => _reads = Task.WhenAll(_reads, read.ContinueWith(_ => { }));
 
     private void ShowError(Exception ex)
     {

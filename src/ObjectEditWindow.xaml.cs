@@ -620,9 +620,11 @@ public partial class ObjectEditWindow : Window
     private async void Reset_Click(object sender, RoutedEventArgs e)
     {
         // After a commit or inside a group, the pending ops alone cannot restore the page, so
-        // Reset reloads the source file at the top level.
+        // Reset reloads the source file at the top level. Like a level change, that is ignored
+        // while a refresh or load is running.
         if (_committed || _path.Count > 0)
         {
+            if (_busy) return;
             _work = _src.PdfPath;
             _page = _src.PageIndex;
             _path.Clear();
