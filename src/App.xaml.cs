@@ -202,10 +202,10 @@ public partial class App : Application
                 using var doc = ArtworkDocument.Load(e.Args[ci + 1]);
                 // Pixels per inch across the width, never below 1. For example, 3000 px over 10 in
                 // gives 300.
-                int pw = Math.Max(1, (int)Math.Round(doc.PixelWidth / wIn));
+                int ppi = Math.Max(1, (int)Math.Round(doc.PixelWidth / wIn));
                 // Bleed is 0.125 in on each side, which is 3.175 mm. The last argument is true
                 // only when the longer side exceeds 20 in.
-                var preset = PresetService.Custom(wIn * 25.4, hIn * 25.4, 0.125 * 25.4, 0.125 * 25.4, pw, Math.Max(wIn, hIn) > 20);
+                var preset = PresetService.Custom(wIn * 25.4, hIn * 25.4, 0.125 * 25.4, 0.125 * 25.4, ppi, Math.Max(wIn, hIn) > 20);
                 string detail = $"loaded {doc.PixelWidth}x{doc.PixelHeight}px alpha={doc.HasTransparency}";
                 if (e.Args.Contains("--smartfix")) doc.SmartFix(preset, BleedMode.Mirror);
                 else doc.BestFit(preset, BleedMode.Mirror);
@@ -219,24 +219,23 @@ public partial class App : Application
                 double bbH = preset.BleedBoxHeightMm;
                 // DXF interchange file of the keyline, flipped to a y-up coordinate system.
                 double dxftol = Opt("--dxftol", 0.03);
-                var dxfMm = cutMm;
                 // PDF coordinates grow downward from the top of the bleed box, and DXF coordinates
                 // grow upward. With a bleed box 100 mm high, a point at y = 10 becomes y = 90.
-                System.IO.File.WriteAllText(e.Args[ci + 2] + ".dxf", dxfMm.Mapped((x, y) => (x, bbH - y)).ToDxf(dxftol));
+                System.IO.File.WriteAllText(e.Args[ci + 2] + ".dxf", cutMm.Mapped((x, y) => (x, bbH - y)).ToDxf(dxftol));
                 // Cut-only SVG, written only when the path is not empty.
                 if (!cutMm.IsEmpty)
                 {
-                var (box1, box2, box3, box4) = cutMm.Bounds();
-                // The viewBox always includes the origin and the whole bleed box, and it widens to
-                // whole millimetres to fit a cut that extends past either. For example, bounds of
-                // (-2.4, 1, 105.2, 90) on a 100 x 100 mm box give x = -3, y = 0, width 108.2 → 109
-                // - (-3) = 112, height 100.
-                double svgX = Math.Min(0, Math.Floor(box1)), svgY = Math.Min(0, Math.Floor(box2));
-                double svgW = Math.Max(preset.BleedBoxWidthMm, Math.Ceiling(box3)) - svgX, svgH = Math.Max(bbH, Math.Ceiling(box4)) - svgY;
-                string svgMm = e.Args[ci + 2] + ".svg";
-                System.IO.File.WriteAllText(svgMm, $"<?xml version=\"1.0\" encoding=\"UTF-8\"?>\n<svg xmlns=\"http://www.w3.org/2000/svg\" width=\"{n(svgW)}mm\" height=\"{n(svgH)}mm\" viewBox=\"{n(svgX)} {n(svgY)} {n(svgW)} {n(svgH)}\">\n"
-                    + $"  <g id=\"CutContour\"><path d=\"{cutMm.ToSvgPath()}\" fill=\"none\" stroke=\"#EC008C\" stroke-width=\"0.25\"/></g>\n</svg>\n",
-                    new System.Text.UTF8Encoding(false));
+                    var (minX, minY, maxX, maxY) = cutMm.Bounds();
+                    // The viewBox always includes the origin and the whole bleed box, and it widens to
+                    // whole millimetres to fit a cut that extends past either. For example, bounds of
+                    // (-2.4, 1, 105.2, 90) on a 100 x 100 mm box give x = -3, y = 0, width 108.2 → 109
+                    // - (-3) = 112, height 100.
+                    double svgX = Math.Min(0, Math.Floor(minX)), svgY = Math.Min(0, Math.Floor(minY));
+                    double svgW = Math.Max(preset.BleedBoxWidthMm, Math.Ceiling(maxX)) - svgX, svgH = Math.Max(bbH, Math.Ceiling(maxY)) - svgY;
+                    string svgPath = e.Args[ci + 2] + ".svg";
+                    System.IO.File.WriteAllText(svgPath, $"<?xml version=\"1.0\" encoding=\"UTF-8\"?>\n<svg xmlns=\"http://www.w3.org/2000/svg\" width=\"{n(svgW)}mm\" height=\"{n(svgH)}mm\" viewBox=\"{n(svgX)} {n(svgY)} {n(svgW)} {n(svgH)}\">\n"
+                        + $"  <g id=\"CutContour\"><path d=\"{cutMm.ToSvgPath()}\" fill=\"none\" stroke=\"#EC008C\" stroke-width=\"0.25\"/></g>\n</svg>\n",
+                        new System.Text.UTF8Encoding(false));
                 }
                 // Counts only line and curve segments as anchors, so move and close operations are
                 // excluded.
