@@ -66,11 +66,11 @@ public partial class AiUpscaleWindow : Window
         if (_scale <= 1.02) { Status.Text = ""; return; }
 
         // The uint cast turns a negative or overflowed rounded size into a large value, so it also
-        // fails the 16000 limit.
-        if ((uint)Math.Round(_doc.PixelWidth * _scale) > 16000 ||
-            (uint)Math.Round(_doc.PixelHeight * _scale) > 16000)
+        // fails the MaxSide limit.
+        if ((uint)Math.Round(_doc.PixelWidth * _scale) > AiUpscaler.MaxSide ||
+            (uint)Math.Round(_doc.PixelHeight * _scale) > AiUpscaler.MaxSide)
         {
-            Status.Text = $"The result would be larger than {16000} pixels on a side, which this tool cannot make. " +
+            Status.Text = $"The result would be larger than {AiUpscaler.MaxSide} pixels on a side, which this tool cannot make. " +
                           $"Use Upscale DPI instead.";
             return;
         }

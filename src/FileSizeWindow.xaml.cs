@@ -18,7 +18,7 @@ public partial class FileSizeWindow : Window
     /// Pixel width and height of the artwork. Every size shown in the boxes is worked out from
     /// these, so the aspect comes from the file and never from what was typed.
     /// </summary>
-    private readonly double _px, _py;
+    private readonly double _pixelWidth, _pixelHeight;
     /// <summary>
     /// Set while code writes to a box, so that writing to one box does not raise the other box's
     /// handler and feed back into it.
@@ -35,13 +35,13 @@ public partial class FileSizeWindow : Window
     public FileSizeWindow(ArtworkDocument doc)
     {
         InitializeComponent();
-        _px = doc.PixelWidth;
-        _py = doc.PixelHeight;
-        Intro.Text = $"This file ({_px:0} × {_py:0} pixels) does not say how big it is. Tell ArtworkFix Pro the size it should print, so the canvas, the cut line and the checks use the real size. Enter the width or the height; the other follows.";
+        _pixelWidth = doc.PixelWidth;
+        _pixelHeight = doc.PixelHeight;
+        Intro.Text = $"This file ({_pixelWidth:0} × {_pixelHeight:0} pixels) does not say how big it is. Tell ArtworkFix Pro the size it should print, so the canvas, the cut line and the checks use the real size. Enter the width or the height; the other follows.";
         Loaded += (_, _) =>
         {
             // Start at 72 DPI rather than blank.
-            Fill(_px / 72.0);
+            Fill(_pixelWidth / 72.0);
             WidthBox.Focus();
             WidthBox.SelectAll();
         };
@@ -53,16 +53,16 @@ public partial class FileSizeWindow : Window
     private double ToInches(double v) => Inches ? v : v / 25.4;
 
     /// <summary>
-    /// Rounds to three decimals and always uses a dot, so P can read the text back. For example,
+    /// Rounds to three decimals and always uses a dot, so TryParseSize can read the text back. For example,
     /// 4.16667 becomes "4.167".
     /// </summary>
-    private static string F(double v) => Math.Round(v, 3).ToString("0.###", CultureInfo.InvariantCulture);
+    private static string FormatSize(double v) => Math.Round(v, 3).ToString("0.###", CultureInfo.InvariantCulture);
 
     /// <summary>
     /// Accepts a comma as the decimal mark. Rejects zero, negative numbers and values of 100000 or
     /// more, which keeps the divisions below from dividing by zero or going negative.
     /// </summary>
-    private static bool P(string s, out double v)
+    private static bool TryParseSize(string s, out double v)
     {
         return double.TryParse(s.Trim().Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out v) && v > 0 && v < 100000;
     }
@@ -70,10 +70,10 @@ public partial class FileSizeWindow : Window
     private void Fill(double widthIn)
     {
         _busy = true;
-        WidthBox.Text = F(ToUnit(widthIn));
+        WidthBox.Text = FormatSize(ToUnit(widthIn));
         // The height comes from the width and the pixel aspect. For example, 3000 × 2000 px at 10
         // in wide gives 6.667 in high.
-        HeightBox.Text = F(ToUnit(widthIn * _py / _px));
+        HeightBox.Text = FormatSize(ToUnit(widthIn * _pixelHeight / _pixelWidth));
         _busy = false;
         Describe(widthIn);
     }
@@ -81,8 +81,8 @@ public partial class FileSizeWindow : Window
     private void Describe(double widthIn)
     {
         // For example, 3000 px over 10 in gives 300 DPI.
-        Dpi = _px / widthIn;
-        Result.Text = $"{widthIn:0.##} × {widthIn * _py / _px:0.##} in, which is {Dpi:0.#} DPI.";
+        Dpi = _pixelWidth / widthIn;
+        Result.Text = $"{widthIn:0.##} × {widthIn * _pixelHeight / _pixelWidth:0.##} in, which is {Dpi:0.#} DPI.";
         OkBtn.IsEnabled = true;
     }
 
@@ -90,10 +90,10 @@ public partial class FileSizeWindow : Window
     {
         // IsLoaded stops these handlers from working before the first Fill has run.
         if (_busy || !IsLoaded) return;
-        if (!P(WidthBox.Text, out var w)) { OkBtn.IsEnabled = false; Result.Text = "Enter a number."; return; }
+        if (!TryParseSize(WidthBox.Text, out var w)) { OkBtn.IsEnabled = false; Result.Text = "Enter a number."; return; }
         var widthIn = ToInches(w);
         _busy = true;
-        HeightBox.Text = F(ToUnit(widthIn * _py / _px));
+        HeightBox.Text = FormatSize(ToUnit(widthIn * _pixelHeight / _pixelWidth));
         _busy = false;
         Describe(widthIn);
     }
@@ -101,11 +101,11 @@ public partial class FileSizeWindow : Window
     private void Height_Changed(object sender, TextChangedEventArgs e)
     {
         if (_busy || !IsLoaded) return;
-        if (!P(HeightBox.Text, out var h)) { OkBtn.IsEnabled = false; Result.Text = "Enter a number."; return; }
+        if (!TryParseSize(HeightBox.Text, out var h)) { OkBtn.IsEnabled = false; Result.Text = "Enter a number."; return; }
         // The height fixes the aspect, so the width is what follows from it.
-        var widthIn = ToInches(h) * _px / _py;
+        var widthIn = ToInches(h) * _pixelWidth / _pixelHeight;
         _busy = true;
-        WidthBox.Text = F(ToUnit(widthIn));
+        WidthBox.Text = FormatSize(ToUnit(widthIn));
         _busy = false;
         Describe(widthIn);
     }
@@ -118,7 +118,7 @@ public partial class FileSizeWindow : Window
     {
         if (!IsLoaded || _busy) return;
         // Shows the current size again, derived from the DPI, in the new unit.
-        if (P(WidthBox.Text, out _)) Fill(_px / Dpi);
+        if (TryParseSize(WidthBox.Text, out _)) Fill(_pixelWidth / Dpi);
     }
 
     private void Ok_Click(object sender, RoutedEventArgs e) => DialogResult = true;

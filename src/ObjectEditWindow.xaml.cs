@@ -317,11 +317,10 @@ public partial class ObjectEditWindow : Window
                 StrokeThickness = 0.6,
                 Cursor = System.Windows.Input.Cursors.Hand
             };
-            const double k = Scale;
             // PDF y grows upward and screen y grows downward, so the top edge comes from cropY2 −
             // y1. For example, a crop top of 842 and y1 800 give 42 × 110/72 ≈ 64.2 px.
-            System.Windows.Controls.Canvas.SetLeft(rect, (x0 - _cropX1) * k);
-            System.Windows.Controls.Canvas.SetTop(rect, (_cropY2 - y1) * k);
+            System.Windows.Controls.Canvas.SetLeft(rect, (x0 - _cropX1) * Scale);
+            System.Windows.Controls.Canvas.SetTop(rect, (_cropY2 - y1) * Scale);
             rect.MouseLeftButtonDown += Rect_Down;
             rect.MouseEnter += (_, _) =>
             {
@@ -499,7 +498,7 @@ public partial class ObjectEditWindow : Window
     /// The invariant culture is tried first so "2.5" parses under comma-decimal cultures, and the
     /// current culture is the fallback for "2,5".
     /// </summary>
-    private static bool Mm(string s, out double v)
+    private static bool TryParseNumber(string s, out double v)
         => double.TryParse(s.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out v)
            || double.TryParse(s.Trim(), NumberStyles.Float, CultureInfo.CurrentCulture, out v);
 
@@ -528,7 +527,7 @@ public partial class ObjectEditWindow : Window
 
     private async void MoveBy_Click(object sender, RoutedEventArgs e)
     {
-        if (!Mm(MoveX.Text, out var x) || !Mm(MoveY.Text, out var y))
+        if (!TryParseNumber(MoveX.Text, out var x) || !TryParseNumber(MoveY.Text, out var y))
         {
             StatusText.Text = "Type the distances in millimetres, for example 2.5 or -4.";
             return;
@@ -539,7 +538,7 @@ public partial class ObjectEditWindow : Window
     /// <summary>
     /// An unreadable, zero or negative step falls back to 1 mm.
     /// </summary>
-    private double Step => Mm(StepBox.Text, out var v) && v > 0 ? v : 1.0;
+    private double Step => TryParseNumber(StepBox.Text, out var v) && v > 0 ? v : 1.0;
 
     private async void Nudge_Left(object sender, RoutedEventArgs e) => await MoveAsync(-Step, 0);
     private async void Nudge_Right(object sender, RoutedEventArgs e) => await MoveAsync(Step, 0);
@@ -549,7 +548,7 @@ public partial class ObjectEditWindow : Window
     private async void Scale_Click(object sender, RoutedEventArgs e)
     {
         if (!NeedSelection()) return;
-        if (!Mm(ScaleBox.Text, out var pct) || pct < 5 || pct > 1000)
+        if (!TryParseNumber(ScaleBox.Text, out var pct) || pct < 5 || pct > 1000)
         {
             StatusText.Text = "Type a percentage between 5 and 1000, for example 110.";
             return;
