@@ -10,7 +10,7 @@ using ArtworkFixPro.Services;
 namespace ArtworkFixPro
 {
     /// <summary>
-    /// Stage: edit a ready PDF's text and colours. Colour swaps and word replacements are
+    /// Edit a ready PDF's text and colours. Colour swaps and word replacements are
     /// applied to the page; edited paragraphs are re-wrapped. Anything that could not be
     /// changed is named in the result.
     /// </summary>

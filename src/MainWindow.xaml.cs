@@ -521,8 +521,8 @@ public partial class MainWindow : Window
         _preset = PresetService.Custom(wMm, hMm, bleed, safe, large ? 150 : 300, large);
         // Show the numbers in the unit picked in the custom size box.
         bool inch = CustomUnit.SelectedIndex == 0;
-        // 1/25.4, which converts mm to inches for display when the inch unit is picked.
-        double mul = inch ? 0.03937007874015748 : 1;
+        // Converts mm to inches for display when the inch unit is picked.
+        double mul = inch ? 1 / 25.4 : 1;
         _preset.InchesOverride = inch;
 
         _suppressPresetEvent = true;
@@ -1170,8 +1170,8 @@ public partial class MainWindow : Window
         // Only one hot folder window at a time. A second click brings the existing one to the
         // front.
         if (_hotWin != null) { _hotWin.Activate(); return; }
-            // Settings are checked and saved only when a new window is opened.
-            if (!EnsureCanExport()) return;
+        // Settings are checked and saved only when a new window is opened.
+        if (!EnsureCanExport()) return;
         SaveExportPrefs();
         _hotWin = new HotFolderWindow(_preset, BuildExportOptions(false), SelectedBleedMode) { Owner = this };
         // Cleared when the window closes, so the next click opens a new one.
@@ -1933,11 +1933,10 @@ public partial class MainWindow : Window
 
     private void RefreshUpdateButton(string? busyText = null)
     {
-        string v = App.Version;
         UpdateSideBtn.Content = busyText ??
             (_update != null ? $"⬆ Update to {_update.Latest} available"
             : _legacyVersion != null ? $"⬆ Update {_legacyVersion} available"
-            : $"⬆ Check for updates · v{v}");
+            : $"⬆ Check for updates · v{App.Version}");
         UpdateNotice.Visibility = _update != null || _legacyVersion != null ? Visibility.Visible : Visibility.Collapsed;
         UpdateNotice.Text = _update != null ? $"Update {_update.Latest} is available. Click to install" : _legacyVersion != null ? $"Update {_legacyVersion} is available. Click to download" : "";
     }
@@ -1963,7 +1962,6 @@ public partial class MainWindow : Window
         RefreshUpdateButton("⏳ Checking for updates…");
         UpdateSideBtn.IsEnabled = false;
 
-        // Public verification key for the update information (it can only verify, not sign).
         UpdateInfo? found = null;
         string? err = null;
         // Only a public verification key. It can check update information, not sign it.

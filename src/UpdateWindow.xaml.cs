@@ -22,7 +22,7 @@ public partial class UpdateWindow : Window
             $" Download size {info.Size / 1024.0 / 1024.0:0.#} MB.";
 
         NotesList.ItemsSource = info.Notes.Select(n => "•  " + n).ToList();
-        NotesBox.Visibility = info.Notes.Count == 0 ? System.Windows.Visibility.Collapsed : System.Windows.Visibility.Visible;
+        NotesBox.Visibility = info.Notes.Count == 0 ? Visibility.Collapsed : Visibility.Visible;
     }
 
     private void Later_Click(object sender, RoutedEventArgs e) => Close();
@@ -45,9 +45,9 @@ public partial class UpdateWindow : Window
         _busy = true;
         GoBtn.IsEnabled = false;
         LaterBtn.Content = "Cancel";
-        Bar.Visibility = System.Windows.Visibility.Visible;
+        Bar.Visibility = Visibility.Visible;
         Bar.Value = 0;
-        Status.Foreground = (System.Windows.Media.Brush)FindResource("Fg");
+        Status.Foreground = (Brush)FindResource("Fg");
         Status.Text = "Downloading… 0%";
         _cts = new CancellationTokenSource();
 
@@ -109,8 +109,8 @@ public partial class UpdateWindow : Window
         GoBtn.IsEnabled = true;
         GoBtn.Content = "Try again";
         LaterBtn.Content = "Close";
-        Bar.Visibility = System.Windows.Visibility.Collapsed;
-        Status.Foreground = (System.Windows.Media.Brush)FindResource("Warn");
+        Bar.Visibility = Visibility.Collapsed;
+        Status.Foreground = (Brush)FindResource("Warn");
         Status.Text = msg;
     }
 }
