@@ -54,26 +54,26 @@ public static class PreflightService
                 "Resolution is not an issue: text and shapes stay vector in the exported PDF and print sharp at any size. " +
                 "Any pictures placed inside the PDF keep their own resolution.", "");
 
-            var (x1, x4) = doc.PdfXReadiness();
+            var (x4, x1a) = doc.PdfXReadiness();
             // RGB and font issues are left out here because a PDF/X export fixes them. What
             // remains decides which readiness message is shown.
-            var x1Fixed = x1.Where(i => !(i.Code == "rgb" || i.Code == "font")).ToList();
             var x4Fixed = x4.Where(i => !(i.Code == "rgb" || i.Code == "font")).ToList();
-            var fixable = x1.Concat(x4).Any(i => i.Code == "rgb" || i.Code == "font");
-            if (x1.Count == 0 && x4.Count == 0)
+            var x1aFixed = x1a.Where(i => !(i.Code == "rgb" || i.Code == "font")).ToList();
+            var fixable = x4.Concat(x1a).Any(i => i.Code == "rgb" || i.Code == "font");
+            if (x4.Count == 0 && x1a.Count == 0)
                 report.Add(IssueSeverity.Info, "PDF/X ready as vector",
                     "Colours are CMYK/spot, fonts are embedded and there is no forbidden transparency, so this page can go into a PDF/X-4 or PDF/X-1a file as live vector.", "");
-            else if (x1Fixed.Count == 0 && x4Fixed.Count == 0)
+            else if (x4Fixed.Count == 0 && x1aFixed.Count == 0)
                 report.Add(IssueSeverity.Info, "PDF/X ready after automatic fixes",
-                    string.Join(" ", x1.Concat(x4).Select(i => i.Message).Distinct()) +
+                    string.Join(" ", x4.Concat(x1a).Select(i => i.Message).Distinct()) +
                     " On a PDF/X export these are fixed for you: RGB is converted to CMYK and missing fonts are embedded from this computer (where installed), and the page stays live vector.", "");
-            else if (x1Fixed.Count == 0)
+            else if (x4Fixed.Count == 0)
                 report.Add(IssueSeverity.Info, "PDF/X-4 ready as vector (not X-1a)",
                     (fixable ? "RGB and missing fonts are fixed automatically on export. " : "") +
-                    "For PDF/X-1a: " + string.Join(" ", x4Fixed.Select(i => i.Message)), "");
+                    "For PDF/X-1a: " + string.Join(" ", x1aFixed.Select(i => i.Message)), "");
             else
                 report.Add(IssueSeverity.Info, "Not PDF/X-safe as vector",
-                    string.Join(" ", x1Fixed.Select(i => i.Message)),
+                    string.Join(" ", x4Fixed.Select(i => i.Message)),
                     "A PDF/X file can still be exported with the artwork as a picture, or fix the PDF in your design program first.");
         }
         else if (effDpiNow < preset.MinimumDpi)
