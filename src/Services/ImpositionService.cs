@@ -29,17 +29,17 @@ public static class ImpositionService
     };
 
     /// <summary>First-fit grid count along each axis for a given orientation pair.</summary>
-    private static (int cols, int rows) GridCount(double iw, double ih, ref Space h)
-        => ((int)System.Math.Floor((h.availW + h.o.GutterMm + 0.15) / (iw + h.o.GutterMm)),
-            (int)System.Math.Floor((h.availH + h.o.GutterMm + 0.15) / (ih + h.o.GutterMm)));
+    private static (int cols, int rows) GridCount(double iw, double ih, ref Space area)
+        => ((int)System.Math.Floor((area.availW + area.o.GutterMm + ImpositionOptions.FitToleranceMm) / (iw + area.o.GutterMm)),
+            (int)System.Math.Floor((area.availH + area.o.GutterMm + ImpositionOptions.FitToleranceMm) / (ih + area.o.GutterMm)));
 
     /// <summary>
     /// Same first-fit formula as GridCount for one axis. Adding one gutter to the space lets n
     /// items fit with only n-1 gutters, e.g. (290+3.175+0.15)/(50+3.175) floors to 5; the 0.15 mm
     /// absorbs rounding when a size fits exactly.
     /// </summary>
-    private static int Cnt(double space, double item, ref Space h)
-        => (int)System.Math.Floor((space + h.o.GutterMm + 0.15) / (item + h.o.GutterMm));
+    private static int FitCount(double length, double item, ref Space area)
+        => (int)System.Math.Floor((length + area.o.GutterMm + ImpositionOptions.FitToleranceMm) / (item + area.o.GutterMm));
 
     /// <summary>
     /// Returns a layout with no items when either piece side is zero or negative, when margins and
@@ -50,16 +50,16 @@ public static class ImpositionService
         var result = new ImpositionLayout { ItemWmm = itemWmm, ItemHmm = itemHmm, SheetWmm = o.SheetWidthMm, SheetHmm = o.SheetHeightMm };
         if (itemWmm <= 0 || itemHmm <= 0) return result;
 
-        var h = new Space { o = o };
-        h.availW = o.SheetWidthMm - 2 * o.MarginMm;
+        var area = new Space { o = o };
+        area.availW = o.SheetWidthMm - 2 * o.MarginMm;
         // The gripper strip is taken only from the height, so the sheet's long feed edge loses
         // both margins plus the gripper.
-        h.availH = o.SheetHeightMm - 2 * o.MarginMm - o.GripperMm;
-        if (h.availW <= 0 || h.availH <= 0) return result;
+        area.availH = o.SheetHeightMm - 2 * o.MarginMm - o.GripperMm;
+        if (area.availW <= 0 || area.availH <= 0) return result;
 
-        var (colsA, rowsA) = GridCount(itemWmm, itemHmm, ref h);
+        var (colsA, rowsA) = GridCount(itemWmm, itemHmm, ref area);
         int capA = System.Math.Max(0, colsA) * System.Math.Max(0, rowsA);
-        var (colsB, rowsB) = GridCount(itemHmm, itemWmm, ref h); // rotated 90°
+        var (colsB, rowsB) = GridCount(itemHmm, itemWmm, ref area); // rotated 90°
         int capB = System.Math.Max(0, colsB) * System.Math.Max(0, rowsB);
 
         // Auto picks the rotated grid only when it holds strictly more; a tie keeps the artwork as
@@ -90,16 +90,16 @@ public static class ImpositionService
         if (o.FillLeftover && o.Orientation == ArtOrientation.Auto)
         {
             // The strip beside or below the block starts after one more gutter, so it can be
-            // negative when the block nearly fills the area; the size test before Cnt then yields
+            // negative when the block nearly fills the area; the size test before FitCount then yields
             // zero.
-            double stripW = h.availW - blockW - o.GutterMm;
-            double stripH = h.availH - blockH - o.GutterMm;
-            int sideCount = stripW + 0.15 >= extraIw ? Cnt(stripW, extraIw, ref h) * Cnt(h.availH, extraIh, ref h) : 0;
-            int rowCount = stripH + 0.15 >= extraIh ? Cnt(h.availW, extraIw, ref h) * Cnt(stripH, extraIh, ref h) : 0;
+            double stripW = area.availW - blockW - o.GutterMm;
+            double stripH = area.availH - blockH - o.GutterMm;
+            int sideCount = stripW + ImpositionOptions.FitToleranceMm >= extraIw ? FitCount(stripW, extraIw, ref area) * FitCount(area.availH, extraIh, ref area) : 0;
+            int rowCount = stripH + ImpositionOptions.FitToleranceMm >= extraIh ? FitCount(area.availW, extraIw, ref area) * FitCount(stripH, extraIh, ref area) : 0;
             // Only one strip is filled, never both; on equal counts the side strip wins. The side
             // strip spans the full available height and the bottom strip the full available width.
-            if (sideCount >= rowCount && sideCount > 0) { sideStrip = true; extraCols = Cnt(stripW, extraIw, ref h); extraRows = Cnt(h.availH, extraIh, ref h); }
-            else if (rowCount > 0) { extraCols = Cnt(h.availW, extraIw, ref h); extraRows = Cnt(stripH, extraIh, ref h); }
+            if (sideCount >= rowCount && sideCount > 0) { sideStrip = true; extraCols = FitCount(stripW, extraIw, ref area); extraRows = FitCount(area.availH, extraIh, ref area); }
+            else if (rowCount > 0) { extraCols = FitCount(area.availW, extraIw, ref area); extraRows = FitCount(stripH, extraIh, ref area); }
         }
 
         // The combined block is centred as a whole, so main grid and strip keep exactly one gutter
@@ -108,10 +108,10 @@ public static class ImpositionService
         double totalH = (!sideStrip && extraRows > 0) ? blockH + o.GutterMm + extraRows * extraIh + (extraRows - 1) * o.GutterMm : blockH;
         // Max(0, …) keeps the block pinned to the margin if it is ever wider than the available
         // area instead of shifting it into the margin.
-        double startX = o.MarginMm + System.Math.Max(0, (h.availW - totalW) / 2);
+        double startX = o.MarginMm + System.Math.Max(0, (area.availW - totalW) / 2);
         // Centring uses the available height, so the gripper strip stays below the block at the
         // bottom of the sheet.
-        double startY = o.MarginMm + System.Math.Max(0, (h.availH - totalH) / 2);
+        double startY = o.MarginMm + System.Math.Max(0, (area.availH - totalH) / 2);
 
         for (int r = 0; r < rows; r++)
             for (int c = 0; c < cols; c++)
@@ -151,8 +151,8 @@ public static class ImpositionService
         page.Height = XUnit.FromMillimeter(o.SheetHeightMm);
         using var g = XGraphics.FromPdfPage(page);
 
-        var png = RenderArtwork(doc.Working);
-        using var ms = new MemoryStream(png);
+        var jpeg = RenderArtwork(doc.Working);
+        using var ms = new MemoryStream(jpeg);
         using var art = XImage.FromStream(ms);
         var markPen = new XPen(XColors.Black, 0.35);
         // Mark ticks are pulled in by the bleed only when the artwork carries its bleed; otherwise
