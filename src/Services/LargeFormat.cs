@@ -16,7 +16,7 @@ namespace ArtworkFixPro.Services
     /// </summary>
     public static class LargeFormat
     {
-        private const double Pt = 2.834645669291339;
+        private const double PointsPerMm = 2.834645669291339;
 
         public static TileLayout Layout(double widthMm, double heightMm, TilingOptions t)
         {
@@ -181,7 +181,7 @@ namespace ArtworkFixPro.Services
 
             var grommets = fin != null
                 ? GrommetPoints(fin, preset.TrimWidthMm, preset.TrimHeightMm)
-                    .Select(p => ((double)(p.X + bleed), (double)(p.Y + bleed))).ToList()
+                    .Select(p => (p.X + bleed, p.Y + bleed)).ToList()
                 : new List<(double, double)>();
 
             using var srcForm = XPdfForm.FromFile(fullPdf);
@@ -206,10 +206,10 @@ namespace ArtworkFixPro.Services
                     var state = g.Save();
                     // The clip limits the full-size artwork to this panel's rectangle; without it
                     // the whole design would spill across the slug.
-                    g.IntersectClip(new XRect(Pt0(slug), Pt0(slug), Pt0(c.W), Pt0(c.H)));
+                    g.IntersectClip(new XRect(Pt(slug), Pt(slug), Pt(c.W), Pt(c.H)));
                     // Offsetting by −X, −Y puts this panel's slice under the clip at full scale,
                     // so nothing is resampled.
-                    g.DrawImage(srcForm, new XRect(Pt0(slug - c.X), Pt0(slug - c.Y), Pt0(fullW), Pt0(fullH)));
+                    g.DrawImage(srcForm, new XRect(Pt(slug - c.X), Pt(slug - c.Y), Pt(fullW), Pt(fullH)));
                     g.Restore(state);
 
                     // Crop marks at the panel's own corners.
@@ -220,8 +220,8 @@ namespace ArtworkFixPro.Services
                                  (slug, slug + c.H, -1, 1), (slug + c.W, slug + c.H, 1, 1),
                              })
                     {
-                        g.DrawLine(pen, Pt0(cx + sx * gap), Pt0(cy), Pt0(cx + sx * (gap + mark)), Pt0(cy));
-                        g.DrawLine(pen, Pt0(cx), Pt0(cy + sy * gap), Pt0(cx), Pt0(cy + sy * (gap + mark)));
+                        g.DrawLine(pen, Pt(cx + sx * gap), Pt(cy), Pt(cx + sx * (gap + mark)), Pt(cy));
+                        g.DrawLine(pen, Pt(cx), Pt(cy + sy * gap), Pt(cx), Pt(cy + sy * (gap + mark)));
                     }
 
                     // Where the join lies: the design keeps going past this edge on an
@@ -251,12 +251,12 @@ namespace ArtworkFixPro.Services
                     // The sheet's job, so each panel carries its own ticket.
                     g.DrawString(
                         $"PANEL {c.Index} OF {layout.Count}   row {c.Row + 1}, column {c.Col + 1}   " +
-                        $"{c.W:0.#} × {c.H:0.#} mm", bold, brush, new XPoint(Pt0(slug), Pt0(slug - 8)),
+                        $"{c.W:0.#} × {c.H:0.#} mm", bold, brush, new XPoint(Pt(slug), Pt(slug - 8)),
                         XStringFormats.BottomLeft);
                     string info = (joins.Length > 0
                         ? "Joins to: " + joins + (ov > 0 ? $"   (overlap {ov:0.#} mm, ticks mark it)" : "   (meets edge to edge)")
                         : "Single panel") + $"   ·   {Path.GetFileNameWithoutExtension(doc.SourcePath)}";
-                    g.DrawString(info, small, brush, new XPoint(Pt0(slug), Pt0(slug - 3.2)), XStringFormats.BottomLeft);
+                    g.DrawString(info, small, brush, new XPoint(Pt(slug), Pt(slug - 3.2)), XStringFormats.BottomLeft);
 
                     // Index chart, top right.
                     if (layout.Count > 1)
@@ -267,11 +267,11 @@ namespace ArtworkFixPro.Services
                         // scaled down by height with the aspect ratio kept.
                         if (miniH > slug * 0.7) { miniH = slug * 0.7; miniW = miniH * fullW / fullH; }
                         double xm = slug + c.W - miniW, ym = slug - 3 - miniH;
-                        g.DrawRectangle(pen, Pt0(xm), Pt0(ym), Pt0(miniW), Pt0(miniH));
+                        g.DrawRectangle(pen, Pt(xm), Pt(ym), Pt(miniW), Pt(miniH));
                         foreach (var cc in layout.Cells)
                         {
-                            var r = new XRect(Pt0(xm + cc.X / fullW * miniW), Pt0(ym + cc.Y / fullH * miniH),
-                                              Pt0(cc.W / fullW * miniW), Pt0(cc.H / fullH * miniH));
+                            var r = new XRect(Pt(xm + cc.X / fullW * miniW), Pt(ym + cc.Y / fullH * miniH),
+                                              Pt(cc.W / fullW * miniW), Pt(cc.H / fullH * miniH));
                             if (cc.Index == c.Index) g.DrawRectangle(new XSolidBrush(XColor.FromCmyk(0, 0, 0, .55)), r);
                             g.DrawRectangle(new XPen(XColor.FromCmyk(0, 0, 0, 1), 0.15), r);
                         }
@@ -379,16 +379,16 @@ namespace ArtworkFixPro.Services
 
             // Diagram: the printed size with every finishing step marked on it.
             double dw = PW - 2 * m, dh = PH * 0.48;
-            double full = preset.BleedBoxWidthMm, fullH = preset.BleedBoxHeightMm;
+            double fullW = preset.BleedBoxWidthMm, fullH = preset.BleedBoxHeightMm;
             // One scale for both axes keeps the diagram in proportion; 40 and 30 points are kept
             // free for the dimension labels.
-            double sc = Math.Min((dw - 40) / full, (dh - 30) / fullH);
-            double ox = m + 20 + (dw - 40 - full * sc) / 2;
+            double sc = Math.Min((dw - 40) / fullW, (dh - 30) / fullH);
+            double ox = m + 20 + (dw - 40 - fullW * sc) / 2;
             double oy = m + 46;
             double bl = preset.BleedMm;
 
             var gray = new XPen(XColors.Gray, 0.5) { DashStyle = XDashStyle.Dash };
-            g.DrawRectangle(gray, ox, oy, full * sc, fullH * sc);
+            g.DrawRectangle(gray, ox, oy, fullW * sc, fullH * sc);
             // Trim and finishing marks are offset by the bleed because grommet points are in trim
             // coordinates.
             double tx = ox + bl * sc, ty = oy + bl * sc;
@@ -428,7 +428,7 @@ namespace ArtworkFixPro.Services
                                    ox + (c.X + c.W - layout.OverlapMm / 2) * sc, oy + fullH * sc);
                     if (c.Row < layout.Rows - 1)
                         g.DrawLine(gridPen, ox, oy + (c.Y + c.H - layout.OverlapMm / 2) * sc,
-                                   ox + full * sc, oy + (c.Y + c.H - layout.OverlapMm / 2) * sc);
+                                   ox + fullW * sc, oy + (c.Y + c.H - layout.OverlapMm / 2) * sc);
                     g.DrawString(c.Index.ToString(inv), new XFont("Arial", 14, XFontStyleEx.Bold),
                                  new XSolidBrush(XColor.FromArgb(120, 200, 30, 30)),
                                  new XPoint(ox + (c.X + c.W / 2) * sc, oy + (c.Y + c.H / 2) * sc),
@@ -458,7 +458,7 @@ namespace ArtworkFixPro.Services
             }
 
             Row("Finished size", $"{preset.TrimWidthMm:0.#} × {preset.TrimHeightMm:0.#} mm   " +
-                                 $"(printed with {bl:0.#} mm bleed: {full:0.#} × {fullH:0.#} mm)");
+                                 $"(printed with {bl:0.#} mm bleed: {fullW:0.#} × {fullH:0.#} mm)");
             Row("Hem", fin.HemMm > 0
                 ? $"{fin.HemMm:0.#} mm folded, on: {Sides(fin.HemTop, fin.HemBottom, fin.HemLeft, fin.HemRight)}   (shaded blue)"
                 : "none");
@@ -540,9 +540,9 @@ namespace ArtworkFixPro.Services
         private static void Tick(double x0, double y0, double x1, double y1, string label,
                                  XGraphics g, XFont font, XBrush brush, XPen pen)
         {
-            g.DrawLine(pen, Pt0(x0), Pt0(y0), Pt0(x1), Pt0(y1));
+            g.DrawLine(pen, Pt(x0), Pt(y0), Pt(x1), Pt(y1));
             g.DrawString(label, font, brush,
-                         new XPoint(Pt0(x1 + (x1 - x0) * 0.55), Pt0(y1 + (y1 - y0) * 0.55)),
+                         new XPoint(Pt(x1 + (x1 - x0) * 0.55), Pt(y1 + (y1 - y0) * 0.55)),
                          XStringFormats.Center);
         }
 
@@ -552,18 +552,18 @@ namespace ArtworkFixPro.Services
             // panels are spread out.
             double y0 = top ? slug - 1 : slug + c.H + 1;
             double y1 = top ? slug - 5 : slug + c.H + 5;
-            g.DrawLine(pen, Pt0(slug + xMm), Pt0(y0), Pt0(slug + xMm), Pt0(y1));
+            g.DrawLine(pen, Pt(slug + xMm), Pt(y0), Pt(slug + xMm), Pt(y1));
         }
 
         private static void OverlapH(double yMm, bool left, TileCell c, double slug, XPen pen, XGraphics g)
         {
             double x0 = left ? slug - 1 : slug + c.W + 1;
             double x1 = left ? slug - 5 : slug + c.W + 5;
-            g.DrawLine(pen, Pt0(x0), Pt0(slug + yMm), Pt0(x1), Pt0(slug + yMm));
+            g.DrawLine(pen, Pt(x0), Pt(slug + yMm), Pt(x1), Pt(slug + yMm));
         }
 
         private static int PanelIndex(TileLayout l, int r, int c) => r * l.Cols + c + 1;
 
-        internal static double Pt0(double mm) => mm * Pt;
+        internal static double Pt(double mm) => mm * PointsPerMm;
     }
 }
