@@ -108,11 +108,11 @@ public class ArtworkDocument : IDisposable
             // rescan.
             if (!ReferenceEquals(_edgeImg, Working) || _edgeFixes != AppliedFixes.Count)
             {
-                _edgeVal = InkTouchesEdge(Working);
+                _edgeInk = InkTouchesEdge(Working);
                 _edgeImg = Working;
                 _edgeFixes = AppliedFixes.Count;
             }
-            return _edgeVal;
+            return _edgeInk;
         }
     }
 
@@ -121,8 +121,8 @@ public class ArtworkDocument : IDisposable
     {
         get
         {
-            if (!_edgeOrigKnown) { _edgeOrigVal = InkTouchesEdge(Original); _edgeOrigKnown = true; }
-            return _edgeOrigVal;
+            if (!_originalEdgeInkKnown) { _originalEdgeInk = InkTouchesEdge(Original); _originalEdgeInkKnown = true; }
+            return _originalEdgeInk;
         }
     }
 
@@ -168,10 +168,10 @@ public class ArtworkDocument : IDisposable
         catch { return true; }
     }
 
-    private bool _edgeVal;
+    private bool _edgeInk;
     private MagickImage? _edgeImg;
-    private bool _edgeOrigKnown;
-    private bool _edgeOrigVal;
+    private bool _originalEdgeInkKnown;
+    private bool _originalEdgeInk;
     private int _edgeFixes = -1;
 
     /// <summary>
@@ -506,7 +506,7 @@ public class ArtworkDocument : IDisposable
         if (like.ColorSpace == ColorSpace.CMYK && canvas.ColorSpace != ColorSpace.CMYK)
         {
             // Use the artwork's own CMYK profile, or US Web Coated SWOP when it carries none.
-            var profile = ColorServiceProfile(like);
+            var profile = CmykProfileOf(like);
             // The canvas is created in sRGB, so it is transformed into the artwork's CMYK space
             // before compositing. Mismatched spaces would shift the colours.
             canvas.TransformColorSpace(ColorProfiles.SRGB, profile);
@@ -517,7 +517,7 @@ public class ArtworkDocument : IDisposable
         }
     }
 
-    private static IColorProfile ColorServiceProfile(MagickImage like)
+    private static IColorProfile CmykProfileOf(MagickImage like)
     {
         try
         {
