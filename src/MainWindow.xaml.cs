@@ -48,7 +48,7 @@ public partial class MainWindow : Window
 
         PresetList.ItemsSource = PresetService.BuiltIn();
         foreach (var b in PresetService.BleedPresets)
-            BleedSizeBox.Items.Add(b.Item1);
+            BleedSizeBox.Items.Add(b.Label);
 
         // The suppress flag keeps the selection handler from running before _preset exists. The
         // clone is made by hand just below.
@@ -182,7 +182,7 @@ public partial class MainWindow : Window
         if (_busy) return;
         // Project files go through their own loader, so a .afpx dropped or picked from the recent
         // list is not opened as artwork.
-        if (Path.GetExtension(path).Equals(".afpx", StringComparison.OrdinalIgnoreCase))
+        if (Path.GetExtension(path).Equals(ProjectService.Extension, StringComparison.OrdinalIgnoreCase))
         {
             await OpenProjectPath(path);
             return;
@@ -253,7 +253,7 @@ public partial class MainWindow : Window
     {
         var dlg = new OpenFileDialog
         {
-            Filter = "MIMEZA ArtworkFix project (*.afpx)|*.afpx",
+            Filter = ProjectService.Filter,
             Title = "Open project"
         };
         if (dlg.ShowDialog(this) == true)
@@ -265,8 +265,8 @@ public partial class MainWindow : Window
         if (!RequireDoc()) return;
         var dlg = new SaveFileDialog
         {
-            Filter = "MIMEZA ArtworkFix project (*.afpx)|*.afpx",
-            FileName = Path.GetFileNameWithoutExtension(_doc!.SourcePath) + ".afpx",
+            Filter = ProjectService.Filter,
+            FileName = Path.GetFileNameWithoutExtension(_doc!.SourcePath) + ProjectService.Extension,
             InitialDirectory = SettingsService.ProjectsDir,
             Title = "Save project"
         };
@@ -449,9 +449,8 @@ public partial class MainWindow : Window
         if (_doc == null) return;
         // The file's physical size, or its trim box when it has one.
         double w = _doc.PhysicalWidthIn * 25.4, h = _doc.PhysicalHeightIn * 25.4;
-        // Trim box values are in PDF points (72 per inch). Item3 and Item4 are taken as width and
-        // height. Example: 612 pt → 8.5 in → 215.9 mm.
-        if (_doc.Boxes?.Trim is var t && t.HasValue) { w = t.Value.Item3 / 72.0 * 25.4; h = t.Value.Item4 / 72.0 * 25.4; }
+        // Trim box values are in PDF points (72 per inch). Example: 612 pt → 8.5 in → 215.9 mm.
+        if (_doc.Boxes?.Trim is var t && t.HasValue) { w = t.Value.W / 72.0 * 25.4; h = t.Value.H / 72.0 * 25.4; }
 
         // The current product already fits the file: keep it.
         if (_preset != null && (MatchesSize(_preset, w, h, 0) || MatchesSize(_preset, w, h, _preset.BleedMm))) return;
@@ -566,7 +565,7 @@ public partial class MainWindow : Window
         double bestDiff = double.MaxValue;
         for (int i = 0; i < PresetService.BleedPresets.Length; i++)
         {
-            double d = Math.Abs(PresetService.BleedPresets[i].Item2 - mm);
+            double d = Math.Abs(PresetService.BleedPresets[i].Mm - mm);
             if (d < bestDiff) { bestDiff = d; best = i; }
         }
         BleedSizeBox.SelectedIndex = best;
@@ -576,7 +575,7 @@ public partial class MainWindow : Window
     /// Falls back to the preset's own bleed when no bleed size is selected.
     /// </summary>
     private double SelectedBleedMm => BleedSizeBox.SelectedIndex >= 0
-        ? PresetService.BleedPresets[BleedSizeBox.SelectedIndex].Item2
+        ? PresetService.BleedPresets[BleedSizeBox.SelectedIndex].Mm
         : _preset.BleedMm;
 
     private BleedMode SelectedBleedMode => BleedModeBox.SelectedIndex switch
@@ -1578,7 +1577,7 @@ public partial class MainWindow : Window
             () =>
             {
                 // A failure is reported in its own message and nothing else is changed.
-                try { res = LargeFormat.ExportPanels(_doc!, _preset, path, opts, fin, til).Item2; }
+                try { res = LargeFormat.ExportPanels(_doc!, _preset, path, opts, fin, til).Result; }
                 catch (Exception ex) { failure = ex.GetType().Name + ": " + ex.Message; }
             },
             () =>
