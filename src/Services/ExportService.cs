@@ -100,8 +100,7 @@ public static class ExportService
         double bleedW = XUnit.FromMillimeter(preset.BleedBoxWidthMm).Point, bleedH = XUnit.FromMillimeter(preset.BleedBoxHeightMm).Point;
         double pageHPt = page.Height.Point;
         double bmX = XUnit.FromMillimeter(preset.BleedMm).Point, bmY = XUnit.FromMillimeter(preset.BleedMm).Point;
-        // Despite the name, slugX holds the trim width, and slugH the trim height.
-        double slugX = XUnit.FromMillimeter(preset.TrimWidthMm).Point, slugH = XUnit.FromMillimeter(preset.TrimHeightMm).Point;
+        double trimW = XUnit.FromMillimeter(preset.TrimWidthMm).Point, trimH = XUnit.FromMillimeter(preset.TrimHeightMm).Point;
         // CropBox = full page with slug; BleedBox = trim + bleed; TrimBox = final cut size.
         page.BleedBox = new PdfRectangle(
             new XPoint(originX, pageHPt - originY - bleedH),
@@ -110,15 +109,15 @@ public static class ExportService
         // bleed and the trim height. The trim box sits inside the bleed box by the bleed on every
         // side.
         page.TrimBox = new PdfRectangle(
-            new XPoint(originX + bmX, pageHPt - originY - bmY - slugH),
-            new XPoint(originX + bmX + slugX, pageHPt - originY - bmY));
+            new XPoint(originX + bmX, pageHPt - originY - bmY - trimH),
+            new XPoint(originX + bmX + trimW, pageHPt - originY - bmY));
 
         // Artwork that came from a PDF page is placed as live vector when that is wanted.
         bool vector = o.PreserveVector && doc.Vector is not null && File.Exists(doc.Vector.PdfPath);
         VectorLayer? prepared = null;
         string? preparedPath = null;
         // Any exchange standard is set, not only one kind of standard.
-        bool mono = std != PdfStandard.None;
+        bool isStandard = std != PdfStandard.None;
         bool deviceCmyk = color == OutputColor.CmykFogra || color == OutputColor.CmykSwop;
         var prepOptions = new VectorPrepOptions
         {
@@ -128,7 +127,7 @@ public static class ExportService
             InkLimit = o.PrepInkLimit,
             RichBlack = o.PrepRichBlack,
             // A standard file must carry every font the page uses.
-            EmbedFonts = o.PrepEmbedFonts || mono,
+            EmbedFonts = o.PrepEmbedFonts || isStandard,
             OverprintBlack = o.PrepOverprintBlack,
             FixWhiteOverprint = o.PrepFixWhiteOverprint,
             // Every value this changes belongs to the profile, so the two must agree.
@@ -209,7 +208,7 @@ public static class ExportService
                 result.Notes.Add($"The PDF page could not be prepared ({ex.GetType().Name}), so it was used as supplied.");
                 if (preparedPath is not null)
                 {
-                    try { File.Delete(preparedPath!); } catch { }
+                    try { File.Delete(preparedPath); } catch { }
                     preparedPath = null;
                 }
                 prepared = null;
@@ -220,7 +219,7 @@ public static class ExportService
 
         // When a standard cannot be met with the page as live vector, the file is produced
         // as a picture instead, unless the options ask for the export to fail.
-        if (vector && mono)
+        if (vector && isStandard)
         {
             // The standard is checked against the page that will really be placed, which may be
             // the prepared one.
@@ -285,12 +284,12 @@ public static class ExportService
         // area so the two do not overlap.
         XRect? knockout = null;
         // Points per artwork pixel, used to map the vector clip and transform into page points.
-        double sx0 = aw / doc.Working.Width, sy0 = ah / doc.Working.Height;
+        double scaleX = aw / doc.Working.Width, scaleY = ah / doc.Working.Height;
         // A clip with zero width or height gives no knockout.
         if (vectorForPage is not null && vectorForPage.ClipW > 0 && vectorForPage.ClipH > 0)
         {
-            knockout = new XRect(ax + vectorForPage.ClipX * sx0, ay + vectorForPage.ClipY * sy0,
-                vectorForPage.ClipW * sx0, vectorForPage.ClipH * sy0);
+            knockout = new XRect(ax + vectorForPage.ClipX * scaleX, ay + vectorForPage.ClipY * scaleY,
+                vectorForPage.ClipW * scaleX, vectorForPage.ClipH * scaleY);
         }
 
         if (raster.Cmyk)
@@ -324,7 +323,7 @@ public static class ExportService
                 {
                     // If PDFsharp cannot place the page as a form, the page is still
                     // delivered (as a picture of it) instead of failing the job.
-                    DrawVector(g, vectorForPage, ax, ay, sx0, sy0);
+                    DrawVector(g, vectorForPage, ax, ay, scaleX, scaleY);
                     result.UsedVector = true;
                     result.Notes.Add("PDF artwork kept as live vector (text, shapes and spot colours unchanged).");
                 }
@@ -373,14 +372,14 @@ public static class ExportService
             if (o.Proof || o.TrialWatermark)
             {
                 // A standard file is CMYK, so the marks are drawn in a CMYK tint for it.
-                DrawWatermark(g, page, o.TrialWatermark ? "TRIAL – NOT FOR PRODUCTION" : "PROOF", opaqueCmyk: mono);
+                DrawWatermark(g, page, o.TrialWatermark ? "TRIAL – NOT FOR PRODUCTION" : "PROOF", opaqueCmyk: isStandard);
             }
             if (o.Proof)
             {
                 var small = new XFont("Arial", 8);
                 // The stamp uses local time.
                 string stamp = $"MIMEZA ArtworkFix Pro — client proof — {preset.Name} {preset.SizeLabel} — bleed {preset.BleedMm:0.##} mm — {DateTime.Now:yyyy-MM-dd HH:mm}";
-                DrawOutlinedText(g, stamp, 8, XBrushes.Gray, new XPoint(originX, page.Height.Point - 14), XStringFormats.TopLeft);
+                DrawMarkText(g, stamp, 8, XBrushes.Gray, new XPoint(originX, page.Height.Point - 14), XStringFormats.TopLeft);
             }
         }
 
@@ -887,15 +886,15 @@ public static class ExportService
             Array.Copy(xmpBytes, prefix, data, contentStart + prefix + pad, xmpBytes.Length - prefix);
         }
 
-        string s2 = Encoding.Latin1.GetString(data);
+        string patched = Encoding.Latin1.GetString(data);
         // The last trailer is used, which is the one readers use first.
-        int trailerStart = s2.LastIndexOf("trailer", StringComparison.Ordinal);
-        string tail = s2[trailerStart..];
+        int trailerStart = patched.LastIndexOf("trailer", StringComparison.Ordinal);
+        string tail = patched[trailerStart..];
         var rx = new System.Text.RegularExpressions.Regex(@"/ID\s*\[\s*<[0-9A-Fa-f]*>\s*<[0-9A-Fa-f]*>\s*\]");
         // Only the first /ID in the trailer is replaced. The hex strings keep their length for a
         // 16-byte ID.
         tail = rx.Replace(tail, "/ID[<" + id + "><" + id + ">]", 1);
-        File.WriteAllBytes(path, Encoding.Latin1.GetBytes(s2[..trailerStart] + tail));
+        File.WriteAllBytes(path, Encoding.Latin1.GetBytes(patched[..trailerStart] + tail));
     }
 
     // -------------------------------------------- Raster output (shared: PDF + image files)
@@ -957,7 +956,7 @@ public static class ExportService
     // PDFsharp's XImage treats CMYK, Adobe-flagged JPEGs as inverted ink, so the raster is
     // embedded directly with /DeviceCMYK and an explicit /Decode [1 0 1 0 1 0 1 0]
     // for Adobe polarity.
-    private static void AddCmykJpeg(PdfDocument pdf, PdfPage page, string name, byte[] jpg, uint pw, uint ph,
+    private static void AddCmykJpeg(PdfDocument pdf, PdfPage page, string name, byte[] jpg, uint pixelW, uint pixelH,
         double x, double y, double w, double h, XRect? knockout)
     {
         static string F(double v) => v.ToString("0.###", CultureInfo.InvariantCulture);
@@ -966,8 +965,8 @@ public static class ExportService
         img.Elements.SetName("/Type", "/XObject");
         img.Elements.SetName("/Subtype", "/Image");
         // The width and height must match the JPEG's own pixel size for DCTDecode to read it.
-        img.Elements.SetInteger("/Width", (int)pw);
-        img.Elements.SetInteger("/Height", (int)ph);
+        img.Elements.SetInteger("/Width", (int)pixelW);
+        img.Elements.SetInteger("/Height", (int)pixelH);
         img.Elements.SetInteger("/BitsPerComponent", 8);
         img.Elements.SetName("/ColorSpace", "/DeviceCMYK");
         img.Elements.SetName("/Filter", "/DCTDecode");
@@ -992,7 +991,7 @@ public static class ExportService
         // A second call with the same name replaces the first image entry.
         xobjs.Elements["/" + name] = img.Reference;
 
-        double ph2 = page.Height.Point;
+        double pageH = page.Height.Point;
         var content = new StringBuilder("q ");
         if (knockout.HasValue)
         {
@@ -1001,11 +1000,11 @@ public static class ExportService
             var k = knockout.GetValueOrDefault();
             // With even-odd clipping (W*), the page rectangle plus the knockout rectangle keep the
             // image out of the knockout. y is flipped to PDF y-up.
-            content.Append($"0 0 {F(page.Width.Point)} {F(ph2)} re {F(k.X)} {F(ph2 - k.Y - k.Height)} {F(k.Width)} {F(k.Height)} re W* n ");
+            content.Append($"0 0 {F(page.Width.Point)} {F(pageH)} re {F(k.X)} {F(pageH - k.Y - k.Height)} {F(k.Width)} {F(k.Height)} re W* n ");
         }
         // The cm matrix scales the unit image to w×h points at the bottom-left corner (x, page
         // height − y − h).
-        content.Append($"{F(w)} 0 0 {F(h)} {F(x)} {F(ph2 - y - h)} cm /{name} Do Q ");
+        content.Append($"{F(w)} 0 0 {F(h)} {F(x)} {F(pageH - y - h)} cm /{name} Do Q ");
         var c = page.Contents.AppendContent();
         // This content stream is appended after the existing page content.
         c.CreateStream(Encoding.ASCII.GetBytes(content.ToString()));
@@ -1033,7 +1032,7 @@ public static class ExportService
 
     // Text of the marks and stamps. PDFsharp's platform-neutral build leaves a path made by
     // XGraphicsPath.AddString empty, so the text is drawn with the font, which PDFsharp embeds.
-    private static void DrawOutlinedText(XGraphics g, string text, double sizePt, XBrush brush, XPoint at,
+    private static void DrawMarkText(XGraphics g, string text, double sizePt, XBrush brush, XPoint at,
         XStringFormat format, bool bold = false)
         => g.DrawString(text, new XFont("Arial", sizePt, bold ? XFontStyleEx.Bold : XFontStyleEx.Regular), brush, at, format);
 
@@ -1044,16 +1043,16 @@ public static class ExportService
         // long and starts 1.5 mm clear of the bleed edge.
         double left = Pt(marginMm), top = Pt(marginMm);
         double right = Pt(marginMm + preset.BleedBoxWidthMm), bottom = Pt(marginMm + preset.BleedBoxHeightMm);
-        double bleedLeft = Pt(marginMm + preset.BleedMm), bleedTop = Pt(marginMm + preset.BleedMm);
-        double bleedRight = Pt(marginMm + preset.BleedMm + preset.TrimWidthMm), bleedBottom = Pt(marginMm + preset.BleedMm + preset.TrimHeightMm);
+        double trimLeft = Pt(marginMm + preset.BleedMm), trimTop = Pt(marginMm + preset.BleedMm);
+        double trimRight = Pt(marginMm + preset.BleedMm + preset.TrimWidthMm), trimBottom = Pt(marginMm + preset.BleedMm + preset.TrimHeightMm);
         double gap = Pt(CropMarkGapMm), len = Pt(CropMarkLenMm);
-        foreach (double y in new[] { bleedTop, bleedBottom })
+        foreach (double y in new[] { trimTop, trimBottom })
         {
             // With a slug smaller than 5.5 mm, the marks run past the page edge and are cut off.
             g.DrawLine(pen, left - gap - len, y, left - gap, y);
             g.DrawLine(pen, right + gap, y, right + gap + len, y);
         }
-        foreach (double x in new[] { bleedLeft, bleedRight })
+        foreach (double x in new[] { trimLeft, trimRight })
         {
             g.DrawLine(pen, x, top - gap - len, x, top - gap);
             g.DrawLine(pen, x, bottom + gap, x, bottom + gap + len);
@@ -1161,7 +1160,7 @@ public static class ExportService
             text = job.Length > 14 ? job[..14] : job;
         }
         // The job slug is drawn in registration colour.
-        DrawOutlinedText(g, text, 6, new XSolidBrush(Registration), new XPoint(left, top * 0.4), XStringFormats.TopLeft);
+        DrawMarkText(g, text, 6, new XSolidBrush(Registration), new XPoint(left, top * 0.4), XStringFormats.TopLeft);
     }
 
     private static void DrawWatermark(XGraphics g, PdfPage page, string text, bool opaqueCmyk = false)
@@ -1181,7 +1180,7 @@ public static class ExportService
         for (int row = -2; row <= 2; row++)
         {
             // The five rows are spaced four font heights apart around the centre.
-            DrawOutlinedText(g, text, fontSize, brush, new XPoint(0, row * fontSize * 4), XStringFormats.Center, bold: true);
+            DrawMarkText(g, text, fontSize, brush, new XPoint(0, row * fontSize * 4), XStringFormats.Center, bold: true);
         }
         g.Restore(state);
     }
