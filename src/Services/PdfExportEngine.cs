@@ -35,7 +35,7 @@ public sealed class PdfExportOptions
     public bool PdfXFlattenIfNeeded { get; set; }
     /// <summary>Convert the artwork to CMYK before flattening.</summary>
     public bool PrepConvertRgb { get; set; }
-    /// <summary>Keep spot/Separation colours intact when converting.</summary>
+    /// <summary>Convert spot (Separation) colours to CMYK.</summary>
     public bool PrepConvertSpot { get; set; }
     /// <summary>0 = off. Total ink % cap enforced during the CMYK conversion.</summary>
     public double PrepInkLimit { get; set; }
