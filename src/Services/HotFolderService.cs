@@ -147,8 +147,8 @@ public sealed class HotFolderService : IDisposable
             var why = string.Join(" ", rows.Where(r => r.Failed).Select(r => r.Result));
             // The reason goes next to the moved file, e.g. Failed/a-2.pdf.txt. If writing it
             // fails, the error is ignored.
-            var moved0 = Move(file, FailedDir);
-            try { File.WriteAllText(moved0 + ".txt", why); } catch { }
+            var failedPath = Move(file, FailedDir);
+            try { File.WriteAllText(failedPath + ".txt", why); } catch { }
             _log($"FAILED {name}: {why}");
             return;
         }
@@ -182,7 +182,7 @@ public sealed class HotFolderService : IDisposable
             // DefaultIfEmpty guarantees at least one log line per file, even when the batch
             // returned nothing.
             foreach (var r in rows.DefaultIfEmpty(new BatchRow { File = name, Failed = true, Result = "no result" }))
-                sb.Append(string.Join(",", mv(System.DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture)), mv(name), r.Score.ToString(CultureInfo.InvariantCulture), mv(r.Level), mv(r.Issues), mv(r.Result), mv(r.Output))).Append('\n');
+                sb.Append(string.Join(",", CsvField(System.DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture)), CsvField(name), r.Score.ToString(CultureInfo.InvariantCulture), CsvField(r.Level), CsvField(r.Issues), CsvField(r.Result), CsvField(r.Output))).Append('\n');
             // Any error while logging is swallowed, so the log can never stop a file being moved.
             File.AppendAllText(csv, sb.ToString(), new UTF8Encoding(true));
         }
@@ -193,5 +193,5 @@ public sealed class HotFolderService : IDisposable
     /// Wraps the value in quotes and doubles inner quotes. For example, a"b becomes "a""b", so
     /// commas in names stay inside one CSV field.
     /// </summary>
-    internal static string mv(string s) => "\"" + s.Replace("\"", "\"\"") + "\"";
+    internal static string CsvField(string s) => "\"" + s.Replace("\"", "\"\"") + "\"";
 }
