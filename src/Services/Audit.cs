@@ -24,7 +24,7 @@ public static class Audit
         Directory.CreateDirectory(outDir);
 
         var presets = PresetService.BuiltIn();
-        var pids = new[] { "flyer-letter", "business-card" };
+        var presetIds = new[] { "flyer-letter", "business-card" };
         // AFP_AUDIT_FILTER=a|b — only items whose name contains one of the parts.
         var onlyEnv = Environment.GetEnvironmentVariable("AFP_AUDIT_FILTER");
         // Unset or blank means no filter. Empty parts are dropped, so "a||b" behaves like "a|b".
@@ -93,67 +93,66 @@ public static class Audit
 
             // Both presets run on the same doc. The "undo all" step at the end of each pass resets
             // it, so the second preset starts from the original.
-            foreach (var pid in pids)
+            foreach (var pid in presetIds)
             {
                 var preset = presets.First(p => p.Id == pid);
-                string tag = pid;
 
-                Step($"{tag}: preflight", () =>
+                Step($"{pid}: preflight", () =>
                 {
                     var r = PreflightService.Analyze(doc!, preset);
-                    log.AppendLine($"INFO  {name} | {tag} score {r.Score} {r.LevelLabel}: {string.Join(" / ", r.Issues.Select(i => i.Title))}");
+                    log.AppendLine($"INFO  {name} | {pid} score {r.Score} {r.LevelLabel}: {string.Join(" / ", r.Issues.Select(i => i.Title))}");
                 });
                 // The smart fix changes doc in place. Sizes and vector state logged next are
                 // post-fix, and every export below uses the fixed artwork.
-                Step($"{tag}: smart fix", () => doc!.SmartFix(preset, BleedMode.Mirror));
+                Step($"{pid}: smart fix", () => doc!.SmartFix(preset, BleedMode.Mirror));
                 // doc is not null here, since a failed load already continued the loop.
-                log.AppendLine($"INFO  {name} | {tag} after fix: {doc.PixelWidth}x{doc.PixelHeight}px {doc.ColorMode} vector={doc.Vector is not null}");
-                Step($"{tag}: preflight after fix", () =>
+                log.AppendLine($"INFO  {name} | {pid} after fix: {doc.PixelWidth}x{doc.PixelHeight}px {doc.ColorMode} vector={doc.Vector is not null}");
+                Step($"{pid}: preflight after fix", () =>
                 {
                     var r = PreflightService.Analyze(doc!, preset);
-                    log.AppendLine($"INFO  {name} | {tag} after fix score {r.Score} {r.LevelLabel}");
+                    log.AppendLine($"INFO  {name} | {pid} after fix score {r.Score} {r.LevelLabel}");
                 });
 
                 // The stem includes the preset id, so the two preset passes never overwrite each
                 // other's outputs.
                 var stem = Path.Combine(outDir, Path.GetFileNameWithoutExtension(file) + "-" + pid);
-                Step($"{tag}: export print-ready pdf (+marks)", () =>
+                Step($"{pid}: export print-ready pdf (+marks)", () =>
                 {
                     var res = ExportService.ExportPdf(doc!, preset, stem + ".pdf",
                         new PdfExportOptions { CropMarks = true, RegistrationMarks = true, ColorBars = true, PageInfo = true });
-                    log.AppendLine($"INFO  {name} | {tag} pdf: vector={res.UsedVector} colour={res.ColorUsed} {string.Join(" ", res.Notes)}");
+                    log.AppendLine($"INFO  {name} | {pid} pdf: vector={res.UsedVector} colour={res.ColorUsed} {string.Join(" ", res.Notes)}");
                 });
 
                 // Same page without marks, forced to a picture.
                 if (doc.Vector is not null)
-                    Step($"{tag}: export pdf as picture (no vector)", () =>
+                    Step($"{pid}: export pdf as picture (no vector)", () =>
                         ExportService.ExportPdf(doc!, preset, stem + "-raster.pdf", new PdfExportOptions
                         { CropMarks = false, PreserveVector = false }));
 
                 // CMYK target with trapping and a cut line.
-                Step($"{tag}: export pdf CMYK (SWOP)", () =>
+                Step($"{pid}: export pdf CMYK (SWOP)", () =>
                     ExportService.ExportPdf(doc!, preset, stem + "-cmyk.pdf",
                         new PdfExportOptions { CropMarks = false, Color = OutputColor.CmykSwop, PrepTrap = true, Cut = new CutOptions() }));
 
                 // Clean page without marks.
-                Step($"{tag}: export pdf no marks", () =>
+                Step($"{pid}: export pdf no marks", () =>
                     ExportService.ExportPdf(doc!, preset, stem + "-clean.pdf",
                         new PdfExportOptions { CropMarks = false }));
 
                 // PDF/X: check the result, and say so when mandatory processing touched the page.
                 foreach (var (std, label) in new[] { (PdfStandard.X4, "x4"), (PdfStandard.X1a, "x1a") })
                 {
-                    Step($"{tag}: export {PdfXChecker.Name(std)} (marks, flatten if needed)", () =>
+                    Step($"{pid}: export {PdfXChecker.Name(std)} (marks, flatten if needed)", () =>
                     {
                         var r = ExportService.ExportPdf(doc!, preset, stem + "-" + label + ".pdf",
                             new PdfExportOptions { CropMarks = true, RegistrationMarks = true, ColorBars = true,
                                 PageInfo = true, Standard = std, PdfXFlattenIfNeeded = true });
-                        log.AppendLine($"INFO  {name} | {tag} {label}: vector={r.UsedVector} colour={r.ColorUsed} {string.Join(" ", r.Notes)}");
+                        log.AppendLine($"INFO  {name} | {pid} {label}: vector={r.UsedVector} colour={r.ColorUsed} {string.Join(" ", r.Notes)}");
                     });
                     // The strict run is only tried when vector data exists. PdfXException is an
                     // accepted outcome; any other exception still fails the step.
                     if (doc.Vector is not null)
-                        Step($"{tag}: strict {PdfXChecker.Name(std)} with vector (must refuse or pass)", () =>
+                        Step($"{pid}: strict {PdfXChecker.Name(std)} with vector (must refuse or pass)", () =>
                         {
                             try
                             {
@@ -161,26 +160,26 @@ public static class Audit
                                 // or we must get a clear refusal.
                                 ExportService.ExportPdf(doc!, preset, stem + "-" + label + "-strict.pdf",
                                     new PdfExportOptions { CropMarks = false, Standard = std });
-                                log.AppendLine($"INFO  {name} | {tag} strict {label}: ACCEPTED as live vector");
+                                log.AppendLine($"INFO  {name} | {pid} strict {label}: ACCEPTED as live vector");
                             }
                             catch (PdfXException ex)
                             {
-                                log.AppendLine($"INFO  {name} | {tag} strict {label}: refused: {ex.Message}");
+                                log.AppendLine($"INFO  {name} | {pid} strict {label}: refused: {ex.Message}");
                             }
                         });
                 }
-                Step($"{tag}: export proof pdf", () =>
+                Step($"{pid}: export proof pdf", () =>
                     ExportService.ExportPdf(doc!, preset, stem + "-proof.pdf", cropMarks: false, proof: true, trialWatermark: false));
-                Step($"{tag}: export jpg", () => ExportService.ExportRaster(doc!, stem + ".jpg", "jpg", trialWatermark: false));
-                Step($"{tag}: export tiff", () => ExportService.ExportRaster(doc!, stem + ".tif", "tiff", trialWatermark: false));
-                Step($"{tag}: export png", () => ExportService.ExportRaster(doc!, stem + ".png", "png", trialWatermark: false));
+                Step($"{pid}: export jpg", () => ExportService.ExportRaster(doc!, stem + ".jpg", "jpg", trialWatermark: false));
+                Step($"{pid}: export tiff", () => ExportService.ExportRaster(doc!, stem + ".tif", "tiff", trialWatermark: false));
+                Step($"{pid}: export png", () => ExportService.ExportRaster(doc!, stem + ".png", "png", trialWatermark: false));
 
                 // Alignment edits on vector artwork.
                 if (doc.Vector is not null)
                 {
                     void Alignment(string label, Action edit)
                     {
-                        Step($"{tag}: vector alignment: " + label, () =>
+                        Step($"{pid}: vector alignment: " + label, () =>
                         {
                             // Each alignment starts from the original artwork, so one edit's
                             // result never feeds the next.
@@ -190,7 +189,7 @@ public static class Audit
                             // forced to pictures (the fallback path) — both must come out right.
                             ExportService.ExportPdf(doc!, preset, stem + "-al-" + label + "-vec.pdf", new PdfExportOptions { CropMarks = false });
                             ExportService.ExportPdf(doc!, preset, stem + "-al-" + label + "-pic.pdf", new PdfExportOptions { CropMarks = false, PreserveVector = false });
-                            log.AppendLine($"INFO  {name} | {tag} {label}: {doc!.PixelWidth}x{doc.PixelHeight}px vector={doc.Vector is not null}");
+                            log.AppendLine($"INFO  {name} | {pid} {label}: {doc!.PixelWidth}x{doc.PixelHeight}px vector={doc.Vector is not null}");
                         });
                     }
                     Alignment("bestfit", () => doc!.BestFit(preset, BleedMode.Mirror));
@@ -203,7 +202,7 @@ public static class Audit
                     Alignment("trim-resize", () => { doc!.TrimBorders(); doc.ResizeTo(doc.PixelWidth / 2, doc.PixelHeight / 2, keepAspect: true); doc.SmartFix(preset, BleedMode.Mirror); });
                 }
 
-                Step($"{tag}: undo all", () => doc!.ResetToOriginal());
+                Step($"{pid}: undo all", () => doc!.ResetToOriginal());
             }
             // Disposed only on normal flow. An exception thrown outside Step would skip this.
             doc.Dispose();
