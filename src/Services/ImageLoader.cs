@@ -59,7 +59,7 @@ public static class ImageLoader
                 throw new InvalidDataException("This file is too large to open on this computer (it ran out of memory). " +
                     "Try a smaller version of the artwork.", ex);
             var needsGs = (ext == ".eps" || ext == ".ps") && !Ghostscript.IsAvailable
-                ? " Install Ghostscript (free, from ghostscript.com, the 64-bit AGPL release), restart ArtworkFix Pro and open the file again, or save the artwork as PDF or TIFF from your design program." : "";
+                ? " " + Ghostscript.MissingMessage : "";
             throw new InvalidDataException(
                 $"This file could not be read as artwork ({ext}). It may be damaged, password-protected or not a real image. " +
                 "Ask the customer to send it again." + needsGs, ex);
@@ -138,8 +138,7 @@ public static class ImageLoader
                 if (!Ghostscript.TryConfigure())
                     throw new System.NotSupportedException(
                         "EPS files need Ghostscript, a free program that is not installed on this computer. " +
-                        "Install Ghostscript (free, from ghostscript.com, the 64-bit AGPL release), restart ArtworkFix Pro and open the file again, " +
-                        "or save the artwork as PDF or TIFF from your design program.");
+                        Ghostscript.MissingMessage);
                 var epsPdf = VectorConverter.EpsToPdf(path, out var epsNote);
                 if (epsPdf != null)
                 {
@@ -178,11 +177,11 @@ public static class ImageLoader
                 break;
             default:
                 var warnings = new List<string>();
-                var msg = new MagickImage();
-                msg.Warning += (_, e) => warnings.Add(e.Message);
-                msg.Read(path);
-                result.Image = msg;
-                result.FormatLabel = msg.Format.ToString().ToUpperInvariant();
+                var image = new MagickImage();
+                image.Warning += (_, e) => warnings.Add(e.Message);
+                image.Read(path);
+                result.Image = image;
+                result.FormatLabel = image.Format.ToString().ToUpperInvariant();
                 if (warnings.Count > 0)
                     result.Notes.Add("Damaged file: this image reported problems while loading (" +
                         warnings[0].Split('`')[0].Split('@')[0].Trim() +
@@ -261,7 +260,7 @@ public static class ImageLoader
                     // example, media 0,0,612,792 with crop 18,18,594,774 gives a 576x756 render
                     // and offsets 18, 18.
                     double offsetX = cx1 - media.X1, offsetY = media.Y2 - cy2;
-                    (double X, double Y, double W, double H)? bx(PdfRectangle r)
+                    (double X, double Y, double W, double H)? RenderBox(PdfRectangle r)
                     {
                         // A box under 1 pt, or one that does not overlap the rendered area by at
                         // least 1 pt, is reported as absent rather than as a sliver.
@@ -277,8 +276,8 @@ public static class ImageLoader
                     {
                         RenderWpt = renderW,
                         RenderHpt = renderH,
-                        Trim = bx(pdfPage.TrimBox),
-                        Bleed = bx(pdfPage.BleedBox)
+                        Trim = RenderBox(pdfPage.TrimBox),
+                        Bleed = RenderBox(pdfPage.BleedBox)
                     };
 
                     // Keep the page's own vector content so export can draw it as vector instead of a picture.
