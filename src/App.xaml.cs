@@ -205,7 +205,7 @@ public partial class App : Application
                 int ppi = Math.Max(1, (int)Math.Round(doc.PixelWidth / wIn));
                 // Bleed is 0.125 in on each side, which is 3.175 mm. The last argument is true
                 // only when the longer side exceeds 20 in.
-                var preset = PresetService.Custom(wIn * 25.4, hIn * 25.4, 0.125 * 25.4, 0.125 * 25.4, ppi, Math.Max(wIn, hIn) > 20);
+                var preset = PresetService.Custom(wIn * 25.4, hIn * 25.4, PresetService.StdBleedMm, PresetService.StdSafeMm, ppi, Math.Max(wIn, hIn) > 20);
                 string detail = $"loaded {doc.PixelWidth}x{doc.PixelHeight}px alpha={doc.HasTransparency}";
                 if (e.Args.Contains("--smartfix")) doc.SmartFix(preset, BleedMode.Mirror);
                 else doc.BestFit(preset, BleedMode.Mirror);

@@ -514,7 +514,7 @@ public partial class MainWindow : Window
         double shortMm = Math.Min(wMm, hMm);
         // Bleed and safe margin are 3.175 mm (1/8 in), capped at a quarter of the short side.
         // Example: for a 10 mm short side both become 2.5 mm.
-        double bleed = Math.Min(3.175, shortMm * 0.25), safe = Math.Min(3.175, shortMm * 0.25);
+        double bleed = Math.Min(PresetService.StdBleedMm, shortMm * 0.25), safe = Math.Min(PresetService.StdSafeMm, shortMm * 0.25);
         // Over 500 mm on the long side counts as large format and gets 150 DPI instead of 300.
         bool large = Math.Max(wMm, hMm) > 500;
         _preset = PresetService.Custom(wMm, hMm, bleed, safe, large ? 150 : 300, large);

@@ -65,7 +65,7 @@ namespace ArtworkFixPro.Services
 
         private static List<(string Name, Func<(bool Ok, string Figure)> Check)> Checks(string dir)
         {
-            var preset = PresetService.Custom(TrimW, TrimH, 3.175, 3.175, 300, false);
+            var preset = PresetService.Custom(TrimW, TrimH, PresetService.StdBleedMm, PresetService.StdSafeMm, 300, false);
             string redBlue = Picture(dir, "red-blue.png", 600, 400, (x, _) => x < 300 ? ((byte)255, (byte)0, (byte)0, (byte)255) : ((byte)0, (byte)0, (byte)255, (byte)255));
             string Export(string name, PdfExportOptions o, Action<ArtworkDocument>? edit = null)
             {
@@ -76,7 +76,7 @@ namespace ArtworkFixPro.Services
                 return path;
             }
             // Left edge of the trim on a page with an 8 mm slug for crop marks, in 72 DPI pixels.
-            double trimLeft = Px72(8 + 3.175), trimMid = Px72(8 + 3.175 + TrimW / 2), trimRight = Px72(8 + 3.175 + TrimW);
+            double trimLeft = Px72(8 + PresetService.StdBleedMm), trimMid = Px72(8 + PresetService.StdBleedMm + TrimW / 2), trimRight = Px72(8 + PresetService.StdBleedMm + TrimW);
             var pxPerMm = 300 / 25.4;
 
             return new()
@@ -118,7 +118,7 @@ namespace ArtworkFixPro.Services
                 {
                     string print = Export("marks.pdf", new PdfExportOptions { CropMarks = true, ColorBars = true });
                     string proof = Export("proof.pdf", new PdfExportOptions { Proof = true, CropMarks = false });
-                    int row = (int)Math.Round(Px72(14 + 3.175));
+                    int row = (int)Math.Round(Px72(14 + PresetService.StdBleedMm));
                     var (marks, sumX) = DarkPixelsInRows(print, row - 1, row);
                     var yellow = MarkInkBox(print, IsYellow);
                     double bottomSlug = Px72(14 + preset.BleedBoxHeightMm);
@@ -130,8 +130,8 @@ namespace ArtworkFixPro.Services
                 ("Rendered pixel of the artwork", () =>
                 {
                     string pdf = Export("pixel.pdf", new PdfExportOptions { CropMarks = false });
-                    double mm = 3.175 + TrimW / 4;
-                    var (r, g, b) = RenderedPixel(pdf, (int)(mm * pxPerMm), (int)((3.175 + TrimH / 2) * pxPerMm));
+                    double mm = PresetService.StdBleedMm + TrimW / 4;
+                    var (r, g, b) = RenderedPixel(pdf, (int)(mm * pxPerMm), (int)((PresetService.StdBleedMm + TrimH / 2) * pxPerMm));
                     return (IsRed((byte)r, (byte)g, (byte)b), $"({r}, {g}, {b}) at the middle of the red half");
                 }),
                 ("Exported file carries its boxes and cut line", () =>
