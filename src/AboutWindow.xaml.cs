@@ -124,8 +124,7 @@ public partial class AboutWindow : Window
         UpdateMsg.Text = "Checking…";
         try
         {
-            var info = await UpdateService.CheckAsync(UpdateService.Base, App.Version,
-                "MFkwEwYHKoZIzj0CAQYIKoZIzj0DAQcDQgAEowSfqwuO5QrqNvvw3w/N3bUThrvR3k6J8Tj4sMSq985n8ggal+pKmjfgDvxateoBY5ojN+X3QkGcLXTxms1Wsg==");
+            var info = await UpdateService.CheckAsync(UpdateService.Base, App.Version, UpdateService.PublicKeySpki);
             UpdateMsg.Text = info.Available
                 ? "Update " + info.Latest + " is available. Use the button at the bottom of the main window."
                 : "You are up to date.";

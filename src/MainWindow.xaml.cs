@@ -1964,7 +1964,7 @@ public partial class MainWindow : Window
         UpdateInfo? found = null;
         string? err = null;
         // Only a public verification key. It can check update information, not sign it.
-        try { found = await UpdateService.CheckAsync(UpdateService.Base, App.Version, "MFkwEwYHKoZIzj0CAQYIKoZIzj0DAQcDQgAEowSfqwuO5QrqNvvw3w/N3bUThrvR3k6J8Tj4sMSq985n8ggal+pKmjfgDvxateoBY5ojN+X3QkGcLXTxms1Wsg=="); }
+        try { found = await UpdateService.CheckAsync(UpdateService.Base, App.Version, UpdateService.PublicKeySpki); }
         catch (Exception ex) { err = ex.Message; }
 
         // Updater not reachable: fall back to the small version check, and stay silent about it when nobody asked.
