@@ -464,12 +464,12 @@ public class ArtworkDocument : IDisposable
         void Place(IMagickImage<byte> part, int x, int y) { canvas.Composite(part, x, y, CompositeOperator.Copy); part.Dispose(); }
         IMagickImage<byte> Band(int x, int y, uint bw, uint bh, bool flop, bool flip)
         {
-            var smallT = Working.Clone();
-            smallT.Crop(new MagickGeometry(x, y, bw, bh));
-            smallT.ResetPage();
-            if (flop) smallT.Flop();
-            if (flip) smallT.Flip();
-            return smallT;
+            var band = Working.Clone();
+            band.Crop(new MagickGeometry(x, y, bw, bh));
+            band.ResetPage();
+            if (flop) band.Flop();
+            if (flip) band.Flip();
+            return band;
         }
         //                 left edge      right edge
         Place(Band(0, 0, bX, h, true, false), (int)(b - bX), (int)b);
@@ -544,13 +544,13 @@ public class ArtworkDocument : IDisposable
 
         // PDF boxes are in points at 72 per inch. At 300 DPI one point is 4.17 px.
         double scale = Dpi / 72;
-        var (tL, tB, tW, tH) = boxes.Trim!.Value;
+        var (tX, tY, tW, tH) = boxes.Trim!.Value;
         double trimWmm = tW / 72 * 25.4, trimHmm = tH / 72 * 25.4;
         // The sizes must agree within 2% on both sides. For example, a 210 mm trim matches presets
         // from about 205.8 mm to 214.3 mm.
-        bool matches(double wmm, double hmm) => RelDiff(trimWmm, wmm) < 0.02 && RelDiff(trimHmm, hmm) < 0.02;
-        bool normal = matches(preset.TrimWidthMm, preset.TrimHeightMm);
-        bool rotated = !normal && matches(preset.TrimHeightMm, preset.TrimWidthMm);
+        bool Matches(double wmm, double hmm) => RelDiff(trimWmm, wmm) < 0.02 && RelDiff(trimHmm, hmm) < 0.02;
+        bool normal = Matches(preset.TrimWidthMm, preset.TrimHeightMm);
+        bool rotated = !normal && Matches(preset.TrimHeightMm, preset.TrimWidthMm);
         if (!normal && !rotated) return false; // not the right size for this product: let the frame-guessing path handle it.
 
         // Bleed the file's BleedBox leaves around the TrimBox; it is used only when it covers the preset's bleed.
@@ -559,8 +559,8 @@ public class ArtworkDocument : IDisposable
         {
             // The usable bleed is the smallest of the four BleedBox margins around the TrimBox,
             // clamped at zero, in mm.
-            pdfBleedMm = Math.Max(0, Math.Min(Math.Min(tL - bl.X, tB - bl.Y),
-                                              Math.Min((bl.X + bl.W) - (tL + tW), (bl.Y + bl.H) - (tB + tH)))) / 72 * 25.4;
+            pdfBleedMm = Math.Max(0, Math.Min(Math.Min(tX - bl.X, tY - bl.Y),
+                                              Math.Min((bl.X + bl.W) - (tX + tW), (bl.Y + bl.H) - (tY + tH)))) / 72 * 25.4;
         }
         // A 5% shortfall plus 0.01 mm is allowed. For a 3 mm preset, a PDF bleed of 2.84 mm or
         // more is accepted.
@@ -570,7 +570,7 @@ public class ArtworkDocument : IDisposable
             ? $": used the PDF's own TrimBox and its {pdfBleedMm:0.##} mm bleed" : ": used the PDF's own TrimBox"));
 
         double ex = useBleed ? preset.BleedMm / 25.4 * 72 : 0;
-        double px = (tL - ex) * scale, py = (tB - ex) * scale;
+        double px = (tX - ex) * scale, py = (tY - ex) * scale;
         double pw = (tW + 2 * ex) * scale, ph = (tH + 2 * ex) * scale;
         int x0 = (int)Math.Max(0, Math.Round(px)), y0 = (int)Math.Max(0, Math.Round(py));
         // The crop is clipped to the image so that a box reaching past the rendered page cannot
@@ -669,7 +669,7 @@ public class ArtworkDocument : IDisposable
 
         int dpi = preset.RecommendedDpi;
         // Without ink at the edge the canvas is the trim size (no bleed); otherwise it is the bleed box.
-        uint fgW = (uint)ProductPreset.MmToPx(noEdgeInk ? preset.TrimWidthMm : preset.BleedBoxWidthMm, dpi), fgH = (uint)ProductPreset.MmToPx(noEdgeInk ? preset.TrimHeightMm : preset.BleedBoxHeightMm, dpi);
+        uint canvasW = (uint)ProductPreset.MmToPx(noEdgeInk ? preset.TrimWidthMm : preset.BleedBoxWidthMm, dpi), canvasH = (uint)ProductPreset.MmToPx(noEdgeInk ? preset.TrimHeightMm : preset.BleedBoxHeightMm, dpi);
         // The safe area is reduced by 2 px and kept at 8 px or more, so rounding cannot push
         // content onto the safe line.
         uint safeW = (uint)Math.Max(8, ProductPreset.MmToPx(preset.SafeBoxWidthMm, dpi) - 2), safeH = (uint)Math.Max(8, ProductPreset.MmToPx(preset.SafeBoxHeightMm, dpi) - 2);
@@ -701,16 +701,16 @@ public class ArtworkDocument : IDisposable
         // or else a blurred, slightly dimmed stretch of the content.
         MagickImage? solidEdges = null;
         MagickImage canvas;
-        if (noEdgeInk) canvas = NewCanvas(MagickColors.White, fgW, fgH, working);
-        else if (HasFlatEdges(working)) canvas = NewCanvas(EdgeAverageColor(working), fgW, fgH, working);
-        else if ((solidEdges = BuildSolidEdgeCanvas(working, fgW, fgH)) != null) canvas = solidEdges;
+        if (noEdgeInk) canvas = NewCanvas(MagickColors.White, canvasW, canvasH, working);
+        else if (HasFlatEdges(working)) canvas = NewCanvas(EdgeAverageColor(working), canvasW, canvasH, working);
+        else if ((solidEdges = BuildSolidEdgeCanvas(working, canvasW, canvasH)) != null) canvas = solidEdges;
         else
         {
             canvas = (MagickImage)working.Clone();
-            canvas.Resize(new MagickGeometry(fgW, fgH) { FillArea = true });
-            canvas.Crop(fgW, fgH, Gravity.Center);
+            canvas.Resize(new MagickGeometry(canvasW, canvasH) { FillArea = true });
+            canvas.Crop(canvasW, canvasH, Gravity.Center);
             canvas.ResetPage();
-            BlurFast(canvas, Math.Max(6, fgW / 120.0));
+            BlurFast(canvas, Math.Max(6, canvasW / 120.0));
             canvas.BrightnessContrast(new Percentage(-4), new Percentage(-6));
         }
         // Make the background opaque when the content does not actually use transparency.
@@ -720,7 +720,7 @@ public class ArtworkDocument : IDisposable
         canvas.Composite(working, Gravity.Center, CompositeOperator.Copy);
         // The vector shift uses the same floor that Composite with Gravity.Center applies to the
         // pixels.
-        origVector?.Translate(Math.Floor(((double)fgW - working.Width) / 2.0), Math.Floor(((double)fgH - working.Height) / 2.0));
+        origVector?.Translate(Math.Floor(((double)canvasW - working.Width) / 2.0), Math.Floor(((double)canvasH - working.Height) / 2.0));
         working.Dispose();
         if (dumpStages) canvas.Write(Path.Combine(dumpDir, "4-final-composite.png"));
 
@@ -751,22 +751,22 @@ public class ArtworkDocument : IDisposable
     /// </summary>
     public void TrimBorders()
     {
-        var tmp = (MagickImage)Working.Clone();
-        tmp.ColorFuzz = new Percentage(4);
-        tmp.Trim();
-        long offX = tmp.Page.X, offY = tmp.Page.Y;
-        tmp.ResetPage();
+        var trimmed = (MagickImage)Working.Clone();
+        trimmed.ColorFuzz = new Percentage(4);
+        trimmed.Trim();
+        long offX = trimmed.Page.X, offY = trimmed.Page.Y;
+        trimmed.ResetPage();
         // Nothing is recorded when the trim leaves less than 8 px or removes nothing, so no empty
         // undo step is created.
-        if (tmp.Width < 8 || tmp.Height < 8 || (tmp.Width == Working.Width && tmp.Height == Working.Height))
+        if (trimmed.Width < 8 || trimmed.Height < 8 || (trimmed.Width == Working.Width && trimmed.Height == Working.Height))
         {
-            tmp.Dispose();
+            trimmed.Dispose();
             return;
         }
-        Snapshot($"Trimmed borders ({Working.Width}×{Working.Height} → {tmp.Width}×{tmp.Height})");
-        Vector?.CropTo(Math.Max(0, offX), Math.Max(0, offY), tmp.Width, tmp.Height);
+        Snapshot($"Trimmed borders ({Working.Width}×{Working.Height} → {trimmed.Width}×{trimmed.Height})");
+        Vector?.CropTo(Math.Max(0, offX), Math.Max(0, offY), trimmed.Width, trimmed.Height);
         var old = Working;
-        Working = tmp;
+        Working = trimmed;
         old.Dispose();
     }
 
@@ -825,11 +825,11 @@ public class ArtworkDocument : IDisposable
     {
         int dpi = preset.RecommendedDpi;
         uint trimW = (uint)ProductPreset.MmToPx(preset.TrimWidthMm, dpi);
-        int tRaw = ProductPreset.MmToPx(preset.TrimHeightMm, dpi);
+        int trimH = ProductPreset.MmToPx(preset.TrimHeightMm, dpi);
         // Bleed is kept only when the artwork already spans the bleed box. Otherwise the canvas is
         // the trim size.
         uint bleedPx = (uint)(fit == PreflightService.ArtFit.Bleed ? ProductPreset.MmToPx(preset.BleedMm, dpi) : 0);
-        uint canvasW = trimW + 2 * bleedPx, canvasH = (uint)tRaw + 2 * bleedPx;
+        uint canvasW = trimW + 2 * bleedPx, canvasH = (uint)trimH + 2 * bleedPx;
         // Content must stay this far from each canvas edge: the bleed, then the safe margin, then
         // 1 px.
         double inset = bleedPx + ProductPreset.MmToPx(preset.SafeMarginMm, dpi) + 1;
@@ -893,24 +893,24 @@ public class ArtworkDocument : IDisposable
             // would be misleading.
             if (AlphaIsUsed(content)) return null;
 
-            using var keys = (MagickImage)content.Clone();
-            double scale = Math.Min(1.0, 320.0 / Math.Max(keys.Width, keys.Height));
+            using var sample = (MagickImage)content.Clone();
+            double scale = Math.Min(1.0, 320.0 / Math.Max(sample.Width, sample.Height));
             // Strips are measured on a copy scaled with a point filter to at most 320 px, which
             // keeps DominantColor's pairwise scan cheap without blending colours.
-            if (scale < 1) { keys.FilterType = FilterType.Point; keys.Resize(new MagickGeometry((uint)Math.Max(8, Math.Round(keys.Width * scale)), (uint)Math.Max(8, Math.Round(keys.Height * scale))) { IgnoreAspectRatio = true }); }
-            uint band = Math.Max(2, Math.Min(keys.Width, keys.Height) / 40);
+            if (scale < 1) { sample.FilterType = FilterType.Point; sample.Resize(new MagickGeometry((uint)Math.Max(8, Math.Round(sample.Width * scale)), (uint)Math.Max(8, Math.Round(sample.Height * scale))) { IgnoreAspectRatio = true }); }
+            uint band = Math.Max(2, Math.Min(sample.Width, sample.Height) / 40);
             var regions = new[]
             {
-                new MagickGeometry(0, 0, keys.Width, band),
-                new MagickGeometry(0, (int)(keys.Height - band), keys.Width, band),
-                new MagickGeometry(0, 0, band, keys.Height),
-                new MagickGeometry((int)(keys.Width - band), 0, band, keys.Height),
+                new MagickGeometry(0, 0, sample.Width, band),
+                new MagickGeometry(0, (int)(sample.Height - band), sample.Width, band),
+                new MagickGeometry(0, 0, band, sample.Height),
+                new MagickGeometry((int)(sample.Width - band), 0, band, sample.Height),
             };
             var colors = new IMagickColor<byte>[4];
             var values = new double[4][];
             for (int i = 0; i < 4; i++)
             {
-                using var strip = (MagickImage)keys.Clone();
+                using var strip = (MagickImage)sample.Clone();
                 strip.Crop(regions[i]);
                 strip.ResetPage();
                 // Each edge needs one colour covering at least 60% of its sampled pixels, or the
@@ -919,7 +919,7 @@ public class ArtworkDocument : IDisposable
                 colors[i] = col!; values[i] = v!;
             }
             double spread = 0;
-            for (int i = 1; i < 4; i++) spread = Math.Max(spread, Dist(values[0], values[i]));
+            for (int i = 1; i < 4; i++) spread = Math.Max(spread, RmsDistance(values[0], values[i]));
             // When all four edge colours are within 0.1 RMS, a single flat canvas is used.
             if (spread <= 0.1) return NewCanvas(colors[0], canvasW, canvasH, content);
             // Trapezoid drawing is skipped for CMYK.
@@ -940,7 +940,7 @@ public class ArtworkDocument : IDisposable
         catch { return null; }
     }
 
-    private static double Dist(double[] a, double[] b)
+    private static double RmsDistance(double[] a, double[] b)
     {
         double s = 0;
         for (int i = 0; i < a.Length; i++) s += (a[i] - b[i]) * (a[i] - b[i]);
