@@ -283,8 +283,8 @@ public static class PreflightService
     public static (double left, double top, double width, double height) PlacementMm(
         ArtworkDocument doc, ProductPreset preset, bool original = false)
     {
-        if (TryPlaceByBoxes(doc, preset, original, out var left0, out var top0, out var width0, out var height0))
-            return (left0, top0, width0, height0);
+        if (TryPlaceByBoxes(doc, preset, original, out var left, out var top, out var width, out var height))
+            return (left, top, width, height);
 
         var (trimFits, hasBleed, _) = Fit(doc, preset, null, original);
         double bwMm = preset.BleedBoxWidthMm, bhMm = preset.BleedBoxHeightMm;
@@ -329,8 +329,8 @@ public static class PreflightService
         double trimWMm = trim.W / 72.0 * 25.4, trimHMm = trim.H / 72.0 * 25.4;
         // A 2% tolerance absorbs rounding in the declared sizes. Only the upright orientation is
         // accepted here.
-        if (PreflightService.RelDiff(trimWMm, preset.TrimWidthMm) >= 0.02 ||
-            PreflightService.RelDiff(trimHMm, preset.TrimHeightMm) >= 0.02) return false;
+        if (RelDiff(trimWMm, preset.TrimWidthMm) >= 0.02 ||
+            RelDiff(trimHMm, preset.TrimHeightMm) >= 0.02) return false;
         var img = original ? doc.Original : doc.Working;
         double dpi = original ? ImageLoader.DpiOf(img) : doc.Dpi;
         // The DPI must be usable before pixels can be turned into millimetres; a DPI of 1 or less
@@ -377,16 +377,16 @@ public static class PreflightService
         // matches closely enough. On a tie, trim wins.
         bool? sizeFit = diffBleed <= tol && diffBleed < diffTrim ? true
             : (diffTrim <= tol && diffTrim <= diffBleed ? false : null);
-        double relTrimRot = RelDiff(imgAspect, trimAspect), relBleedRot = RelDiff(imgAspect, bleedAspect);
-        bool trimRotated, bleedRotated;
-        if (sizeFit == true) { bleedRotated = true; trimRotated = false; }
-        else if (sizeFit == false) { bleedRotated = false; trimRotated = true; }
+        double relTrim = RelDiff(imgAspect, trimAspect), relBleed = RelDiff(imgAspect, bleedAspect);
+        bool trimFits, bleedFits;
+        if (sizeFit == true) { bleedFits = true; trimFits = false; }
+        else if (sizeFit == false) { bleedFits = false; trimFits = true; }
         else
         {
             // Without a size match, the aspect ratio alone decides, within 1.5%. Bleed is
             // preferred when it is the closer match.
-            bleedRotated = relBleedRot < 0.015 && relBleedRot < relTrimRot;
-            trimRotated = !bleedRotated && relTrimRot < 0.015;
+            bleedFits = relBleed < 0.015 && relBleed < relTrim;
+            trimFits = !bleedFits && relTrim < 0.015;
         }
         bool isBoxFit = false;
         var boxes = original || doc.IsPristine ? doc.Boxes : null;
@@ -411,8 +411,8 @@ public static class PreflightService
             // A matching declared trim overrides the size and aspect tests above.
             if (portraitOk || landscapeOk)
             {
-                bleedRotated = bleedClean;
-                trimRotated = !bleedClean;
+                bleedFits = bleedClean;
+                trimFits = !bleedClean;
             }
             else
             {
@@ -421,10 +421,10 @@ public static class PreflightService
                     "Pick the product that matches the file's size, or use Smart Fix to fit it into this one.");
                 // A declared trim of another size means neither fit is claimed, even if the pixel
                 // size matched.
-                bleedRotated = false; trimRotated = false;
+                bleedFits = false; trimFits = false;
             }
         }
-        return (trimRotated, bleedRotated, isBoxFit);
+        return (trimFits, bleedFits, isBoxFit);
     }
 
     /// <summary>
