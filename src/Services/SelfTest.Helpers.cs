@@ -33,22 +33,22 @@ public static partial class SelfTest
     internal static double MeanRgbDiff(string a, string b)
     {
         // Each file is copied into a MemoryStream before rendering; only page 0 is rendered. Both
-        // renders are assumed to have the same size, since pixels of y are read at coordinates
-        // taken from x.
+        // renders are assumed to have the same size, since pixels of imgB are read at coordinates
+        // taken from imgA.
         using (var ra = new MemoryStream(File.ReadAllBytes(a)))
         using (var rb = new MemoryStream(File.ReadAllBytes(b)))
-        using (var x = PDFtoImage.Conversion.ToImage(ra, 0, options: new PDFtoImage.RenderOptions(Dpi: 72)))
-        using (var y = PDFtoImage.Conversion.ToImage(rb, 0, options: new PDFtoImage.RenderOptions(Dpi: 72)))
+        using (var imgA = PDFtoImage.Conversion.ToImage(ra, 0, options: new PDFtoImage.RenderOptions(Dpi: 72)))
+        using (var imgB = PDFtoImage.Conversion.ToImage(rb, 0, options: new PDFtoImage.RenderOptions(Dpi: 72)))
         {
             double sum = 0; int n = 0;
             // Samples every third pixel in both directions to keep the 72 dpi comparison cheap; n
             // counts three channels per sample, so the result is the mean per-channel difference
             // on a 0–255 scale.
-            for (int yy = 0; yy < x.Height; yy += 3)
-                for (int xx = 0; xx < x.Width; xx += 3)
+            for (int y = 0; y < imgA.Height; y += 3)
+                for (int x = 0; x < imgA.Width; x += 3)
                 {
-                    var p = x.GetPixel(xx, yy);
-                    var q = y.GetPixel(xx, yy);
+                    var p = imgA.GetPixel(x, y);
+                    var q = imgB.GetPixel(x, y);
                     sum += Math.Abs(p.Red - q.Red) + Math.Abs(p.Green - q.Green) + Math.Abs(p.Blue - q.Blue);
                     n += 3;
                 }
@@ -61,16 +61,16 @@ public static partial class SelfTest
     {
         using (var ra = new MemoryStream(File.ReadAllBytes(a)))
         using (var rb = new MemoryStream(File.ReadAllBytes(b)))
-        using (var x = PDFtoImage.Conversion.ToImage(ra, 0, options: new PDFtoImage.RenderOptions(Dpi: 144)))
-        using (var y = PDFtoImage.Conversion.ToImage(rb, 0, options: new PDFtoImage.RenderOptions(Dpi: 144)))
+        using (var imgA = PDFtoImage.Conversion.ToImage(ra, 0, options: new PDFtoImage.RenderOptions(Dpi: 144)))
+        using (var imgB = PDFtoImage.Conversion.ToImage(rb, 0, options: new PDFtoImage.RenderOptions(Dpi: 144)))
         {
             double sum = 0; int n = 0;
             // Unlike MeanRgbDiff this visits every pixel at 144 dpi and compares only the red
             // channel, so it is more sensitive to small red-only changes.
-            for (int yy = 0; yy < x.Height; yy++)
-                for (int xx = 0; xx < x.Width; xx++)
+            for (int y = 0; y < imgA.Height; y++)
+                for (int x = 0; x < imgA.Width; x++)
                 {
-                    sum += Math.Abs(x.GetPixel(xx, yy).Red - y.GetPixel(xx, yy).Red);
+                    sum += Math.Abs(imgA.GetPixel(x, y).Red - imgB.GetPixel(x, y).Red);
                     n++;
                 }
             return sum / n;
@@ -198,9 +198,9 @@ public static partial class SelfTest
     {
         // Flattens curves with a 0.4 tolerance before measuring, so the extents are of the
         // polyline, not the exact curve. An empty path returns (double.MaxValue, 0).
-        var a = path.Flatten(0.4);
+        var rings = path.Flatten(0.4);
         double min = double.MaxValue, max = 0;
-        foreach (var ring in a)
+        foreach (var ring in rings)
             foreach (var (x, y) in ring)
             {
                 double d = Math.Sqrt((x - cx) * (x - cx) + (y - cy) * (y - cy));
@@ -278,13 +278,13 @@ public static partial class SelfTest
         using var bmp = PDFtoImage.Conversion.ToImage(ms, page, options: new PDFtoImage.RenderOptions(Dpi: 36));
         // 36 dpi gives about 1.417 pixels per mm. The 15 mm offset is added to both axes before
         // converting, so positions are measured from a point 15 mm in from the page corner.
-        double pt = 36.0 / 25.4;
-        int y = (int)((15 + yMm) * pt);
+        double pxPerMm = 36.0 / 25.4;
+        int y = (int)((15 + yMm) * pxPerMm);
         var row = new List<(byte, byte, byte)>();
         // Samples every 4 mm; for example 0 to 20 mm gives 5 samples.
         for (double mm = fromMm; mm < toMm; mm += 4.0)
         {
-            var c = bmp.GetPixel((int)((15 + mm) * pt), y);
+            var c = bmp.GetPixel((int)((15 + mm) * pxPerMm), y);
             row.Add((c.Red, c.Green, c.Blue));
         }
         return row.ToArray();
