@@ -221,14 +221,14 @@ public static class PrepressScanner
                 case "Q": if (stack.Count > 0) st = stack.Pop(); break;
 
                 case "w":
-                    st.Width = no(operands, operands.Count - 1);
+                    st.Width = OperandNumber(operands, operands.Count - 1);
                     break;
 
                 case "K": case "k":
                     if (operands.Count >= 4)
                     {
                         // Four CMYK components, each 0–1, so 1+1+1+0.5 = 3.5 is reported as 350%.
-                        double ink = no(operands, operands.Count - 4) + no(operands, operands.Count - 3) + no(operands, operands.Count - 2) + no(operands, operands.Count - 1);
+                        double ink = OperandNumber(operands, operands.Count - 4) + OperandNumber(operands, operands.Count - 3) + OperandNumber(operands, operands.Count - 2) + OperandNumber(operands, operands.Count - 1);
                         // The 0.002 margin allows for rounding, so components written as 0.75 each
                         // (exactly 300%) are not flagged.
                         if (!double.IsNaN(ink) && ink > 3.002)      // above 300% total ink
@@ -238,21 +238,21 @@ public static class PrepressScanner
                         }
                     }
                     // White in CMYK means all four components are about 0.
-                    if (tok == "k") st.FillWhite = operands.Count >= 4 && Enumerable.Range(operands.Count - 4, 4).All(i => Math.Abs(no(operands, i)) < 0.001);
-                    else            st.StrokeWhite = operands.Count >= 4 && Enumerable.Range(operands.Count - 4, 4).All(i => Math.Abs(no(operands, i)) < 0.001);
+                    if (tok == "k") st.FillWhite = operands.Count >= 4 && Enumerable.Range(operands.Count - 4, 4).All(i => Math.Abs(OperandNumber(operands, i)) < 0.001);
+                    else            st.StrokeWhite = operands.Count >= 4 && Enumerable.Range(operands.Count - 4, 4).All(i => Math.Abs(OperandNumber(operands, i)) < 0.001);
                     break;
 
                 // In gray, 1 is white, hence the test is for values at or above 0.999.
-                case "g": st.FillWhite = no(operands, operands.Count - 1) >= 0.999; break;
-                case "G": st.StrokeWhite = no(operands, operands.Count - 1) >= 0.999; break;
+                case "g": st.FillWhite = OperandNumber(operands, operands.Count - 1) >= 0.999; break;
+                case "G": st.StrokeWhite = OperandNumber(operands, operands.Count - 1) >= 0.999; break;
 
                 case "rg":
                     rep.RgbOperators++;
-                    st.FillWhite = operands.Count >= 3 && no(operands, operands.Count - 3) >= 0.999 && no(operands, operands.Count - 2) >= 0.999 && no(operands, operands.Count - 1) >= 0.999;
+                    st.FillWhite = operands.Count >= 3 && OperandNumber(operands, operands.Count - 3) >= 0.999 && OperandNumber(operands, operands.Count - 2) >= 0.999 && OperandNumber(operands, operands.Count - 1) >= 0.999;
                     break;
                 case "RG":
                     rep.RgbOperators++;
-                    st.StrokeWhite = operands.Count >= 3 && no(operands, operands.Count - 3) >= 0.999 && no(operands, operands.Count - 2) >= 0.999 && no(operands, operands.Count - 1) >= 0.999;
+                    st.StrokeWhite = operands.Count >= 3 && OperandNumber(operands, operands.Count - 3) >= 0.999 && OperandNumber(operands, operands.Count - 2) >= 0.999 && OperandNumber(operands, operands.Count - 1) >= 0.999;
                     break;
 
                 case "gs":
@@ -261,10 +261,10 @@ public static class PrepressScanner
                     if (operands.Count > 0 && operands[^1].StartsWith('/') && extGState != null
                         && Resolve(extGState.Elements[operands[^1]]) is PdfDictionary gs)
                     {
-                        var op = Flag(gs, "/OP"); var op2 = Flag(gs, "/op");
-                        if (op.HasValue) st.OpStroke = op.Value;
-                        if (op2.HasValue) st.OpFill = op2.Value;
-                        else if (op.HasValue) st.OpFill = op.Value;   // /op defaults to /OP
+                        var strokeOp = Flag(gs, "/OP"); var fillOp = Flag(gs, "/op");
+                        if (strokeOp.HasValue) st.OpStroke = strokeOp.Value;
+                        if (fillOp.HasValue) st.OpFill = fillOp.Value;
+                        else if (strokeOp.HasValue) st.OpFill = strokeOp.Value;   // /op defaults to /OP
                     }
                     break;
 
@@ -324,7 +324,7 @@ public static class PrepressScanner
     /// Reads operand i as an invariant-culture number; returns NaN when it is out of range or not
     /// numeric, so callers must check before comparing.
     /// </summary>
-    internal static double no(List<string> o, int i)
+    internal static double OperandNumber(List<string> o, int i)
     {
         if (i < 0 || i >= o.Count) return double.NaN;
         return double.TryParse(o[i], System.Globalization.NumberStyles.Float,
