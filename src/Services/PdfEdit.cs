@@ -244,11 +244,11 @@ public static class PdfEdit
     /// </summary>
     static void ArialWidths(Codec c)
     {
-        var gtf = Arial();
-        if (gtf is not null)
+        var typeface = Arial();
+        if (typeface is not null)
             foreach (var kv in c.ToUni)
-                if (gtf.CharacterToGlyphMap.TryGetValue(kv.Value, out var gi)
-                    && gtf.AdvanceWidths.TryGetValue(gi, out var aw))
+                if (typeface.CharacterToGlyphMap.TryGetValue(kv.Value, out var gi)
+                    && typeface.AdvanceWidths.TryGetValue(gi, out var aw))
                     c.Widths[kv.Key] = aw * 1000;
     }
     /// <summary>

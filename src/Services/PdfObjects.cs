@@ -196,12 +196,12 @@ public static class PdfObjects
                 // ever widened, never shrunk.
                 if (b is { Length: 4 } && maxX >= minX && (minX < b[0] || minY < b[1] || maxX > b[2] || maxY > b[3]))
                 {
-                    var min1 = Math.Min(b[0], minX); var min2 = Math.Min(b[1], minY);
-                    var max3 = Math.Max(b[2], maxX); var max4 = Math.Max(b[3], maxY);
+                    var boxX0 = Math.Min(b[0], minX); var boxY0 = Math.Min(b[1], minY);
+                    var boxX1 = Math.Max(b[2], maxX); var boxY1 = Math.Max(b[3], maxY);
                     level.Owner.Elements["/BBox"] =
                         new PdfSharp.Pdf.PdfArray(doc, new PdfSharp.Pdf.PdfItem[]
-                        { new PdfSharp.Pdf.PdfReal(min1), new PdfSharp.Pdf.PdfReal(min2),
-                          new PdfSharp.Pdf.PdfReal(max3), new PdfSharp.Pdf.PdfReal(max4) });
+                        { new PdfSharp.Pdf.PdfReal(boxX0), new PdfSharp.Pdf.PdfReal(boxY0),
+                          new PdfSharp.Pdf.PdfReal(boxX1), new PdfSharp.Pdf.PdfReal(boxY1) });
                 }
             }
         }
@@ -277,10 +277,10 @@ public static class PdfObjects
                 => objs.Add(new PageObject { Id = objs.Count, Kind = kind, X0 = x0, Y0 = y0, X1 = x1, Y1 = y1,
                     Label = lab, Start = start, End = end, Ctm = (double[])c.Clone(), FormName = formName });
 
-            // Bis gives NaN for an operand that is not a number, and Bit requires exactly n
+            // Num gives NaN for an operand that is not a number, and Nums requires exactly n
             // numeric operands, so malformed operators leave state untouched.
-            double Bis(int i) => PdfTok.TryNumber(s, operands[i], out var v) ? v : double.NaN;
-            bool Bit(int n) => operands.Count == n && Enumerable.Range(0, n).All(i => !double.IsNaN(Bis(i)));
+            double Num(int i) => PdfTok.TryNumber(s, operands[i], out var v) ? v : double.NaN;
+            bool Nums(int n) => operands.Count == n && Enumerable.Range(0, n).All(i => !double.IsNaN(Num(i)));
             (double, double) Pt(double x, double y) => Tx(ctm, x, y);
             void Bounds(double x, double y)
             {
@@ -316,27 +316,27 @@ public static class PdfObjects
                     case "Q": if (stack.Count > 0) { ctm = stack.Pop(); lineW = lwStack.Pop(); fill = fillStack.Pop(); } break;
                     // Fill is only named when near pure white or black; anything else, including a
                     // colour-space change, leaves the label plain.
-                    case "g": fill = Bit(1) ? Bis(0) >= 0.98 ? "white " : Bis(0) <= 0.05 ? "black " : "" : ""; break;
-                    case "rg": fill = Bit(3) ? (Bis(0) >= 0.98 && Bis(1) >= 0.98 && Bis(2) >= 0.98 ? "white "
-                        : Bis(0) <= 0.05 && Bis(1) <= 0.05 && Bis(2) <= 0.05 ? "black " : "") : ""; break;
-                    case "k": fill = Bit(4) ? (Bis(0) + Bis(1) + Bis(2) + Bis(3) < 0.02 ? "white "
-                        : Bis(0) < 0.05 && Bis(1) < 0.05 && Bis(2) < 0.05 && Bis(3) > 0.95 ? "black " : "") : ""; break;
+                    case "g": fill = Nums(1) ? Num(0) >= 0.98 ? "white " : Num(0) <= 0.05 ? "black " : "" : ""; break;
+                    case "rg": fill = Nums(3) ? (Num(0) >= 0.98 && Num(1) >= 0.98 && Num(2) >= 0.98 ? "white "
+                        : Num(0) <= 0.05 && Num(1) <= 0.05 && Num(2) <= 0.05 ? "black " : "") : ""; break;
+                    case "k": fill = Nums(4) ? (Num(0) + Num(1) + Num(2) + Num(3) < 0.02 ? "white "
+                        : Num(0) < 0.05 && Num(1) < 0.05 && Num(2) < 0.05 && Num(3) > 0.95 ? "black " : "") : ""; break;
                     case "sc": case "cs": case "scn": fill = ""; break;
                     case "cm":
-                        if (Bit(6))
+                        if (Nums(6))
                         {
-                            var m = new[] { Bis(0), Bis(1), Bis(2), Bis(3), Bis(4), Bis(5) };
+                            var m = new[] { Num(0), Num(1), Num(2), Num(3), Num(4), Num(5) };
                             // A new cm applies before the current transform, as the PDF model
                             // requires.
                             ctm = Mul(m, ctm);
                         }
                         break;
-                    case "w": if (Bit(1)) lineW = Bis(0); break;
-                    case "l": case "m": isPath = true; if (Bit(2)) Bounds(Bis(0), Bis(1)); break;
-                    case "c": isPath = true; if (Bit(6)) { Bounds(Bis(0), Bis(1)); Bounds(Bis(2), Bis(3)); Bounds(Bis(4), Bis(5)); } break;
-                    case "v": case "y": isPath = true; if (Bit(4)) { Bounds(Bis(0), Bis(1)); Bounds(Bis(2), Bis(3)); } break;
+                    case "w": if (Nums(1)) lineW = Num(0); break;
+                    case "l": case "m": isPath = true; if (Nums(2)) Bounds(Num(0), Num(1)); break;
+                    case "c": isPath = true; if (Nums(6)) { Bounds(Num(0), Num(1)); Bounds(Num(2), Num(3)); Bounds(Num(4), Num(5)); } break;
+                    case "v": case "y": isPath = true; if (Nums(4)) { Bounds(Num(0), Num(1)); Bounds(Num(2), Num(3)); } break;
                     case "h": isPath = true; break;
-                    case "re": isPath = true; if (Bit(4)) { var x = Bis(0); var y = Bis(1); var w = Bis(2); var h = Bis(3);
+                    case "re": isPath = true; if (Nums(4)) { var x = Num(0); var y = Num(1); var w = Num(2); var h = Num(3);
                             Bounds(x, y); Bounds(x + w, y); Bounds(x + w, y + h); Bounds(x, y + h); } break;
                     // A clipping path is not listed as an object, since moving it would change
                     // what other items show.
@@ -401,14 +401,14 @@ public static class PdfObjects
                         if (inText && tx1 >= tx0)
                             Push(ObjKind.Text, tx0, ty0, tx1, ty1, label.Length > 0 ? "text “" + (label.Length > 36 ? label.Substring(0, 33) + "…" : label) + "”" : "text", textStart, tok.End, objCtm);
                         inText = false; break;
-                    case "Tf": if (operands.Count >= 2 && operands[0].Kind == TokKind.Name) { fontName = s.Substring(operands[0].Start, operands[0].End - operands[0].Start); if (!double.IsNaN(Bis(1))) fs = Math.Abs(Bis(1)); } break;
-                    case "Tc": if (Bit(1)) tc = Bis(0); break;
-                    case "Tw": if (Bit(1)) tw = Bis(0); break;
-                    case "Tz": if (Bit(1)) tz = Bis(0); break;
-                    case "TL": if (Bit(1)) tl = Bis(0); break;
-                    case "Td": if (Bit(2)) { tlm = Mul(new double[] { 1, 0, 0, 1, Bis(0), Bis(1) }, tlm); tm = (double[])tlm.Clone(); } break;
-                    case "TD": if (Bit(2)) { tl = -Bis(1); tlm = Mul(new double[] { 1, 0, 0, 1, Bis(0), Bis(1) }, tlm); tm = (double[])tlm.Clone(); } break;
-                    case "Tm": if (Bit(6)) { tlm = new double[] { Bis(0), Bis(1), Bis(2), Bis(3), Bis(4), Bis(5) }; tm = (double[])tlm.Clone(); } break;
+                    case "Tf": if (operands.Count >= 2 && operands[0].Kind == TokKind.Name) { fontName = s.Substring(operands[0].Start, operands[0].End - operands[0].Start); if (!double.IsNaN(Num(1))) fs = Math.Abs(Num(1)); } break;
+                    case "Tc": if (Nums(1)) tc = Num(0); break;
+                    case "Tw": if (Nums(1)) tw = Num(0); break;
+                    case "Tz": if (Nums(1)) tz = Num(0); break;
+                    case "TL": if (Nums(1)) tl = Num(0); break;
+                    case "Td": if (Nums(2)) { tlm = Mul(new double[] { 1, 0, 0, 1, Num(0), Num(1) }, tlm); tm = (double[])tlm.Clone(); } break;
+                    case "TD": if (Nums(2)) { tl = -Num(1); tlm = Mul(new double[] { 1, 0, 0, 1, Num(0), Num(1) }, tlm); tm = (double[])tlm.Clone(); } break;
+                    case "Tm": if (Nums(6)) { tlm = new double[] { Num(0), Num(1), Num(2), Num(3), Num(4), Num(5) }; tm = (double[])tlm.Clone(); } break;
                     case "T*": tlm = Mul(new double[] { 1, 0, 0, 1, 0, -tl }, tlm); tm = (double[])tlm.Clone(); break;
                     case "Tj": case "TJ": case "\"": case "'":
                         if (inText) ShowText(op); break;
@@ -459,7 +459,7 @@ public static class PdfObjects
                 if (op == "\"" && operands.Count >= 3)
                 {
                     // word and character spacing are the first two operands, before the string
-                    var a = Bis(0); var b = Bis(1);
+                    var a = Num(0); var b = Num(1);
                     if (!double.IsNaN(a)) tw = a;
                     if (!double.IsNaN(b)) tc = b;
                 }

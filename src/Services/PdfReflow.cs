@@ -197,8 +197,8 @@ public static class PdfReflow
             double firstLead = 0;
             int run = 0;
 
-            double Num2(int i) => PdfTok.TryNumber(s, operands[i], out var v) ? v : double.NaN;
-            bool Nums(int n) => operands.Count == n && Enumerable.Range(0, n).All(i => !double.IsNaN(Num2(i)));
+            double Num(int i) => PdfTok.TryNumber(s, operands[i], out var v) ? v : double.NaN;
+            bool Nums(int n) => operands.Count == n && Enumerable.Range(0, n).All(i => !double.IsNaN(Num(i)));
 
             // Single lines are never reported as paragraphs. A paragraph needs at least two lines,
             // because the leading is measured between them.
@@ -351,23 +351,23 @@ public static class PdfReflow
                 {
                     case "q": stack.Push(g.Copy()); break;
                     case "Q": if (stack.Count > 0) g = stack.Pop(); break;
-                    case "cm": if (Nums(6)) g.Ctm = Mul(new[] { Num2(0), Num2(1), Num2(2), Num2(3), Num2(4), Num2(5) }, g.Ctm); break;
+                    case "cm": if (Nums(6)) g.Ctm = Mul(new[] { Num(0), Num(1), Num(2), Num(3), Num(4), Num(5) }, g.Ctm); break;
                     case "BT": inText = true; tm = new[] { 1.0, 0, 0, 1, 0, 0 }; tlm = (double[])tm.Clone(); break;
                     case "ET": inText = false; break;
                     case "Tf":
                         if (operands.Count >= 2 && operands[0].Kind == TokKind.Name)
                         {
                             g.Font = s.Substring(operands[0].Start, operands[0].End - operands[0].Start);
-                            if (!double.IsNaN(Num2(1))) g.Fs = Math.Abs(Num2(1));
+                            if (!double.IsNaN(Num(1))) g.Fs = Math.Abs(Num(1));
                         }
                         break;
-                    case "Tc": if (Nums(1)) g.Tc = Num2(0); break;
-                    case "Tw": if (Nums(1)) g.Tw = Num2(0); break;
-                    case "Tz": if (Nums(1)) g.Tz = Num2(0); break;
-                    case "TL": if (Nums(1)) g.Tl = Num2(0); break;
-                    case "Td": if (Nums(2)) { tlm = Mul(new[] { 1.0, 0, 0, 1, Num2(0), Num2(1) }, tlm); tm = (double[])tlm.Clone(); } break;
-                    case "TD": if (Nums(2)) { g.Tl = -Num2(1); tlm = Mul(new[] { 1.0, 0, 0, 1, Num2(0), Num2(1) }, tlm); tm = (double[])tlm.Clone(); } break;
-                    case "Tm": if (Nums(6)) { tlm = new[] { Num2(0), Num2(1), Num2(2), Num2(3), Num2(4), Num2(5) }; tm = (double[])tlm.Clone(); } break;
+                    case "Tc": if (Nums(1)) g.Tc = Num(0); break;
+                    case "Tw": if (Nums(1)) g.Tw = Num(0); break;
+                    case "Tz": if (Nums(1)) g.Tz = Num(0); break;
+                    case "TL": if (Nums(1)) g.Tl = Num(0); break;
+                    case "Td": if (Nums(2)) { tlm = Mul(new[] { 1.0, 0, 0, 1, Num(0), Num(1) }, tlm); tm = (double[])tlm.Clone(); } break;
+                    case "TD": if (Nums(2)) { g.Tl = -Num(1); tlm = Mul(new[] { 1.0, 0, 0, 1, Num(0), Num(1) }, tlm); tm = (double[])tlm.Clone(); } break;
+                    case "Tm": if (Nums(6)) { tlm = new[] { Num(0), Num(1), Num(2), Num(3), Num(4), Num(5) }; tm = (double[])tlm.Clone(); } break;
                     case "T*": tlm = Mul(new[] { 1.0, 0, 0, 1, 0, -g.Tl }, tlm); tm = (double[])tlm.Clone(); break;
                     case "Tj": case "TJ":
                         if (!inText) break;
@@ -377,7 +377,7 @@ public static class PdfReflow
                     // spacing first) and show text at once. The text is not measured, so they also
                     // end the current paragraph.
                     case "'": case "\"":
-                        if (op == "\"" && operands.Count == 3 && !double.IsNaN(Num2(0)) && !double.IsNaN(Num2(1))) { g.Tw = Num2(0); g.Tc = Num2(1); }
+                        if (op == "\"" && operands.Count == 3 && !double.IsNaN(Num(0)) && !double.IsNaN(Num(1))) { g.Tw = Num(0); g.Tc = Num(1); }
                         tlm = Mul(new[] { 1.0, 0, 0, 1, 0, -g.Tl }, tlm); tm = (double[])tlm.Clone();
                         EndPara(); break; // line show: conservatively a break
                     // painting, colour, state and XObject operators separate runs
