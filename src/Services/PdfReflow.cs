@@ -264,16 +264,16 @@ public static class PdfReflow
                 {
                     var f = curLine.Full;
                     var last = curLine.Pieces[^1];
-                    double det2 = f[0] * f[3] - f[1] * f[2];
-                    if (Math.Abs(det2) > 1e-9)
+                    double det = f[0] * f[3] - f[1] * f[2];
+                    if (Math.Abs(det) > 1e-9)
                     {
                         double dx = full[4] - f[4], dy = full[5] - f[5];
                         // The new start point is mapped into the line's text space by inverting
                         // the line's 2×2 matrix. This gives x along the baseline and y across it,
                         // so the test does not depend on rotation.
-                        double x = (dx * f[3] - dy * f[2]) / det2;
-                        double y = (-dx * f[1] + dy * f[0]) / det2;
-                        double gs = Math.Sqrt(Math.Abs(det2));
+                        double x = (dx * f[3] - dy * f[2]) / det;
+                        double y = (-dx * f[1] + dy * f[0]) / det;
+                        double gs = Math.Sqrt(Math.Abs(det));
                         double lineEnd = (last == curLine.Pieces[0] ? 0 : Jl(curLine, last)) + last.Width;
                         // To join the line, the piece must lie on the same baseline (within 0.3 in
                         // device units) and must not start more than half a unit before the
@@ -316,16 +316,16 @@ public static class PdfReflow
                     double det = line.Full[0] * line.Full[3] - line.Full[1] * line.Full[2];
                     if (Math.Abs(det) > 1e-9)
                     {
-                        double ex2 = (dx * line.Full[3] - dy * line.Full[2]) / det;
-                        double ey2 = (-dx * line.Full[1] + dy * line.Full[0]) / det;
+                        double x = (dx * line.Full[3] - dy * line.Full[2]) / det;
+                        double y = (-dx * line.Full[1] + dy * line.Full[0]) / det;
                         double gs = Math.Sqrt(Math.Abs(det));
-                        var drop = -ey2;
+                        var drop = -y;
                         // The leading is fixed by the first pair of lines. Each later line must
                         // drop by the same amount within 12%, otherwise a new paragraph starts.
                         bool leadOk = cur.Lines.Count == 1 || Math.Abs(drop - firstLead) <= 0.12 * firstLead;
                         // A continuation line must start at the same x (within 0.6 device units)
                         // and drop between 0.6 and 3 font sizes.
-                        if (Math.Abs(ex2 * gs) < 0.6 && drop > 0.6 * line.Fs && drop < 3 * line.Fs && leadOk)
+                        if (Math.Abs(x * gs) < 0.6 && drop > 0.6 * line.Fs && drop < 3 * line.Fs && leadOk)
                         {
                             if (cur.Lines.Count == 1) { firstLead = drop; cur.LeadText = drop; }
                             cont = true;

@@ -90,14 +90,14 @@ public static class PdfTrap
                 }
         }
 
-        var page_src = new StringBuilder();
+        var pageContent = new StringBuilder();
         // Several content streams are joined with newlines into one source, so a token split
         // across two streams still parses. They are later replaced by a single stream.
         foreach (PdfItem i in page.Contents.Elements)
             if (R(i) is PdfDictionary d && d.Stream != null)
-                page_src.Append(Encoding.Latin1.GetString(d.Stream.UnfilteredValue)).Append('\n');
+                pageContent.Append(Encoding.Latin1.GetString(d.Stream.UnfilteredValue)).Append('\n');
         var res = ((PdfDictionary)page).Elements.GetDictionary("/Resources");
-        items.Add((null, page_src.ToString(), res));
+        items.Add((null, pageContent.ToString(), res));
         if (res != null) Forms(res, 0);
 
         // The stroke is centred on the path, so only half its width spills outward. Doubling the

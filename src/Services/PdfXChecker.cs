@@ -403,12 +403,12 @@ public static class PdfXChecker
             c.Add("rgb", "The artwork uses an RGB picture.");
 
         // Without ColorSpace resources, only a direct /DeviceRGB operand is reported.
-        var cseps = res != null && Resolve(res.Elements["/ColorSpace"]) is PdfDictionary rcs ? rcs : null;
+        var colorSpaces = res != null && Resolve(res.Elements["/ColorSpace"]) is PdfDictionary rcs ? rcs : null;
         foreach (Match m in CsOp.Matches(clean))
         {
             var name = m.Groups[1].Value;
             if (name == "DeviceRGB") c.Add("rgb", "The artwork uses RGB colour (DeviceRGB).");
-            else if (cseps != null && cseps.Elements["/" + name] is { } entry)
+            else if (colorSpaces != null && colorSpaces.Elements["/" + name] is { } entry)
                 CheckColorSpace(Resolve(entry), c);
         }
     }

@@ -405,12 +405,12 @@ public static class VectorPrep
                             && R(res.Elements["/ExtGState"]) is pdf.PdfDictionary egsd
                             && R(egsd.Elements[s.Substring(operands[^1].Start, operands[^1].End - operands[^1].Start)]) is pdf.PdfDictionary gsd)
                         {
-                            var o = GsFlag(gsd, "/OP"); var oL = GsFlag(gsd, "/op");
-                            if (o != null) st.OpStroke = o.Value;
+                            var strokeOp = GsFlag(gsd, "/OP"); var fillOp = GsFlag(gsd, "/op");
+                            if (strokeOp != null) st.OpStroke = strokeOp.Value;
                             // Following the PDF rule, /OP without /op also sets the fill
                             // overprint.
-                            if (oL != null) st.OpFill = oL.Value; else if (o != null) st.OpFill = o.Value;
-                            if (o != null || oL != null)
+                            if (fillOp != null) st.OpFill = fillOp.Value; else if (strokeOp != null) st.OpFill = strokeOp.Value;
+                            if (strokeOp != null || fillOp != null)
                                 st.LastOpGs = s.Substring(operands[^1].Start, operands[^1].End - operands[^1].Start);
                         }
                         break;
