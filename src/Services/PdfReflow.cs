@@ -187,8 +187,8 @@ public static class PdfReflow
         private List<Para> Find(string s, PdfSharp.Pdf.PdfDictionary? res, int streamIndex)
         {
             var toks = PdfTok.Tokenize(s);
-            var g = new G();
-            var stack = new Stack<G>();
+            var g = new GState();
+            var stack = new Stack<GState>();
             var operands = new List<Tok>();
             double[] tm = { 1, 0, 0, 1, 0, 0 }, tlm = { 1, 0, 0, 1, 0, 0 };
             var paras = new List<Para>();
@@ -274,7 +274,7 @@ public static class PdfReflow
                         double x = (dx * f[3] - dy * f[2]) / det;
                         double y = (-dx * f[1] + dy * f[0]) / det;
                         double gs = Math.Sqrt(Math.Abs(det));
-                        double lineEnd = (last == curLine.Pieces[0] ? 0 : Jl(curLine, last)) + last.Width;
+                        double lineEnd = (last == curLine.Pieces[0] ? 0 : OffsetInLine(curLine, last)) + last.Width;
                         // To join the line, the piece must lie on the same baseline (within 0.3 in
                         // device units) and must not start more than half a unit before the
                         // current end of the line.
@@ -397,24 +397,24 @@ public static class PdfReflow
             && Math.Abs(a[2] - b[2]) < 1e-4 && Math.Abs(a[3] - b[3]) < 1e-4;
 
         // Horizontal offset of a piece from the start of its line, in the line's text space.
-        internal static double Jl(Line l, Piece p)
+        internal static double OffsetInLine(Line l, Piece p)
         {
             var f = l.Full;
-            double det2 = f[0] * f[3] - f[1] * f[2];
+            double det = f[0] * f[3] - f[1] * f[2];
             double dx = p.Full[4] - f[4], dy = p.Full[5] - f[5];
-            return (dx * f[3] - dy * f[2]) / det2;
+            return (dx * f[3] - dy * f[2]) / det;
         }
 
-        private sealed class G
+        private sealed class GState
         {
             public string? Font;
             public double Tc, Tw, Tl;
             public double[] Ctm = { 1, 0, 0, 1, 0, 0 };
             public double Fs = 12, Tz = 100;
 
-            public G Copy()
+            public GState Copy()
             {
-                var c = (G)MemberwiseClone();
+                var c = (GState)MemberwiseClone();
                 c.Ctm = (double[])Ctm.Clone();
                 return c;
             }
