@@ -375,7 +375,7 @@ public static class PdfEdit
                     default:
                         if (res is not null && R(res.Elements["/ColorSpace"]) is PdfDictionary csd
                             && csd.Elements[n.Value] is not null)
-                        { var r2 = Resolve(csd.Elements[n.Value], res, depth + 1); r2.Name = n.Value; return r2; }
+                        { var named = Resolve(csd.Elements[n.Value], res, depth + 1); named.Name = n.Value; return named; }
                         return new();
                 }
             if (cs is PdfArray a && a.Elements.Count > 0)
@@ -433,7 +433,7 @@ public static class PdfEdit
             var operands = new List<Tok>();
 
             // Replaces the span [a,end) of the source with text.
-            void emit(int a, int end, string text)
+            void splice(int a, int end, string text)
             {
                 // Spans must come in increasing order without overlap. The source between the
                 // previous span and this one is copied first.
@@ -443,10 +443,10 @@ public static class PdfEdit
             double num(int i) { return PdfTok.TryNumber(s, operands[i], out var v) ? v : double.NaN; }
             // Exactly n operands, all of them numbers.
             bool nums(int n) => operands.Count == n && Enumerable.Range(0, n).All(i => !double.IsNaN(num(i)));
-            double[] nums4() => Enumerable.Range(0, operands.Count).Select(num).ToArray();
+            double[] allNums() => Enumerable.Range(0, operands.Count).Select(num).ToArray();
 
             // Counts a colour while collecting; otherwise puts in its replacement, if any.
-            bool Emit(bool stroke, string kind, double[] v, string? spot, int a, int end)
+            bool SwapColour(bool stroke, string kind, double[] v, string? spot, int a, int end)
             {
                 var key = KeyOf(kind, v, spot);
                 if (collect)
@@ -460,7 +460,7 @@ public static class PdfEdit
                 // The first swap in the list with this key is used.
                 var swap = _swaps.FirstOrDefault(x => x.Key == key);
                 if (swap is null) return false;
-                emit(a, end, KOp(swap.To, stroke));
+                splice(a, end, KOp(swap.To, stroke));
                 // The k or K put in changes the current space to DeviceCMYK. This flag lets a
                 // later sc or scn in the old space be written out again.
                 if (stroke) st.StrokeReplaced = true; else st.FillReplaced = true;
@@ -510,7 +510,7 @@ public static class PdfEdit
                         if (stroke) { st.Stroke = new() { Kind = "gray" }; st.StrokeReplaced = false; }
                         else { st.Fill = new() { Kind = "gray" }; st.FillReplaced = false; }
                         if (!nums(1)) break;
-                        Emit(stroke, "gray", nums4(), null, opStart, t.End);
+                        SwapColour(stroke, "gray", allNums(), null, opStart, t.End);
                         break;
                     }
                     case "rg" or "RG":
@@ -519,7 +519,7 @@ public static class PdfEdit
                         if (stroke) { st.Stroke = new() { Kind = "rgb" }; st.StrokeReplaced = false; }
                         else { st.Fill = new() { Kind = "rgb" }; st.FillReplaced = false; }
                         if (!nums(3)) break;
-                        Emit(stroke, "rgb", nums4(), null, opStart, t.End);
+                        SwapColour(stroke, "rgb", allNums(), null, opStart, t.End);
                         break;
                     }
                     case "k" or "K":
@@ -528,7 +528,7 @@ public static class PdfEdit
                         if (stroke) { st.Stroke = new() { Kind = "cmyk" }; st.StrokeReplaced = false; }
                         else { st.Fill = new() { Kind = "cmyk" }; st.FillReplaced = false; }
                         if (!nums(4)) break;
-                        Emit(stroke, "cmyk", nums4(), null, opStart, t.End);
+                        SwapColour(stroke, "cmyk", allNums(), null, opStart, t.End);
                         break;
                     }
                     case "sc" or "SC" or "scn" or "SCN":
@@ -539,10 +539,10 @@ public static class PdfEdit
                         // A name among the operands, as for scn in a Pattern space, keeps the
                         // colour from being counted or swapped.
                         if (operands.Count == 0 || operands.Any(o => o.Kind != TokKind.Number)) break;
-                        var v = nums4();
+                        var v = allNums();
                         if ((cs.Kind == "gray" && v.Length == 1 || cs.Kind == "rgb" && v.Length == 3
                              || cs.Kind == "cmyk" && v.Length == 4 || cs.Kind == "spot" && v.Length == 1)
-                            && Emit(stroke, cs.Kind, v, cs.Spot, opStart, t.End)) break;
+                            && SwapColour(stroke, cs.Kind, v, cs.Spot, opStart, t.End)) break;
                         // After a replaced paint, a later colour in the same space is written
                         // out again, with its colour space set first when it is a named one.
                         if (!replaced) break;
@@ -560,12 +560,12 @@ public static class PdfEdit
                                 "cmyk" when v.Length == 4 => $"{F(v[0])} {F(v[1])} {F(v[2])} {F(v[3])} {(stroke ? "K" : "k")}",
                                 _ => origScn
                             };
-                        if (!collect) emit(opStart, t.End, text);
+                        if (!collect) splice(opStart, t.End, text);
                         if (stroke) st.StrokeReplaced = false; else st.FillReplaced = false;
                         break;
                     }
                     case "Tj" or "TJ" or "'" or "\"":
-                        ShowText(op, s, operands, st, res, collect, opStart, t.End, (a, end, text) => emit(a, end, text));
+                        ShowText(op, s, operands, st, res, collect, opStart, t.End, (a, end, text) => splice(a, end, text));
                         break;
                 }
                 operands.Clear();
@@ -582,7 +582,7 @@ public static class PdfEdit
         }
 
         void ShowText(string op, string s, List<Tok> operands, St st, PdfDictionary? res,
-            bool collect, int a0, int end, Action<int, int, string> replace)
+            bool collect, int start, int end, Action<int, int, string> replace)
         {
             // Text is handled only after a Tf and with a /Font resource of that name. Otherwise
             // the operator is left alone.
@@ -748,8 +748,8 @@ public static class PdfEdit
                         }
                         else
                         {
-                        if (cur is null) cur = new();
-                        cur.AddRange(plan[pi].Bytes);
+                            if (cur is null) cur = new();
+                            cur.AddRange(plan[pi].Bytes);
                         }
                         planEnd = cursor + plan[pi].Len; pi++;
                     }
@@ -785,18 +785,17 @@ public static class PdfEdit
                     else arr.Add(sh ? Hex(b) : raw);
                 }
                 FlushArr();
-                var lead = sb.ToString().TrimEnd();
-                replace(a0, end, lead);
+                replace(start, end, sb.ToString().TrimEnd());
             }
             else if (op == "TJ")
-                replace(a0, end, "[" + string.Join(" ", pieces.Select(r => r.S ? Hex(r.B) : r.Raw)) + "] TJ");
+                replace(start, end, "[" + string.Join(" ", pieces.Select(r => r.S ? Hex(r.B) : r.Raw)) + "] TJ");
             else
             {
                 var shown = pieces.Where(p => p.S).SelectMany(p => p.B).ToList();
                 // For ' and " the operands before the string, the spacing values of ", are kept.
                 // Every piece goes into one string, as these operators take a single one.
-                replace(a0, end, (a0 < operands.Last(o => o.Kind == TokKind.String).Start
-                    ? s[a0..operands.Last(o => o.Kind == TokKind.String).Start] : "") + Hex(shown) + " " + op);
+                replace(start, end, (start < operands.Last(o => o.Kind == TokKind.String).Start
+                    ? s[start..operands.Last(o => o.Kind == TokKind.String).Start] : "") + Hex(shown) + " " + op);
             }
             // Counted per occurrence, not per operator.
             Report.TextsReplaced += plan.Count;
