@@ -1,8 +1,8 @@
 namespace ArtworkFixPro.Services;
 
 /// <summary>
-/// Un objet de page : une unité d'affichage repérable par sa boîte de délimitation, corrélée aux
-/// calques de métadonnées par son nom (Separation/spot ou OCG).
+/// One object drawn on a page (a path, a piece of text, a picture or a form), found by its
+/// bounding box in page points.
 /// </summary>
 public sealed class PageObject
 {
@@ -15,21 +15,21 @@ public sealed class PageObject
     public double Y0 { get; init; }
     public double X1 { get; init; }
     public double Y1 { get; init; }
-    /// <summary>Nom lisible du spot/calque quand on le connaît (PseudoSeparation, NOut…).</summary>
+    /// <summary>What the object is, as the list shows it (for example "white shape", or the text it shows).</summary>
     public string Label { get; init; } = "";
-    /// <summary>Nom de FormXObject si l'objet se trouve (aussi) dans une forme réutilisée.</summary>
+    /// <summary>The form XObject's resource name, for an object that is a placed form.</summary>
     public string FormName { get; init; } = "";
-    /// <summary>Nombre de placements de la forme dans la page (> 1 : une édition touche aussi
-    /// les autres occurrences).</summary>
+    /// <summary>How many times the form is placed on the page (above 1, an edit inside it changes
+    /// every copy).</summary>
     public int FormUses { get; internal set; } = 1;
-    /// <summary>Empan [début, fin) dans le flux UNIFIÉ décrit par les <c>ContentIndexMap</c> de la
-    /// page (marqueurs de sous-page compris). Interne : pas de couplage public à la représentation.</summary>
+    /// <summary>Span [start, end) of the object's operators in the content it was scanned from: the
+    /// page's streams joined into one, or the form's own stream. Internal, so no caller depends on it.</summary>
     internal int Start { get; init; }
     /// <summary>
     /// The end is exclusive, so End - Start is the length of the span in the unified stream.
     /// </summary>
     internal int End { get; init; }
-    /// <summary>Matrice de transformation courante au moment du dessin.</summary>
+    /// <summary>The current transformation matrix when the object is drawn.</summary>
     internal double[] Ctm { get; init; } = { 1, 0, 0, 1, 0, 0 };
 
     /// <summary>
@@ -42,7 +42,7 @@ public sealed class PageObject
     public double Height => Y1 - Y0;
 }
 
-/// <summary>Opérations enregistrées sur un objet (appliquées à l'export).</summary>
+/// <summary>Edits recorded for an object, applied when the page is written.</summary>
 public sealed class ObjectOp
 {
     public bool Delete { get; set; }

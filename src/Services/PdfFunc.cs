@@ -5,17 +5,17 @@ using System.Text;
 namespace ArtworkFixPro.Services;
 
 /// <summary>
-/// Évaluateur des fonctions d'échantillonnage PDF (ISO 32000-2, 7.10) — types 0 (échantillonnée),
-/// 2 (exponentielle), 3 (stitching) et 4 (PostScript). Permet de convertir en CMJN la couleur d'un
-/// calque d'espace /Separation pour savoir s'il encre vraiment. <c>null</c> si la fonction échappe
-/// à la lecture : l'appelant reprend alors son heuristique.
+/// Evaluates PDF functions (ISO 32000-2, 7.10): types 0 (sampled), 2 (exponential), 3 (stitching)
+/// and 4 (PostScript calculator). It turns the colour of a /Separation space into CMYK, to know
+/// whether it really inks. <c>null</c> when the function cannot be read: the caller then falls back
+/// to its heuristic.
 /// </summary>
 internal abstract class PdfFunc
 {
     public abstract int Outputs { get; }
     public abstract double[] Eval(double[] x);
 
-    /// <summary>Analyse une fonction ET toutes ses fonctions imbriquées (incohérence = <c>null</c>).</summary>
+    /// <summary>Parses a function AND every function nested in it (anything inconsistent = <c>null</c>).</summary>
     public static PdfFunc? Parse(PdfItem item, int depth = 0)
     {
         // Any exception raised while parsing, including an invalid cast or an out-of-range index,
@@ -28,7 +28,7 @@ internal abstract class PdfFunc
     /// </summary>
     static PdfItem? R(PdfItem? i) => i is PdfReference r ? r.Value : i;
 
-    /// <summary>Un tableau de nombres (toujours résolu par référence au passage).</summary>
+    /// <summary>An array of numbers (each one resolved through references on the way).</summary>
     internal static double[]? Nums(PdfItem? item)
     {
         if (R(item) is not PdfArray a) return null;
@@ -55,7 +55,7 @@ internal abstract class PdfFunc
         if (depth > 8) return null;
         item = R(item)!;
 
-        // Tableau de fonctions : sorties concaténées.
+        // An array of functions: the outputs are concatenated.
         if (item is PdfArray arr)
         {
             var subs = new List<PdfFunc>();
@@ -77,7 +77,7 @@ internal abstract class PdfFunc
 
         switch (type)
         {
-            case 2: // exponentielle : y = C0 + x^N · (C1 − C0)
+            case 2: // exponential: y = C0 + x^N · (C1 − C0)
             {
                 var c0 = Nums(d.Elements["/C0"]) ?? new[] { 0.0 };
                 var c1 = Nums(d.Elements["/C1"]) ?? new[] { 1.0 };
@@ -99,13 +99,13 @@ internal abstract class PdfFunc
                 var encode = Nums(d.Elements["/Encode"]);
                 if (encode == null)
                 {
-                    // /Encode absent : chaque sous-fonction reçoit l'intervalle [0, 1].
+                    // No /Encode: each sub-function receives the interval [0, 1].
                     encode = new double[subs.Count * 2];
                     for (int i = 0; i < subs.Count; i++) { encode[2 * i] = 0; encode[2 * i + 1] = 1; }
                 }
                 return new Func3(domain, subs, bounds, encode);
             }
-            case 0: // échantillonnée
+            case 0: // sampled
             {
                 var size = Nums(d.Elements["/Size"]);
                 var range = Nums(d.Elements["/Range"]);
@@ -140,7 +140,7 @@ internal abstract class PdfFunc
 
     protected static double Clip(double v, double lo, double hi) => v < lo ? lo : v > hi ? hi : v;
 
-    // ----- Tableau de fonctions -----
+    // ----- Array of functions -----
     sealed class FuncArray : PdfFunc
     {
         readonly List<PdfFunc> _f;
@@ -149,7 +149,7 @@ internal abstract class PdfFunc
         public override double[] Eval(double[] x) => _f.SelectMany(f => f.Eval(x)).ToArray();
     }
 
-    // ----- Type 2 : exponentielle -----
+    // ----- Type 2: exponential -----
     sealed class Func2 : PdfFunc
     {
         readonly double[] _dom, _c0, _c1;
@@ -169,7 +169,7 @@ internal abstract class PdfFunc
         }
     }
 
-    // ----- Type 3 : stitching -----
+    // ----- Type 3: stitching -----
     sealed class Func3 : PdfFunc
     {
         readonly double[] _dom, _bounds, _enc;
@@ -183,7 +183,7 @@ internal abstract class PdfFunc
         public override double[] Eval(double[] x)
         {
             double t = Clip(x[0], _dom[0], _dom[1]);
-            // Intervalle i : [Bounds[i-1], Bounds[i]) avec Bounds[-1] = Domain[0], Bounds[k] = Domain[1].
+            // Interval i: [Bounds[i-1], Bounds[i]) with Bounds[-1] = Domain[0], Bounds[k] = Domain[1].
             int i = 0;
             while (i < _bounds.Length && t >= _bounds[i]) i++;
             // Keeps the index valid when /Bounds lists more entries than there are sub-functions.
@@ -199,7 +199,7 @@ internal abstract class PdfFunc
         }
     }
 
-    // ----- Type 0 : échantillonnée, interpolation linéaire -----
+    // ----- Type 0: sampled, linear interpolation -----
     sealed class Func0 : PdfFunc
     {
         readonly double[] _dom, _range, _enc, _dec;
@@ -241,7 +241,7 @@ internal abstract class PdfFunc
         }
     }
 
-    // ----- Type 4 : calculatrice PostScript -----
+    // ----- Type 4: PostScript calculator -----
     sealed class Func4 : PdfFunc
     {
         readonly double[] _dom, _range;
@@ -251,7 +251,7 @@ internal abstract class PdfFunc
 
         public static Func4? Create(double[] dom, double[] range, string text)
         {
-            // Jetons : nombres, opérateurs, procédures { … } imbriquées.
+            // Tokens: numbers, operators and nested { … } procedures.
             var toks = text.Replace("{", " { ").Replace("}", " } ")
                            .Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries);
             int pos = 0;
@@ -282,7 +282,7 @@ internal abstract class PdfFunc
                     prog.Add(v);
                 else prog.Add(tok);
             }
-            return null; // pas de '}' fermante
+            return null; // no closing '}'
         }
 
         public override double[] Eval(double[] x)
@@ -310,7 +310,7 @@ internal abstract class PdfFunc
             double v = s[^1]; s.RemoveAt(s.Count - 1); return v;
         }
 
-        // Limite de la pile d'opérandes des fonctions de type 4 (ISO 32000, annexe C).
+        // Operand stack limit of type 4 functions (ISO 32000, annex C).
         const int MaxStack = 100;
 
         static void Run(List<object> prog, List<double> s, int depth)
@@ -325,7 +325,7 @@ internal abstract class PdfFunc
                 if (item is double d) { s.Add(d); continue; }
                 // Procedures are not executed where they appear; if and ifelse reach back to them
                 // by position.
-                if (item is List<object>) continue; // n'est consommée que par if/ifelse
+                if (item is List<object>) continue; // taken only by if and ifelse
                 string op = (string)item;
                 switch (op)
                 {
@@ -353,7 +353,7 @@ internal abstract class PdfFunc
                     case "neg": s.Add(-Pop(s)); break;
                     case "ceiling": s.Add(Math.Ceiling(Pop(s))); break;
                     case "floor": s.Add(Math.Floor(Pop(s))); break;
-                    case "round": s.Add(Math.Floor(Pop(s) + 0.5)); break; // demi vers +∞ (PDF)
+                    case "round": s.Add(Math.Floor(Pop(s) + 0.5)); break; // halves towards +∞ (PDF)
                     case "cvi": case "truncate": s.Add(Math.Truncate(Pop(s))); break;
                     // Negative inputs are treated as 0, so sqrt never yields NaN.
                     case "sqrt": s.Add(Math.Sqrt(Math.Max(0, Pop(s)))); break;
@@ -405,7 +405,7 @@ internal abstract class PdfFunc
                     {
                         int n = (int)Pop(s);
                         if (n < 0 || n >= s.Count) throw new InvalidOperationException();
-                        s.Add(s[s.Count - 1 - n]);   // n = 0 : un dup
+                        s.Add(s[s.Count - 1 - n]);   // n = 0: a dup
                         break;
                     }
                     case "roll":
@@ -413,7 +413,7 @@ internal abstract class PdfFunc
                         int j = (int)Pop(s), n = (int)Pop(s);
                         if (n < 0 || n > s.Count) throw new InvalidOperationException();
                         if (n <= 0) break;
-                        j = ((j % n) + n) % n;       // rotation vers le haut, modulo signé
+                        j = ((j % n) + n) % n;       // rotation towards the top, signed modulo
                         var top = s.GetRange(s.Count - n, n);
                         s.RemoveRange(s.Count - n, n);
                         var rot = new double[n];
