@@ -83,7 +83,7 @@ public static class PdfObjects
         return new[] { a, b, c, e, -(m[4] * a + m[5] * c), -(m[4] * b + m[5] * e) };
     }
 
-    private static (double, double) Tx(double[] m, double x, double y) => (m[0] * x + m[2] * y + m[4], m[1] * x + m[3] * y + m[5]);
+    private static (double X, double Y) Tx(double[] m, double x, double y) => (m[0] * x + m[2] * y + m[4], m[1] * x + m[3] * y + m[5]);
 
     /// <summary>Applies the edits at <paramref name="pageIndex"/> to the page's own content.</summary>
     public static PdfEditReport Apply(string srcPdf, int pageIndex,
@@ -182,7 +182,7 @@ public static class PdfObjects
                 var obj = new PdfSharp.Pdf.PdfDictionary(doc);
                 doc.Internals.AddObject(obj);
                 obj.CreateStream(System.Text.Encoding.Latin1.GetBytes(newContent));
-                ((PdfSharp.Pdf.PdfDictionary)page).Elements["/Contents"] = obj.Reference;
+                page.Elements["/Contents"] = obj.Reference;
             }
             else
             {
@@ -281,7 +281,7 @@ public static class PdfObjects
             // numeric operands, so malformed operators leave state untouched.
             double Num(int i) => PdfTok.TryNumber(s, operands[i], out var v) ? v : double.NaN;
             bool Nums(int n) => operands.Count == n && Enumerable.Range(0, n).All(i => !double.IsNaN(Num(i)));
-            (double, double) Pt(double x, double y) => Tx(ctm, x, y);
+            (double X, double Y) Pt(double x, double y) => Tx(ctm, x, y);
             void Bounds(double x, double y)
             {
                 var (px, py) = Pt(x, y);
@@ -296,10 +296,9 @@ public static class PdfObjects
             {
                 if (tok.Kind == TokKind.InlineImage)
                 {
-                    var c = ctm;
                     var p = new[] { Pt(0, 0), Pt(1, 0), Pt(1, 1), Pt(0, 1) };
-                    Push(ObjKind.Picture, p.Min(q => q.Item1), p.Min(q => q.Item2), p.Max(q => q.Item1), p.Max(q => q.Item2),
-                        "inline picture", tok.Start, tok.End, c);
+                    Push(ObjKind.Picture, p.Min(q => q.X), p.Min(q => q.Y), p.Max(q => q.X), p.Max(q => q.Y),
+                        "inline picture", tok.Start, tok.End, ctm);
                     operands.Clear(); continue;
                 }
                 if (tok.Kind != TokKind.Operator) { operands.Add(tok); continue; }
@@ -349,13 +348,13 @@ public static class PdfObjects
                             // Half the line width, scaled by the square root of the area factor of
                             // ctm, approximates how far a stroke reaches beyond its path.
                             var grow = stroked ? lineW * Math.Sqrt(Math.Abs(ctm[0] * ctm[3] - ctm[1] * ctm[2])) / 2 : 0;
-                            var fillOnly = op == "S" || op == "s";
+                            var strokeOnly = op == "S" || op == "s";
                             // A path with no measured points, or one used for clipping, yields no
                             // object but its operators are still discarded from pathOps.
                             if (pathOps.Count > 0 && !clip && maxX >= minX)
                             {
                                 Push(ObjKind.Path, minX - grow, minY - grow, maxX + grow, maxY + grow,
-                                    fillOnly ? "line" : fill + "shape", pathOps[0].start, tok.End, ctm);
+                                    strokeOnly ? "line" : fill + "shape", pathOps[0].start, tok.End, ctm);
                             }
                         }
                         ClearPath();
@@ -387,7 +386,7 @@ public static class PdfObjects
                                 if (sub == "/Form")
                                     formUse[nm] = formUse.GetValueOrDefault(nm) + 1;
                                 Push(sub == "/Form" ? ObjKind.Form : ObjKind.Picture,
-                                    corners.Min(c => c.Item1), corners.Min(c => c.Item2), corners.Max(c => c.Item1), corners.Max(c => c.Item2),
+                                    corners.Min(c => c.X), corners.Min(c => c.Y), corners.Max(c => c.X), corners.Max(c => c.Y),
                                     sub == "/Form" ? "group " + nm.TrimStart('/') : "picture " + nm.TrimStart('/'), opStart, tok.End, ctm,
                                     sub == "/Form" ? nm : "");
                             }
@@ -419,23 +418,23 @@ public static class PdfObjects
 
             void ShowText(string op)
             {
-                void B(byte[] bytes, double adjust)
+                void ShowString(byte[] bytes, double adjust)
                 {
                     var font = fontName != null && _res != null
                         && R(_res.Elements["/Font"]) is PdfSharp.Pdf.PdfDictionary fonts
                         && R(fonts.Elements[fontName!]) is PdfSharp.Pdf.PdfDictionary f ? f : null;  // a font held as an indirect object still resolves
                     PdfEdit.Codec? codec = null;
                     if (font != null && !_codecs.TryGetValue(font, out codec)) _codecs[font] = codec = PdfEdit.BuildCodec(font);
-                    var two = codec != null && codec.TwoByte;
+                    var twoByte = codec != null && codec.TwoByte;
                     double w = 0;
                     var sb = new System.Text.StringBuilder();
                     // In two-byte fonts a trailing odd byte is ignored.
-                    for (int i = 0; i + (two ? 2 : 1) <= bytes.Length; i += two ? 2 : 1)
+                    for (int i = 0; i + (twoByte ? 2 : 1) <= bytes.Length; i += twoByte ? 2 : 1)
                     {
-                        int code = two ? bytes[i] << 8 | bytes[i + 1] : bytes[i];
+                        int code = twoByte ? bytes[i] << 8 | bytes[i + 1] : bytes[i];
                         // Without a usable font every glyph is taken as 500 units wide.
                         var width = codec != null ? codec.WidthOf(code) : 500d;
-                        var adv = width / 1000 * fs + tc + (!two && code == 32 ? tw : 0);
+                        var adv = width / 1000 * fs + tc + (!twoByte && code == 32 ? tw : 0);
                         w += adv * tz / 100;
                         if (codec != null && codec.ToUni.TryGetValue(code, out var u) && u > 31 && u < 0xFFFF)
                             sb.Append((char)u);
@@ -471,14 +470,14 @@ public static class PdfObjects
                     var arr = s.Substring(arrOp.Start + 1, arrOp.End - arrOp.Start - 2);
                     foreach (var t in PdfTok.Tokenize(arr))
                     {
-                        if (t.Kind == TokKind.String) B(PdfTok.StringBytes(arr, t), 0);
-                        else if (PdfTok.TryNumber(arr, t, out var v)) B(Array.Empty<byte>(), v);
+                        if (t.Kind == TokKind.String) ShowString(PdfTok.StringBytes(arr, t), 0);
+                        else if (PdfTok.TryNumber(arr, t, out var v)) ShowString(Array.Empty<byte>(), v);
                     }
                 }
                 else
                 {
                     var str = operands.LastOrDefault(o => o.Kind == TokKind.String);
-                    if (str.End != 0) B(PdfTok.StringBytes(s, str), 0);
+                    if (str.End != 0) ShowString(PdfTok.StringBytes(s, str), 0);
                 }
             }
 
