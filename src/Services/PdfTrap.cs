@@ -96,18 +96,18 @@ public static class PdfTrap
         foreach (PdfItem i in page.Contents.Elements)
             if (R(i) is PdfDictionary d && d.Stream != null)
                 pageContent.Append(Encoding.Latin1.GetString(d.Stream.UnfilteredValue)).Append('\n');
-        var res = ((PdfDictionary)page).Elements.GetDictionary("/Resources");
+        var res = page.Elements.GetDictionary("/Resources");
         items.Add((null, pageContent.ToString(), res));
         if (res != null) Forms(res, 0);
 
         // The stroke is centred on the path, so only half its width spills outward. Doubling the
         // width makes the spill equal to the overlap. For example, 0.25 pt becomes a 0.5 pt line.
         // The floor of 0.05 keeps the trap from having zero width.
-        double ov = Math.Max(0.05, overlapPt) * 2;   // spread each end outward: one full overlap width
+        double trapWidth = Math.Max(0.05, overlapPt) * 2;   // spread each end outward: one full overlap width
 
-        foreach (var (raw, src, res0) in items)
+        foreach (var (raw, src, itemRes) in items)
         {
-            var fills = Parse(src, res0);
+            var fills = Parse(src, itemRes);
             rep.Shapes += fills.Count;
             if (fills.Count == 0) continue;
             // Decide compares every pair, so cost grows with the square of the count. Streams with
@@ -131,23 +131,23 @@ public static class PdfTrap
                 string paint = f.Op == "f*" ? "B*" : "B";
                 // The stroke uses its own fill colour as CMYK with round joins and caps. q/Q keep
                 // the stroke colour, width and overprint state local to this shape.
-                sb.Append("q ").Append(nums).Append(" K 1 j 1 J ").Append(F(ov)).Append(" w /AfxTrap gs ")
+                sb.Append("q ").Append(nums).Append(" K 1 j 1 J ").Append(F(trapWidth)).Append(" w /AfxTrap gs ")
                   .Append(src[f.Start..f.OpStart]).Append(paint).Append(" Q");
                 at = f.End;
                 rep.Trapped++;
             }
             sb.Append(src, at, src.Length - at);
-            var @out = sb.ToString();
+            var rewritten = sb.ToString();
 
             // The /AfxTrap graphics state must exist in the same resources that the rewritten
             // stream looks up, otherwise "gs" refers to a missing name.
-            EnsureTrapState(doc, res0 ?? res, page);
+            EnsureTrapState(doc, itemRes ?? res, page);
             if (raw == null)
             {
                 // The page's content is replaced by one new stream that holds the merged and
                 // rewritten source.
                 var o = new PdfDictionary(doc); doc.Internals.AddObject(o);
-                o.CreateStream(Encoding.Latin1.GetBytes(@out));
+                o.CreateStream(Encoding.Latin1.GetBytes(rewritten));
                 page.Elements["/Contents"] = o.Reference;
             }
             else
@@ -155,7 +155,7 @@ public static class PdfTrap
                 // The filter entries are removed because the new bytes are stored unfiltered. If
                 // they stayed, readers would try to decode plain text.
                 raw.Elements.Remove("/Filter"); raw.Elements.Remove("/DecodeParms");
-                raw.Stream!.Value = Encoding.Latin1.GetBytes(@out);
+                raw.Stream!.Value = Encoding.Latin1.GetBytes(rewritten);
             }
         }
 
@@ -176,8 +176,8 @@ public static class PdfTrap
 
     private static void EnsureTrapState(PdfDocument doc, PdfDictionary? res, PdfPage page)
     {
-        res ??= ((PdfDictionary)page).Elements.GetDictionary("/Resources");
-        if (res is null) { res = new PdfDictionary(doc); ((PdfDictionary)page).Elements["/Resources"] = res; }
+        res ??= page.Elements.GetDictionary("/Resources");
+        if (res is null) { res = new PdfDictionary(doc); page.Elements["/Resources"] = res; }
         if (R(res.Elements["/ExtGState"]) is not PdfDictionary eg)
         { eg = new PdfDictionary(doc); res.Elements["/ExtGState"] = eg; }
         if (eg.Elements["/AfxTrap"] != null) return;
@@ -247,15 +247,15 @@ public static class PdfTrap
         int pathStart = -1; bool clip = false; int pathOps = 0;
         double minX = double.MaxValue, minY = double.MaxValue, maxX = double.MinValue, maxY = double.MinValue;
 
-        void Seg(double x, double y)
+        void Bounds(double x, double y)
         {
             var m = st.Ctm;
             double X = m[0] * x + m[2] * y + m[4], Y = m[1] * x + m[3] * y + m[5];
             minX = Math.Min(minX, X); maxX = Math.Max(maxX, X); minY = Math.Min(minY, Y); maxY = Math.Max(maxY, Y);
         }
         void PathReset() { pathStart = -1; clip = false; pathOps = 0; minX = minY = double.MaxValue; maxX = maxY = double.MinValue; }
-        double N(int i) => PdfTok.TryNumber(s, operands[i], out var v) ? v : double.NaN;
-        bool All(int n) { if (operands.Count != n) return false; for (int i = 0; i < n; i++) if (double.IsNaN(N(i))) return false; return true; }
+        double Num(int i) => PdfTok.TryNumber(s, operands[i], out var v) ? v : double.NaN;
+        bool Nums(int n) { if (operands.Count != n) return false; for (int i = 0; i < n; i++) if (double.IsNaN(Num(i))) return false; return true; }
 
         foreach (var t in toks)
         {
@@ -271,32 +271,32 @@ public static class PdfTrap
             {
                 case "q": stack.Push(st.Copy()); break;
                 case "Q": if (stack.Count > 0) st = stack.Pop(); break;
-                case "cm": if (!All(6)) break; st.Ctm = PdfObjects.Mul(new[] { N(0), N(1), N(2), N(3), N(4), N(5) }, st.Ctm); break;
-                case "g": if (All(1)) Fill("gray", N(0)); else Fill("other"); break;
-                case "rg": if (All(3)) Fill("rgb", N(0), N(1), N(2)); else Fill("other"); break;
-                case "k": if (All(4)) Fill("cmyk", N(0), N(1), N(2), N(3)); else Fill("other"); break;
+                case "cm": if (!Nums(6)) break; st.Ctm = PdfObjects.Mul(new[] { Num(0), Num(1), Num(2), Num(3), Num(4), Num(5) }, st.Ctm); break;
+                case "g": if (Nums(1)) SetFill("gray", Num(0)); else SetFill("other"); break;
+                case "rg": if (Nums(3)) SetFill("rgb", Num(0), Num(1), Num(2)); else SetFill("other"); break;
+                case "k": if (Nums(4)) SetFill("cmyk", Num(0), Num(1), Num(2), Num(3)); else SetFill("other"); break;
                 // Only names that resolve to gray, RGB or CMYK are trapped. Spot, pattern and
                 // other spaces become "other" and are never trapped.
                 case "cs": st.Cs = operands.Count == 1 && operands[0].Kind == TokKind.Name ? Cs(s[operands[0].Start..operands[0].End]) : "other";
                            // Selecting a colour space resets the colour to that space's initial
                            // value, which is black.
-                           Fill(st.Cs, st.Cs == "cmyk" ? new double[] { 0, 0, 0, 1 } : st.Cs == "rgb" ? new double[3] : st.Cs == "gray" ? new double[1] : Array.Empty<double>()); break;
+                           SetFill(st.Cs, st.Cs == "cmyk" ? new double[] { 0, 0, 0, 1 } : st.Cs == "rgb" ? new double[3] : st.Cs == "gray" ? new double[1] : Array.Empty<double>()); break;
                 case "sc": case "scn":
                     if (operands.Count > 0 && operands.All(o => o.Kind == TokKind.Number) && (st.Cs == "cmyk" || st.Cs == "rgb" || st.Cs == "gray"))
-                        Fill(st.Cs, operands.Select((_, i) => N(i)).ToArray());
-                    else Fill("other"); break;
-                case "l": case "m": isPath = true; if (All(2)) Seg(N(0), N(1)); break;
-                case "c": isPath = true; if (All(6)) { Seg(N(0), N(1)); Seg(N(2), N(3)); Seg(N(4), N(5)); } break;
-                case "v": case "y": isPath = true; if (All(4)) { Seg(N(0), N(1)); Seg(N(2), N(3)); } break;
+                        SetFill(st.Cs, operands.Select((_, i) => Num(i)).ToArray());
+                    else SetFill("other"); break;
+                case "l": case "m": isPath = true; if (Nums(2)) Bounds(Num(0), Num(1)); break;
+                case "c": isPath = true; if (Nums(6)) { Bounds(Num(0), Num(1)); Bounds(Num(2), Num(3)); Bounds(Num(4), Num(5)); } break;
+                case "v": case "y": isPath = true; if (Nums(4)) { Bounds(Num(0), Num(1)); Bounds(Num(2), Num(3)); } break;
                 case "h": isPath = true; break;
-                case "re": isPath = true; if (All(4)) { double x = N(0), y = N(1), w = N(2), h = N(3); Seg(x, y); Seg(x + w, y); Seg(x + w, y + h); Seg(x, y + h); } break;
+                case "re": isPath = true; if (Nums(4)) { double x = Num(0), y = Num(1), w = Num(2), h = Num(3); Bounds(x, y); Bounds(x + w, y); Bounds(x + w, y + h); Bounds(x, y + h); } break;
                 case "W": case "W*": isPath = true; clip = true; break;
                 case "f": case "F": case "f*": case "B": case "B*": case "b": case "b*":
                     // Paths used as clips, or whose bounds never received a point, are not
                     // recorded as fills.
                     if (pathOps > 0 && !clip && maxX >= minX)
                     {
-                        var (col, ok) = Cur();
+                        var (col, ok) = CurrentCmyk();
                         if (ok) fills.Add(new Fill
                         {
                             Start = pathStart, OpStart = t.Start, End = t.End,
@@ -320,9 +320,9 @@ public static class PdfTrap
 
         // Each colour-setting operator also records the colour *space* it establishes,
         // because the value alone is ambiguous: 0.8 gray is light, 0.8 cyan is saturated.
-        void Fill(string kind, params double[] v) { st.Kind = kind; st.Vals = v; }
+        void SetFill(string kind, params double[] v) { st.Kind = kind; st.Vals = v; }
 
-        (double[] cmyk, bool ok) Cur()
+        (double[] cmyk, bool ok) CurrentCmyk()
         {
             var v = st.Vals;
             switch (st.Kind)
