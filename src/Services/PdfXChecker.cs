@@ -136,7 +136,7 @@ public static class PdfXChecker
             {
                 var media = page.MediaBox;
                 var trim = page.TrimBox;
-                var art = page.BleedBox;
+                var bleed = page.BleedBox;
 
                 // A width or height below 1 point is treated as no TrimBox.
                 if (trim.Width < 1 || trim.Height < 1)
@@ -145,11 +145,11 @@ public static class PdfXChecker
                 // TrimBox must lie within the MediaBox.
                 else
                 {
-                    bool bleedOk = art.Width > 0 && Inside(trim, art) && Inside(art, media);
+                    bool bleedOk = bleed.Width > 0 && Inside(trim, bleed) && Inside(bleed, media);
                     // The two box checks are exclusive. A BleedBox with width needs the full
                     // nesting; without one, only TrimBox inside MediaBox is checked.
-                    if (art.Width > 0 && !bleedOk) issues.Add(Bad("boxes", "TrimBox, BleedBox and MediaBox are not nested correctly."));
-                    if (art.Width <= 0 && !Inside(trim, media))
+                    if (bleed.Width > 0 && !bleedOk) issues.Add(Bad("boxes", "TrimBox, BleedBox and MediaBox are not nested correctly."));
+                    if (bleed.Width <= 0 && !Inside(trim, media))
                         issues.Add(Bad("boxes", "TrimBox is outside the MediaBox."));
                 }
 
@@ -194,8 +194,8 @@ public static class PdfXChecker
         var content = new StringBuilder();
         // Each stream is followed by '\n' so that the last token of one stream and the first token
         // of the next cannot run together into a different operator.
-        foreach (var c2 in page.Contents.Elements)
-            if (Resolve(c2) is PdfDictionary s && s.Stream != null) content.Append(Decode(s)).Append('\n');
+        foreach (var item in page.Contents.Elements)
+            if (Resolve(item) is PdfDictionary s && s.Stream != null) content.Append(Decode(s)).Append('\n');
         ScanContent(content.ToString(), res, c);
 
         if (res != null) ScanResources(res, c);
@@ -291,12 +291,12 @@ public static class PdfXChecker
         if (!PdfStandards.ForbidsTransparency(c.Std)) return;
 
         // Only a numeric value counts. The 0.999 cutoff lets 1.0 pass while 0.9985 is reported.
-        static bool less(PdfDictionary g, string k) =>
+        static bool IsTranslucent(PdfDictionary g, string k) =>
             g.Elements[k] is { } o && (Resolve(o) is PdfReal or PdfInteger) && g.Elements.GetReal(k) < 0.999;
 
         var bm = gs.Elements.GetName("/BM");
 
-        if (less(gs, "/CA") || less(gs, "/ca"))
+        if (IsTranslucent(gs, "/CA") || IsTranslucent(gs, "/ca"))
             c.Add("transparency", $"The artwork uses opacity below 100%, which {Name(c.Std)} does not allow.");
 
         // Only the name /None means "no mask". A dictionary or any other value is reported.
