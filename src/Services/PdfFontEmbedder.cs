@@ -442,15 +442,15 @@ internal static class PdfFontEmbedder
 		fdesc.Elements.SetName("/FontName", "/" + tag);
 		/* symbolic (4): glyphs are reached through CIDToGIDMap, not an encoding */
 		fdesc.Elements.SetInteger("/Flags", 4 | (choice.Italic ? 64 : 0));
-		double ascent2 = Math.Round(gt.Baseline * 1000d);
-		double descent2 = -Math.Round((gt.Height - gt.Baseline) * 1000d);
+		double ascent = Math.Round(gt.Baseline * 1000d);
+		double descent = -Math.Round((gt.Height - gt.Baseline) * 1000d);
 		PdfSharp.Pdf.PdfArray bbox2 = new(doc);
-		foreach (int v in new[] { -300, (int)descent2, 1300, (int)ascent2 })
+		foreach (int v in new[] { -300, (int)descent, 1300, (int)ascent })
 		{ bbox2.Elements.Add(new PdfSharp.Pdf.PdfInteger(v)); }
 		fdesc.Elements["/FontBBox"] = bbox2;
 		fdesc.Elements.SetInteger("/ItalicAngle", choice.Italic ? -12 : 0);
-		fdesc.Elements.SetInteger("/Ascent", (int)ascent2);
-		fdesc.Elements.SetInteger("/Descent", (int)descent2);
+		fdesc.Elements.SetInteger("/Ascent", (int)ascent);
+		fdesc.Elements.SetInteger("/Descent", (int)descent);
 		fdesc.Elements.SetInteger("/CapHeight", (int)Math.Round(gt.CapsHeight * 1000d));
 		fdesc.Elements.SetInteger("/StemV", choice.Bold ? 140 : 80);
 		fdesc.Elements["/FontFile2"] = fileDict.Reference;
