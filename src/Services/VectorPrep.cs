@@ -70,8 +70,8 @@ public static class VectorPrep
             // An out-of-range index is clamped rather than rejected. For example, -3 becomes the
             // first page and 99 on a 5-page document becomes the last.
             var page = src.Pages[Math.Min(Math.Max(0, pageIndex), src.Pages.Count - 1)];
-            var np = doc.AddPage(page);
-            new Worker(doc, o, rep).Run(np);
+            var newPage = doc.AddPage(page);
+            new Worker(doc, o, rep).Run(newPage);
             doc.Save(outPath);
             rep.Path = outPath;
             return rep;
@@ -134,7 +134,7 @@ public static class VectorPrep
             // only report that they exist.
             if (egs.Elements["/AfxOPf"] != null) return true;
 
-            pdf.PdfDictionary Mk(bool stroke, bool on)
+            pdf.PdfDictionary MakeGs(bool stroke, bool on)
             {
                 var d = new pdf.PdfDictionary(_doc);
                 d.Elements.SetName("/Type", "/ExtGState");
@@ -142,10 +142,10 @@ public static class VectorPrep
                 if (on) d.Elements.SetInteger("/OPM", 1);   // treat 0.0 as no ink
                 return d;
             }
-            egs.Elements["/AfxOPf"] = Mk(false, true);
-            egs.Elements["/AfxOPs"] = Mk(true, true);
-            egs.Elements["/AfxNoOPf"] = Mk(false, false);
-            egs.Elements["/AfxNoOPs"] = Mk(true, false);
+            egs.Elements["/AfxOPf"] = MakeGs(false, true);
+            egs.Elements["/AfxOPs"] = MakeGs(true, true);
+            egs.Elements["/AfxNoOPf"] = MakeGs(false, false);
+            egs.Elements["/AfxNoOPs"] = MakeGs(true, false);
             return true;
         }
 
@@ -179,13 +179,13 @@ public static class VectorPrep
             foreach (var f in _pendingFonts)
             {
                 // Only Type0 fonts get the CID set. When no text used the font, null is passed.
-                var font = f.Elements.GetName("/Subtype") == "/Type0"
+                var note = f.Elements.GetName("/Subtype") == "/Type0"
                     ? PdfFontEmbedder.EmbedComposite(_doc, f,
-                        _cids.TryGetValue(f, out var cids) ? cids : null, out var uc)
-                    : PdfFontEmbedder.Embed(_doc, f, out uc);
-                if (font is null) continue;
-                if (uc) Unconverted(font);
-                else { _rep.Fonts++; _rep.Notes.Add(font); }
+                        _cids.TryGetValue(f, out var cids) ? cids : null, out var failed)
+                    : PdfFontEmbedder.Embed(_doc, f, out failed);
+                if (note is null) continue;
+                if (failed) Unconverted(note);
+                else { _rep.Fonts++; _rep.Notes.Add(note); }
             }
         }
 
@@ -259,7 +259,7 @@ public static class VectorPrep
             // 0. Colours closer than one 8-bit step share a cache entry.
             int key = (int)Math.Round(r * 255) << 16 | (int)Math.Round(g * 255) << 8 | (int)Math.Round(b * 255);
             if (_cache.TryGetValue(key, out var hit)) return hit;
-            (double, double, double, double) outv;
+            (double, double, double, double) cmyk;
             try
             {
                 using var px = new MagickImage(new MagickColor(
@@ -269,7 +269,7 @@ public static class VectorPrep
                 using var pix = px.GetPixels();
                 var p = pix.GetPixel(0, 0);
                 // Channels are read in C, M, Y, K order and scaled from the 8-bit quantum to 0..1.
-                outv = (p.GetChannel(0) / (double)Quantum.Max, p.GetChannel(1) / (double)Quantum.Max, p.GetChannel(2) / (double)Quantum.Max, p.GetChannel(3) / (double)Quantum.Max);
+                cmyk = (p.GetChannel(0) / (double)Quantum.Max, p.GetChannel(1) / (double)Quantum.Max, p.GetChannel(2) / (double)Quantum.Max, p.GetChannel(3) / (double)Quantum.Max);
             }
             catch
             {
@@ -278,10 +278,10 @@ public static class VectorPrep
                 double den = 1 - k;
                 // Worked example: r=1, g=0.5, b=0 gives k=0 and (0, 0.5, 1, 0). Pure black has
                 // den=0 and is caught before dividing.
-                outv = den <= 0 ? (0, 0, 0, 1) : ((1 - r - k) / den, (1 - g - k) / den, (1 - b - k) / den, k);
+                cmyk = den <= 0 ? (0, 0, 0, 1) : ((1 - r - k) / den, (1 - g - k) / den, (1 - b - k) / den, k);
             }
-            _cache[key] = outv;
-            return outv;
+            _cache[key] = cmyk;
+            return cmyk;
         }
 
         (double c, double m, double y, double k)? SpotToCmyk(CsInfo cs, double tint)
@@ -346,7 +346,7 @@ public static class VectorPrep
             double minX = double.MaxValue, minY = double.MaxValue, maxX = double.MinValue, maxY = double.MinValue;
             bool changed = false;
 
-            void Emit(int a, int b, string text)
+            void Splice(int a, int b, string text)
             {
                 // Copies the untouched text since the last edit, then appends the replacement.
                 // Edits must therefore come in increasing offset order and must not overlap.
@@ -361,8 +361,8 @@ public static class VectorPrep
             double Num(int i) => PdfTok.TryNumber(s, operands[i], out double d) ? d : double.NaN;
             // Exactly n numeric operands are required. An extra or missing operand leaves the
             // operator unconverted.
-            bool All(int n) => operands.Count == n && Enumerable.Range(0, n).All(i => !double.IsNaN(Num(i)));
-            void Path(double x, double y)
+            bool Nums(int n) => operands.Count == n && Enumerable.Range(0, n).All(i => !double.IsNaN(Num(i)));
+            void Bounds(double x, double y)
             {
                 // Maps a user-space point into device space through the current CTM, so the area
                 // test measures real size.
@@ -373,7 +373,7 @@ public static class VectorPrep
             }
             // Called after every painting operator so the next path starts with an empty bounding
             // box.
-            void ShadePath()
+            void ResetPath()
             {
                 pathOps.Clear(); pathClip = false;
                 minX = minY = double.MaxValue; maxX = maxY = double.MinValue;
@@ -456,14 +456,14 @@ public static class VectorPrep
                             onGs = "/AfxNoOPf gs "; offGs = st.LastOpGs != null ? " " + st.LastOpGs + " gs" : ""; _rep.WhiteOverprintRemoved++;
                         }
                         if (onGs == null) break;
-                        Emit(opStart, t.End, onGs + s.Substring(opStart, t.End - opStart) + offGs);
+                        Splice(opStart, t.End, onGs + s.Substring(opStart, t.End - opStart) + offGs);
                         break;
 
                     case "q": stack.Push(st.Copy()); break;
                     // An unbalanced Q is ignored instead of emptying the stack.
                     case "Q": if (stack.Count > 0) st = stack.Pop(); break;
                     case "cm":
-                        if (!All(6)) break;
+                        if (!Nums(6)) break;
                         double a = Num(0), b = Num(1), c = Num(2), d = Num(3), e = Num(4), f = Num(5);
                         var u = st.Ctm;
                         // The new CTM is the cm matrix times the current CTM, in the PDF
@@ -472,16 +472,16 @@ public static class VectorPrep
                                          e * u[0] + f * u[2] + u[4], e * u[1] + f * u[3] + u[5] };
                         break;
                     case "l": case "m":
-                        isPath = true; if (!All(2)) break; Path(Num(0), Num(1)); break;
+                        isPath = true; if (!Nums(2)) break; Bounds(Num(0), Num(1)); break;
                     case "c":
-                        isPath = true; if (!All(6)) break; Path(Num(0), Num(1)); Path(Num(2), Num(3)); Path(Num(4), Num(5)); break;
+                        isPath = true; if (!Nums(6)) break; Bounds(Num(0), Num(1)); Bounds(Num(2), Num(3)); Bounds(Num(4), Num(5)); break;
                     case "v": case "y":
-                        isPath = true; if (!All(4)) break; Path(Num(0), Num(1)); Path(Num(2), Num(3)); break;
+                        isPath = true; if (!Nums(4)) break; Bounds(Num(0), Num(1)); Bounds(Num(2), Num(3)); break;
                     case "h": isPath = true; break;
                     case "re":
-                        isPath = true; if (!All(4)) break;
+                        isPath = true; if (!Nums(4)) break;
                         double x = Num(0), y = Num(1), w = Num(2), h = Num(3);
-                        Path(x, y); Path(x + w, y + h); break;
+                        Bounds(x, y); Bounds(x + w, y + h); break;
                     case "W": case "W*": isPath = true; pathClip = true; break;
                     case "cs": case "CS":
                         bool strokeSpace = op == "CS";
@@ -496,14 +496,14 @@ public static class VectorPrep
                                 // replacement therefore sets limited CMYK black, and the cs
                                 // operator itself is dropped.
                                 var k = Limit((0, 0, 0, 1), out _);
-                                Emit(opStart, t.End, KOp(k, strokeSpace));
+                                Splice(opStart, t.End, KOp(k, strokeSpace));
                                 SetColor(strokeSpace, k);
                             }
                             else if (ci.Kind == CsKind.Spot && _o.ConvertSpot && SpotToCmyk(ci, 1) is { } sc)
                             {
                                 // the full tint of the spot ink
                                 var k = Limit(sc, out _);
-                                Emit(opStart, t.End, KOp(k, strokeSpace));
+                                Splice(opStart, t.End, KOp(k, strokeSpace));
                                 SetColor(strokeSpace, k);
                             }
                             else
@@ -519,37 +519,37 @@ public static class VectorPrep
                     case "g":
                         st.Fill = new CsInfo { Kind = CsKind.Gray };
                         // A grey level v becomes k = 1 - v. For example, 0.25 g becomes K 0.75.
-                        st.FillCmyk = All(1) ? ((0, 0, 0, 1 - Num(0))) : null;
+                        st.FillCmyk = Nums(1) ? ((0, 0, 0, 1 - Num(0))) : null;
                         break;
                     case "G":
                         st.Stroke = new CsInfo { Kind = CsKind.Gray };
-                        st.StrokeCmyk = All(1) ? ((0, 0, 0, 1 - Num(0))) : null;
+                        st.StrokeCmyk = Nums(1) ? ((0, 0, 0, 1 - Num(0))) : null;
                         break;
                     case "rg": case "RG":
                     {
                         bool stroke = op == "RG";
                         if (stroke) st.Stroke = new CsInfo { Kind = CsKind.Rgb }; else st.Fill = new CsInfo { Kind = CsKind.Rgb };
-                        if (_o.ConvertRgb && All(3))
+                        if (_o.ConvertRgb && Nums(3))
                         {
                             var k = Limit(RgbToCmyk(Num(0), Num(1), Num(2)), out _);
-                            Emit(opStart, t.End, KOp(k, stroke));
+                            Splice(opStart, t.End, KOp(k, stroke));
                             _rep.RgbColours++;
                             SetColor(stroke, k);
                             break;
                         }
                         SetColor(stroke, null);
-                        if (!All(3) && _o.ConvertRgb) Unconverted("an RGB colour with unusual values");
+                        if (!Nums(3) && _o.ConvertRgb) Unconverted("an RGB colour with unusual values");
                         break;
                     }
                     case "K": case "k":
                     {
                         bool stroke = op == "K";
                         if (stroke) st.Stroke = new CsInfo { Kind = CsKind.Cmyk }; else st.Fill = new CsInfo { Kind = CsKind.Cmyk };
-                        if (All(4))
+                        if (Nums(4))
                         {
                             var raw = (Num(0), Num(1), Num(2), Num(3));
                             var k = Limit(raw, out bool lim);
-                            if (lim) { Emit(opStart, t.End, KOp(k, stroke)); _rep.InkLimited++; }
+                            if (lim) { Splice(opStart, t.End, KOp(k, stroke)); _rep.InkLimited++; }
                             SetColor(stroke, k);
                         }
                         else SetColor(stroke, null);
@@ -565,15 +565,15 @@ public static class VectorPrep
 
                         (double, double, double, double)? co = null;
                         bool rgb = false, spot = false;
-                        if (ci.Kind == CsKind.Rgb && _o.ConvertRgb && All(3))
+                        if (ci.Kind == CsKind.Rgb && _o.ConvertRgb && Nums(3))
                         { co = RgbToCmyk(Num(0), Num(1), Num(2)); rgb = true; }
-                        else if (ci.Kind == CsKind.Spot && _o.ConvertSpot && All(1))
+                        else if (ci.Kind == CsKind.Spot && _o.ConvertSpot && Nums(1))
                         { co = SpotToCmyk(ci, Num(0)); spot = co != null; }
-                        else if (ci.Kind == CsKind.Cmyk && All(4) && _o.InkLimit > 0 && ci.Name is "/DeviceCMYK" or "")
+                        else if (ci.Kind == CsKind.Cmyk && Nums(4) && _o.InkLimit > 0 && ci.Name is "/DeviceCMYK" or "")
                         {
                             var raw = (Num(0), Num(1), Num(2), Num(3));
                             var lim = Limit(raw, out bool limited);
-                            if (limited) { Emit(opStart, t.End, KOp(lim, stroke)); _rep.InkLimited++; }
+                            if (limited) { Splice(opStart, t.End, KOp(lim, stroke)); _rep.InkLimited++; }
                             SetColor(stroke, lim);
                             break;
                         }
@@ -582,7 +582,7 @@ public static class VectorPrep
                         if (co != null)
                         {
                             var lim = Limit(co.Value, out _);
-                            Emit(opStart, t.End, KOp(lim, stroke));
+                            Splice(opStart, t.End, KOp(lim, stroke));
                             if (rgb) _rep.RgbColours++; else if (spot) _rep.SpotColours++;
                             SetColor(stroke, lim);
                         }
@@ -592,13 +592,13 @@ public static class VectorPrep
                         {
                             // The space is set again before the original operator, because an
                             // earlier cs may have been replaced by a plain k/K.
-                            Emit(opStart, t.End, preserved + (stroke ? " CS " : " cs ") + s.Substring(opStart, t.End - opStart));
+                            Splice(opStart, t.End, preserved + (stroke ? " CS " : " cs ") + s.Substring(opStart, t.End - opStart));
                             _keptSpaces.Add(preserved);
                             Unconverted(ci.Kind == CsKind.Rgb ? "an RGB colour with unusual values" : "a spot colour that could not be converted");
                             SetColor(stroke, null);
                         }
                         else
-                            SetColor(stroke, ci.Kind == CsKind.Gray && All(1) ? ((0, 0, 0, 1 - Num(0))) : null);
+                            SetColor(stroke, ci.Kind == CsKind.Gray && Nums(1) ? ((0, 0, 0, 1 - Num(0))) : null);
                         break;
                     }
 
@@ -656,7 +656,7 @@ public static class VectorPrep
                             last = t.End; changed = true;
                         }
                     }
-                    ShadePath();
+                    ResetPath();
                 }
 
                 // Path operators are recorded after the painting check, so a paint never counts
