@@ -616,7 +616,7 @@ public static class VectorPrep
                     // Near-black fills (C, M and Y under 2%, K at least 92%) get rich black only
                     // when the path bounding box is large enough. Clipping paths are excluded.
                     if (_o.RichBlack && paints && !pathClip && pathOps.Count > 0 && st.FillCmyk is { } fk
-                        && fk.Item1 < .02 && fk.Item2 < .02 && fk.Item3 < .02 && fk.Item4 >= .92
+                        && fk.c < .02 && fk.m < .02 && fk.y < .02 && fk.k >= .92
                         && maxX > minX && maxY > minY
                         && (maxX - minX) * (maxY - minY) >= _o.RichBlackMinAreaPt2)
                     {
@@ -758,12 +758,12 @@ public static class VectorPrep
             string body;
             try { body = Encoding.Latin1.GetString(d.Stream.UnfilteredValue); }
             catch { Unconverted("a part of the page that could not be read"); return; }
-            var b2 = Rewrite(body, res);
-            if (body == b2) return;
+            var rewritten = Rewrite(body, res);
+            if (body == rewritten) return;
             // The new body is stored unfiltered, so the old filter entries must go. Otherwise
             // readers would decode plain bytes.
             d.Elements.Remove("/Filter"); d.Elements.Remove("/DecodeParms");
-            d.Stream.Value = Encoding.Latin1.GetBytes(b2);
+            d.Stream.Value = Encoding.Latin1.GetBytes(rewritten);
         }
 
         void ConvertShading(pdf.PdfDictionary sh, pdf.PdfDictionary? res)
@@ -803,8 +803,8 @@ public static class VectorPrep
             var fn = new pdf.PdfDictionary(_doc);
             _doc.Internals.AddObject(fn);
             fn.Elements.SetInteger("/FunctionType", 0);
-            var dom2 = new pdf.PdfArray(_doc); dom2.Elements.Add(new pdf.PdfReal(dom[0])); dom2.Elements.Add(new pdf.PdfReal(dom[1]));
-            fn.Elements["/Domain"] = dom2;
+            var domain = new pdf.PdfArray(_doc); domain.Elements.Add(new pdf.PdfReal(dom[0])); domain.Elements.Add(new pdf.PdfReal(dom[1]));
+            fn.Elements["/Domain"] = domain;
             var range = new pdf.PdfArray(_doc);
             for (int i = 0; i < 4; i++) { range.Elements.Add(new pdf.PdfInteger(0)); range.Elements.Add(new pdf.PdfInteger(1)); }
             fn.Elements["/Range"] = range;
@@ -849,7 +849,7 @@ public static class VectorPrep
                     using var im = new MagickImage(img.Stream.Value);
                     // A JPEG that is already CMYK is left as it is.
                     if (im.ColorSpace == ColorSpace.CMYK) return;
-                    im.TransformColorSpace(ColorProfiles.SRGB, Dst());
+                    im.TransformColorSpace(ColorProfiles.SRGB, OutputProfile());
                     im.Quality = 92;
                     // the picture stays a DCT stream; the Decode array inverts the stored CMYK values
                     var jpg = im.ToByteArray(MagickFormat.Jpg);
@@ -887,10 +887,10 @@ public static class VectorPrep
                 if (raw.Length < (long)w * h * 3) { Unconverted("a picture whose data could not be read"); return; }
 
                 // raw pixels: the geometry comes from the dictionary
-                var ri = new MagickReadSettings { Format = MagickFormat.Rgb, Width = (uint)w, Height = (uint)h, Depth = 8 };
+                var settings = new MagickReadSettings { Format = MagickFormat.Rgb, Width = (uint)w, Height = (uint)h, Depth = 8 };
                 // Any trailing bytes beyond w*h*3 are cut off before the raw RGB is read.
-                using var src = new MagickImage(raw.AsSpan(0, w * h * 3).ToArray(), ri);
-                src.TransformColorSpace(ColorProfiles.SRGB, Dst());
+                using var src = new MagickImage(raw.AsSpan(0, w * h * 3).ToArray(), settings);
+                src.TransformColorSpace(ColorProfiles.SRGB, OutputProfile());
                 src.Depth = 8;
                 var cmyk = src.ToByteArray(MagickFormat.Cmyk);
                 // A CMYK result must be exactly 4 bytes per pixel. Any other size means the
@@ -944,7 +944,7 @@ public static class VectorPrep
             return outp;
         }
 
-        IColorProfile Dst() => _o.Profile == OutputColor.CmykFogra ? ColorProfiles.CoatedFOGRA39 : ColorProfiles.USWebCoatedSWOP;
+        IColorProfile OutputProfile() => _o.Profile == OutputColor.CmykFogra ? ColorProfiles.CoatedFOGRA39 : ColorProfiles.USWebCoatedSWOP;
 
         static string FilterName(pdf.PdfDictionary d)
         {
