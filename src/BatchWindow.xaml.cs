@@ -59,11 +59,10 @@ public partial class BatchWindow : Window
         };
 
         // An empty saved folder falls back to a folder under My Documents.
-        var outDir = !string.IsNullOrEmpty(App.Settings.BatchFolder)
+        OutBox.Text = !string.IsNullOrEmpty(App.Settings.BatchFolder)
             ? App.Settings.BatchFolder
             : Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.MyDocuments),
                 "ArtworkFix Pro output");
-        OutBox.Text = outDir;
     }
 
     public void AddPaths(IEnumerable<string> paths)

@@ -71,8 +71,7 @@ public partial class BuyWindow : Window
 
     void Send_Click(object? sender, RoutedEventArgs e)
     {
-        var bad = (System.Windows.Media.Brush)FindResource("Bad");
-        Msg.Foreground = bad;
+        Msg.Foreground = (System.Windows.Media.Brush)FindResource("Bad");
 
         if (!LicenceRequest.Total(Prov).HasValue)
         { Msg.Text = "Choose your province so we can show the exact amount."; return; }

@@ -457,7 +457,7 @@ public partial class MainWindow : Window
 
         // Only a List from the built-in presets is searched. Any other ItemsSource gives no hit
         // and falls through to the file's own size.
-        var hit = PresetList.ItemsSource is System.Collections.Generic.List<ProductPreset> all
+        var hit = PresetList.ItemsSource is List<ProductPreset> all
             ? all.FirstOrDefault(p => MatchesSize(p, w, h, 0) || MatchesSize(p, w, h, p.BleedMm))
             : null;
 
