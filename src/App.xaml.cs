@@ -233,7 +233,7 @@ public partial class App : Application
                     double svgX = Math.Min(0, Math.Floor(minX)), svgY = Math.Min(0, Math.Floor(minY));
                     double svgW = Math.Max(preset.BleedBoxWidthMm, Math.Ceiling(maxX)) - svgX, svgH = Math.Max(bbH, Math.Ceiling(maxY)) - svgY;
                     string svgPath = e.Args[ci + 2] + ".svg";
-                    System.IO.File.WriteAllText(svgPath, $"<?xml version=\"1.0\" encoding=\"UTF-8\"?>\n<svg xmlns=\"http://www.w3.org/2000/svg\" width=\"{n(svgW)}mm\" height=\"{n(svgH)}mm\" viewBox=\"{n(svgX)} {n(svgY)} {n(svgW)} {n(svgH)}\">\n"
+                    System.IO.File.WriteAllText(svgPath, $"<?xml version=\"1.0\" encoding=\"UTF-8\"?>\n<svg xmlns=\"http://www.w3.org/2000/svg\" width=\"{FormatMm(svgW)}mm\" height=\"{FormatMm(svgH)}mm\" viewBox=\"{FormatMm(svgX)} {FormatMm(svgY)} {FormatMm(svgW)} {FormatMm(svgH)}\">\n"
                         + $"  <g id=\"CutContour\"><path d=\"{cutMm.ToSvgPath()}\" fill=\"none\" stroke=\"#EC008C\" stroke-width=\"0.25\"/></g>\n</svg>\n",
                         new System.Text.UTF8Encoding(false));
                 }
@@ -249,7 +249,7 @@ public partial class App : Application
         }
         // Invariant culture with at most three decimals, so 12.34567 is written as "12.346" even
         // under a decimal-comma locale.
-        static string n(double v) => v.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture);
+        static string FormatMm(double v) => v.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture);
 
         // Diagnostic: --audit <folder> <outfile> audits the files in a folder and writes a report, then exits.
         int au = Array.IndexOf(e.Args, "--audit");
