@@ -272,9 +272,10 @@ public static class PdfTrap
                 case "q": stack.Push(st.Copy()); break;
                 case "Q": if (stack.Count > 0) st = stack.Pop(); break;
                 case "cm": if (!Nums(6)) break; st.Ctm = PdfObjects.Mul(new[] { Num(0), Num(1), Num(2), Num(3), Num(4), Num(5) }, st.Ctm); break;
-                case "g": if (Nums(1)) SetFill("gray", Num(0)); else SetFill("other"); break;
-                case "rg": if (Nums(3)) SetFill("rgb", Num(0), Num(1), Num(2)); else SetFill("other"); break;
-                case "k": if (Nums(4)) SetFill("cmyk", Num(0), Num(1), Num(2), Num(3)); else SetFill("other"); break;
+                // g, rg and k also select their device space, in which a later sc is read.
+                case "g": st.Cs = "gray"; if (Nums(1)) SetFill("gray", Num(0)); else SetFill("other"); break;
+                case "rg": st.Cs = "rgb"; if (Nums(3)) SetFill("rgb", Num(0), Num(1), Num(2)); else SetFill("other"); break;
+                case "k": st.Cs = "cmyk"; if (Nums(4)) SetFill("cmyk", Num(0), Num(1), Num(2), Num(3)); else SetFill("other"); break;
                 // Only names that resolve to gray, RGB or CMYK are trapped. Spot, pattern and
                 // other spaces become "other" and are never trapped.
                 case "cs": st.Cs = operands.Count == 1 && operands[0].Kind == TokKind.Name ? Cs(s[operands[0].Start..operands[0].End]) : "other";
