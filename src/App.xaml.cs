@@ -64,7 +64,7 @@ public partial class App : Application
         int mi = Array.IndexOf(e.Args, "--machineid");
         if (mi >= 0 && mi + 1 < e.Args.Length)
         {
-            try { System.IO.File.WriteAllText(e.Args[mi + 1], LicenseService.MachineId); } catch { }
+            try { File.WriteAllText(e.Args[mi + 1], LicenseService.MachineId); } catch { }
             Shutdown(0);
             return;
         }
@@ -77,11 +77,11 @@ public partial class App : Application
             {
                 var popt = new VectorPrepOptions { ConvertRgb = true, ConvertSpot = true, InkLimit = 300, RichBlack = true, EmbedFonts = true };
                 var prep = VectorPrep.Prepare(e.Args[pv + 1], 0, popt, e.Args[pv + 2]);
-                System.IO.File.WriteAllText(e.Args[pv + 2] + ".txt", "OK " + prep.Summary() + " UNCONVERTED: " + string.Join(" | ", prep.Unconverted) + " NOTES: " + string.Join(" | ", prep.Notes));
+                File.WriteAllText(e.Args[pv + 2] + ".txt", "OK " + prep.Summary() + " UNCONVERTED: " + string.Join(" | ", prep.Unconverted) + " NOTES: " + string.Join(" | ", prep.Notes));
             }
             catch (Exception ex)
             {
-                try { System.IO.File.WriteAllText(e.Args[pv + 2] + ".txt", "CRASH " + ex); } catch { }
+                try { File.WriteAllText(e.Args[pv + 2] + ".txt", "CRASH " + ex); } catch { }
                 rc = 2;
             }
             Shutdown(rc);
@@ -103,9 +103,9 @@ public partial class App : Application
                 if (objs.Count > 2) ops[2] = new ObjectOp { Sx = 0.9, Sy = 0.9 };
                 var rep = PdfObjects.Apply(e.Args[dob + 1], 0, ops, e.Args[dob + 2]);
                 string rp = e.Args[dob + 2] + ".txt";
-                System.IO.File.WriteAllText(rp, $"OK objects={objs.Count} paths={objs.Count(o => o.Kind == ObjKind.Path)} text={objs.Count(o => o.Kind == ObjKind.Text)} pictures={objs.Count(o => o.Kind == ObjKind.Picture)} forms={objs.Count(o => o.Kind == ObjKind.Form)} changed={rep.ColoursChanged}");
+                File.WriteAllText(rp, $"OK objects={objs.Count} paths={objs.Count(o => o.Kind == ObjKind.Path)} text={objs.Count(o => o.Kind == ObjKind.Text)} pictures={objs.Count(o => o.Kind == ObjKind.Picture)} forms={objs.Count(o => o.Kind == ObjKind.Form)} changed={rep.ColoursChanged}");
             }
-            catch (Exception ex) { try { System.IO.File.WriteAllText(e.Args[dob + 2] + ".txt", "CRASH " + ex.GetType().Name + " " + ex.Message); } catch { } rc = 2; }
+            catch (Exception ex) { try { File.WriteAllText(e.Args[dob + 2] + ".txt", "CRASH " + ex.GetType().Name + " " + ex.Message); } catch { } rc = 2; }
             Shutdown(rc);
             return;
         }
@@ -115,20 +115,20 @@ public partial class App : Application
         {
             try
             {
-                using var dpd = PdfSharp.Pdf.IO.PdfReader.Open(e.Args[dc + 1], PdfSharp.Pdf.IO.PdfDocumentOpenMode.Import);
-                var sbx = new System.Text.StringBuilder();
+                using var pdf = PdfSharp.Pdf.IO.PdfReader.Open(e.Args[dc + 1], PdfSharp.Pdf.IO.PdfDocumentOpenMode.Import);
+                var text = new System.Text.StringBuilder();
                 // The cast assumes the page's Contents is an array. A single-stream page throws
                 // and ends up in the CRASH text, but the exit code is still 0.
-                var cont = (PdfSharp.Pdf.PdfArray)dpd.Pages[0].Contents;
-                foreach (PdfSharp.Pdf.PdfItem it in cont.Elements)
+                var contents = (PdfSharp.Pdf.PdfArray)pdf.Pages[0].Contents;
+                foreach (PdfSharp.Pdf.PdfItem it in contents.Elements)
                 {
                     var r = it as PdfSharp.Pdf.Advanced.PdfReference;
                     var d = (r != null ? r.Value : (PdfSharp.Pdf.PdfObject)it) as PdfSharp.Pdf.PdfDictionary;
-                    if (d != null && d.Stream != null) sbx.Append(System.Text.Encoding.Latin1.GetString(d.Stream.UnfilteredValue)).Append("\n");
+                    if (d != null && d.Stream != null) text.Append(System.Text.Encoding.Latin1.GetString(d.Stream.UnfilteredValue)).Append("\n");
                 }
-                System.IO.File.WriteAllText(e.Args[dc + 2], sbx.ToString(), System.Text.Encoding.Latin1);
+                File.WriteAllText(e.Args[dc + 2], text.ToString(), System.Text.Encoding.Latin1);
             }
-            catch (Exception ex) { try { System.IO.File.WriteAllText(e.Args[dc + 2], "CRASH " + ex.Message); } catch { } }
+            catch (Exception ex) { try { File.WriteAllText(e.Args[dc + 2], "CRASH " + ex.Message); } catch { } }
             Shutdown(0);
             return;
         }
@@ -147,9 +147,9 @@ public partial class App : Application
                 var rep = PdfReflow.Apply(e.Args[pt + 1], 0, reps, e.Args[pt + 2]);
                 var after = PdfReflow.Scan(e.Args[pt + 2], 0);
                 string rp = e.Args[pt + 2] + ".txt";
-                System.IO.File.WriteAllText(rp, $"OK paragraphs={paras.Count} editable={paras.Count(q => q.Editable)} reflowed={rep.TextsReplaced} refused={rep.Refused.Count} linesBefore={paras.Sum(q => q.Lines)} paragraphsAfter={after.Count} first={(paras.Count > 0 ? paras[0].Text.Substring(0, Math.Min(50, paras[0].Text.Length)) : "")}");
+                File.WriteAllText(rp, $"OK paragraphs={paras.Count} editable={paras.Count(q => q.Editable)} reflowed={rep.TextsReplaced} refused={rep.Refused.Count} linesBefore={paras.Sum(q => q.Lines)} paragraphsAfter={after.Count} first={(paras.Count > 0 ? paras[0].Text.Substring(0, Math.Min(50, paras[0].Text.Length)) : "")}");
             }
-            catch (Exception ex) { try { System.IO.File.WriteAllText(e.Args[pt + 2] + ".txt", "CRASH " + ex.GetType().Name + " " + ex.Message); } catch { } rc = 2; }
+            catch (Exception ex) { try { File.WriteAllText(e.Args[pt + 2] + ".txt", "CRASH " + ex.GetType().Name + " " + ex.Message); } catch { } rc = 2; }
             Shutdown(rc);
             return;
         }
@@ -174,9 +174,9 @@ public partial class App : Application
                 if (word != null) edits.Add(new TextEdit { Find = word, Replace = word.ToLowerInvariant() == word ? word.ToUpperInvariant() : word.ToLowerInvariant(), MatchCase = true });
                 var rep = PdfEdit.Apply(e.Args[edt + 1], 0, swaps, edits, e.Args[edt + 2]);
                 string rp = e.Args[edt + 2] + ".txt";
-                System.IO.File.WriteAllText(rp, $"OK colours={uses.Count} runs={runs.Count} editable={runs.Count(r => r.Editable)} swapped={rep.ColoursChanged} textReplaced={rep.TextsReplaced} word={word} refused={string.Join(" | ", rep.Refused.Take(2))}");
+                File.WriteAllText(rp, $"OK colours={uses.Count} runs={runs.Count} editable={runs.Count(r => r.Editable)} swapped={rep.ColoursChanged} textReplaced={rep.TextsReplaced} word={word} refused={string.Join(" | ", rep.Refused.Take(2))}");
             }
-            catch (Exception ex) { try { System.IO.File.WriteAllText(e.Args[edt + 2] + ".txt", "CRASH " + ex.GetType().Name + " " + ex.Message); } catch { } rc = 2; }
+            catch (Exception ex) { try { File.WriteAllText(e.Args[edt + 2] + ".txt", "CRASH " + ex.GetType().Name + " " + ex.Message); } catch { } rc = 2; }
             Shutdown(rc);
             return;
         }
@@ -221,7 +221,7 @@ public partial class App : Application
                 double dxftol = Opt("--dxftol", 0.03);
                 // PDF coordinates grow downward from the top of the bleed box, and DXF coordinates
                 // grow upward. With a bleed box 100 mm high, a point at y = 10 becomes y = 90.
-                System.IO.File.WriteAllText(e.Args[ci + 2] + ".dxf", cutMm.Mapped((x, y) => (x, bbH - y)).ToDxf(dxftol));
+                File.WriteAllText(e.Args[ci + 2] + ".dxf", cutMm.Mapped((x, y) => (x, bbH - y)).ToDxf(dxftol));
                 // Cut-only SVG, written only when the path is not empty.
                 if (!cutMm.IsEmpty)
                 {
@@ -233,17 +233,17 @@ public partial class App : Application
                     double svgX = Math.Min(0, Math.Floor(minX)), svgY = Math.Min(0, Math.Floor(minY));
                     double svgW = Math.Max(preset.BleedBoxWidthMm, Math.Ceiling(maxX)) - svgX, svgH = Math.Max(bbH, Math.Ceiling(maxY)) - svgY;
                     string svgPath = e.Args[ci + 2] + ".svg";
-                    System.IO.File.WriteAllText(svgPath, $"<?xml version=\"1.0\" encoding=\"UTF-8\"?>\n<svg xmlns=\"http://www.w3.org/2000/svg\" width=\"{FormatMm(svgW)}mm\" height=\"{FormatMm(svgH)}mm\" viewBox=\"{FormatMm(svgX)} {FormatMm(svgY)} {FormatMm(svgW)} {FormatMm(svgH)}\">\n"
+                    File.WriteAllText(svgPath, $"<?xml version=\"1.0\" encoding=\"UTF-8\"?>\n<svg xmlns=\"http://www.w3.org/2000/svg\" width=\"{FormatMm(svgW)}mm\" height=\"{FormatMm(svgH)}mm\" viewBox=\"{FormatMm(svgX)} {FormatMm(svgY)} {FormatMm(svgW)} {FormatMm(svgH)}\">\n"
                         + $"  <g id=\"CutContour\"><path d=\"{cutMm.ToSvgPath()}\" fill=\"none\" stroke=\"#EC008C\" stroke-width=\"0.25\"/></g>\n</svg>\n",
                         new System.Text.UTF8Encoding(false));
                 }
                 // Counts only line and curve segments as anchors, so move and close operations are
                 // excluded.
                 int anchors = cutMm.Loops.Sum(l => l.Count(s => s.Op == 'C' || s.Op == 'L'));
-                System.IO.File.WriteAllText(e.Args[ci + 2] + ".txt", "OK " + detail + " -> " + doc.PixelWidth + "x" + doc.PixelHeight + "px\n"
+                File.WriteAllText(e.Args[ci + 2] + ".txt", "OK " + detail + " -> " + doc.PixelWidth + "x" + doc.PixelHeight + "px\n"
                     + $"loops={cutMm.Loops.Count} anchors={anchors}\n" + string.Join("\n", res.Notes));
             }
-            catch (Exception ex) { try { System.IO.File.WriteAllText(e.Args[ci + 2] + ".txt", "CRASH " + ex); } catch { } rc = 2; }
+            catch (Exception ex) { try { File.WriteAllText(e.Args[ci + 2] + ".txt", "CRASH " + ex); } catch { } rc = 2; }
             Shutdown(rc);
             return;
         }
@@ -303,7 +303,7 @@ public partial class App : Application
         w.Show();
         // Opens the first argument that is not a switch and names an existing file. Switch modes
         // have already returned, so their file arguments never reach this point.
-        var openNow = e.Args.FirstOrDefault(a => !a.StartsWith("-") && System.IO.File.Exists(a));
+        var openNow = e.Args.FirstOrDefault(a => !a.StartsWith("-") && File.Exists(a));
         if (openNow != null) w.OpenPath(openNow);
     }
 

@@ -12,7 +12,6 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using ArtworkFixPro.Models;
 using ArtworkFixPro.Services;
-using WpfControls = System.Windows.Controls;
 using WpfMessageBox = System.Windows.MessageBox;
 using WpfMessageBoxButton = System.Windows.MessageBoxButton;
 using WpfMessageBoxImage = System.Windows.MessageBoxImage;
@@ -1123,7 +1122,7 @@ public partial class MainWindow : Window
 
     // ---------------- editable PDF ----------------
 
-    private async void EditPdf_Click(object sender, RoutedEventArgs e)
+    private void EditPdf_Click(object sender, RoutedEventArgs e)
     {
         if (!RequireDoc() || _busy) return;
         // Works only while the document keeps vector data, working or original.
@@ -1140,7 +1139,6 @@ public partial class MainWindow : Window
             // The edited copy opens as a new document. The source file is never written.
             OpenPath(win.ResultPath);
         }
-        await Task.CompletedTask;
     }
 
     private void EditObjects_Click(object sender, RoutedEventArgs e)
@@ -1334,27 +1332,27 @@ public partial class MainWindow : Window
     private void PositionArtwork(double w, double h, ProductPreset p)
     {
         if (_doc == null) return;
-        bool o = CompareToggle.IsChecked == true;
+        bool original = CompareToggle.IsChecked == true;
 
         // The artwork's position and size in mm inside the bleed box. With the compare toggle on,
         // they are taken from the original.
-        var (offX, offY, aw, ah) = PreflightService.PlacementMm(_doc, p, o);
+        var (offX, offY, aw, ah) = PreflightService.PlacementMm(_doc, p, original);
 
         // Horizontal and vertical scales are kept apart, in case rounding makes the page's aspect
         // ratio drift from the bleed box.
-        double k = w / p.BleedBoxWidthMm;       // screen px per mm
+        double kX = w / p.BleedBoxWidthMm;       // screen px per mm
         double kY = h / p.BleedBoxHeightMm;
 
         PreviewImage.Stretch = Stretch.Fill;
         PreviewImage.HorizontalAlignment = HorizontalAlignment.Left;
         PreviewImage.VerticalAlignment = VerticalAlignment.Top;
-        PreviewImage.Margin = new Thickness(offX * k, offY * kY, 0, 0);
-        PreviewImage.Width = aw * k;
+        PreviewImage.Margin = new Thickness(offX * kX, offY * kY, 0, 0);
+        PreviewImage.Width = aw * kX;
         PreviewImage.Height = ah * kY;
 
         // The hatch sits under the image, so it shows only where the artwork leaves the bleed
         // uncovered.
-        BleedHatch.Visibility = PreflightService.NeedsBleed(_doc, p, o) ? Visibility.Visible : Visibility.Collapsed;
+        BleedHatch.Visibility = PreflightService.NeedsBleed(_doc, p, original) ? Visibility.Visible : Visibility.Collapsed;
     }
 
     private void UpdateLegend(ProductPreset p)
@@ -1364,13 +1362,11 @@ public partial class MainWindow : Window
         LegendTrim.Text = "Trim " + p.BoxLabel(p.TrimWidthMm, p.TrimHeightMm);
         LegendBleed.Text = "Bleed " + p.BoxLabel(p.BleedBoxWidthMm, p.BleedBoxHeightMm);
         LegendSafe.Text = "Safe " + p.BoxLabel(p.SafeBoxWidthMm, p.SafeBoxHeightMm);
-        // Judged on this page's own bleed (NeedsBleed AND Classify share it), so the banner, "Smart Fix" and the art's
-        // position in the product all agree.
-        bool o = CompareToggle.IsChecked == true;
+        bool original = CompareToggle.IsChecked == true;
         // NeedsBleed and Classify judge the same side (original or working), so the legend, the
         // hatch and Smart Fix agree.
-        var cls = PreflightService.Classify(_doc, p, o);
-        bool need = PreflightService.NeedsBleed(_doc, p, o);
+        var cls = PreflightService.Classify(_doc, p, original);
+        bool need = PreflightService.NeedsBleed(_doc, p, original);
         (LegendFit.Text, LegendFit.Foreground) = cls switch
         {
             PreflightService.ArtFit.Bleed => ("✔ The artwork already includes the bleed.", (Brush)FindResource("Good")),
@@ -1493,7 +1489,7 @@ public partial class MainWindow : Window
         {
             if (bw <= 0 || bh <= 0) return;
             var r = new System.Windows.Shapes.Rectangle { Width = bw * kx, Height = bh * ky, Fill = new SolidColorBrush(c), IsHitTestVisible = false };
-            System.Windows.Controls.Canvas.SetLeft(r, bx * kx); System.Windows.Controls.Canvas.SetTop(r, by * ky);
+            Canvas.SetLeft(r, bx * kx); Canvas.SetTop(r, by * ky);
             GuideCanvas.Children.Add(r);
         }
         // The trimmed graphic sits INSIDE the bleed box, so bands are drawn from the live box, never from (0,0).
@@ -1516,7 +1512,7 @@ public partial class MainWindow : Window
             double rx = Math.Max(3, fin.GrommetDiaMm / 2 * kx), ry = Math.Max(3, fin.GrommetDiaMm / 2 * ky);
             var ring = new System.Windows.Shapes.Ellipse { Width = rx * 2, Height = ry * 2, Stroke = Brushes.Black,
                 StrokeThickness = 1.1, Fill = Brushes.White, IsHitTestVisible = false };
-            System.Windows.Controls.Canvas.SetLeft(ring, (bl + px) * kx - rx); System.Windows.Controls.Canvas.SetTop(ring, (bl + py) * ky - ry);
+            Canvas.SetLeft(ring, (bl + px) * kx - rx); Canvas.SetTop(ring, (bl + py) * ky - ry);
             GuideCanvas.Children.Add(ring);
         }
         // Tile diagram: dashed lines at each tile seam (overlap marks) and a big index number per tile.
@@ -1542,12 +1538,12 @@ public partial class MainWindow : Window
                 }
                 // The number is a quarter of the panel's smaller side on screen, kept between 12
                 // and 60 px.
-                var num = new WpfControls.TextBlock { Text = tl.Index.ToString(), FontSize = Math.Clamp(Math.Min(tl.W * kx, tl.H * ky) * 0.25, 12, 60),
+                var num = new TextBlock { Text = tl.Index.ToString(), FontSize = Math.Clamp(Math.Min(tl.W * kx, tl.H * ky) * 0.25, 12, 60),
                     FontWeight = FontWeights.Bold, Foreground = new SolidColorBrush(Color.FromArgb(130, 200, 30, 30)), IsHitTestVisible = false };
                 // Measured first, so it can be centred using its own size.
                 num.Measure(new Size(double.PositiveInfinity, double.PositiveInfinity));
-                WpfControls.Canvas.SetLeft(num, (tl.X + tl.W / 2) * kx - num.DesiredSize.Width / 2);
-                WpfControls.Canvas.SetTop(num, (tl.Y + tl.H / 2) * ky - num.DesiredSize.Height / 2);
+                Canvas.SetLeft(num, (tl.X + tl.W / 2) * kx - num.DesiredSize.Width / 2);
+                Canvas.SetTop(num, (tl.Y + tl.H / 2) * ky - num.DesiredSize.Height / 2);
                 GuideCanvas.Children.Add(num);
             }
         }
@@ -1627,8 +1623,8 @@ public partial class MainWindow : Window
     /// number, so callers that ignore the result get 0 or that number.
     /// </summary>
     private static bool ParseMm(string text, out double v, double max = 500)
-        => double.TryParse(text.Trim().Replace(',', '.'), System.Globalization.NumberStyles.Float,
-            System.Globalization.CultureInfo.InvariantCulture, out v) && !double.IsNaN(v) && Math.Abs(v) < max;
+        => double.TryParse(text.Trim().Replace(',', '.'), NumberStyles.Float,
+            CultureInfo.InvariantCulture, out v) && !double.IsNaN(v) && Math.Abs(v) < max;
 
     private CutOptions CutOptionsFromUi()
     {
@@ -1641,7 +1637,7 @@ public partial class MainWindow : Window
         string spot = (CutNameBox.Text ?? "").Trim();
         // An empty spot name is never passed on: it falls back to CutContour.
         if (spot.Length == 0) spot = "CutContour";
-        return new Services.CutOptions
+        return new CutOptions
         {
             Shape = CutShapeBox.SelectedIndex switch { 1 => CutShape.Rectangle, 2 => CutShape.RoundedRectangle, 3 => CutShape.Oval, 4 => CutShape.Windows, _ => CutShape.Contour },
             InnerBleedMm = inBleed,
@@ -1650,7 +1646,7 @@ public partial class MainWindow : Window
             Smooth = ChkCutSmooth.IsChecked == true,
             KeepHoles = ChkCutHoles.IsChecked == true,
             SpotName = spot,
-            SimplifyMm = Services.CutOptions.SimplifyForDetail(CutDetailBox.SelectedIndex)
+            SimplifyMm = CutOptions.SimplifyForDetail(CutDetailBox.SelectedIndex)
         };
     }
 
@@ -1675,12 +1671,12 @@ public partial class MainWindow : Window
         if (sender == CutShapeBox)
         {
             // The window shape starts from no offset; the other shapes go back to the usual 2 mm.
-            bool contour = CutShapeBox.SelectedIndex == 4;
+            bool windows = CutShapeBox.SelectedIndex == 4;
             // Only the untouched defaults are swapped: exactly 2 switches to 0 when index 4 is
             // picked, and exactly 0 switches back to 2 otherwise. Any other value the user typed
             // is kept.
-            if (contour && ParseMm(CutOffsetBox.Text, out var cur) && Math.Abs(cur - 2.0) < 1e-9) CutOffsetBox.Text = "0";
-            else if (!contour && ParseMm(CutOffsetBox.Text, out var now) && Math.Abs(now) < 1e-9) CutOffsetBox.Text = "2";
+            if (windows && ParseMm(CutOffsetBox.Text, out var cur) && Math.Abs(cur - 2.0) < 1e-9) CutOffsetBox.Text = "0";
+            else if (!windows && ParseMm(CutOffsetBox.Text, out var now) && Math.Abs(now) < 1e-9) CutOffsetBox.Text = "2";
         }
         // Restarting the 300 ms timer on every change debounces typing. Each keystroke pushes the
         // trace back, and it runs once the user pauses.
@@ -1798,17 +1794,17 @@ public partial class MainWindow : Window
         if (dlg.ShowDialog(this) != true) return;
 
         double pw = _preset.BleedBoxWidthMm, ph = _preset.BleedBoxHeightMm;
-        var inv = System.Globalization.CultureInfo.InvariantCulture;
+        var inv = CultureInfo.InvariantCulture;
         string file;
         if (dlg.FileName.EndsWith(".dxf", StringComparison.OrdinalIgnoreCase))
             // DXF is y-up, so the same shapes are flipped here instead of upside down at the plotter.
-            file = path.Mapped((x, y) => (x, ph - y)).ToDxf(Services.CutOptions.DxfToleranceForDetail(CutDetailBox.SelectedIndex));
+            file = path.Mapped((x, y) => (x, ph - y)).ToDxf(CutOptions.DxfToleranceForDetail(CutDetailBox.SelectedIndex));
         else
             file = "<?xml version=\"1.0\" encoding=\"UTF-8\"?>\n" +
                    $"<svg xmlns=\"http://www.w3.org/2000/svg\" width=\"{pw.ToString("0.###", inv)}mm\" height=\"{ph.ToString("0.###", inv)}mm\" viewBox=\"0 0 {pw.ToString("0.###", inv)} {ph.ToString("0.###", inv)}\">\n" +
                    $"  <g id=\"{System.Security.SecurityElement.Escape(opts.SpotName)}\"><path d=\"{path.ToSvgPath()}\" fill=\"none\" stroke=\"#EC008C\" stroke-width=\"0.25\"/></g>\n</svg>\n";
         // UTF-8 without a byte order mark, since the XML header comes first in the file.
-        System.IO.File.WriteAllText(dlg.FileName, file, new System.Text.UTF8Encoding(false));
+        File.WriteAllText(dlg.FileName, file, new System.Text.UTF8Encoding(false));
         StatusText.Text = $"Cut file saved: {Path.GetFileName(dlg.FileName)} ({path.Loops.Count} path{(path.Loops.Count == 1 ? "" : "s")}, millimetres from the bleed box's top-left corner).";
     }
 
@@ -1827,8 +1823,8 @@ public partial class MainWindow : Window
             SnapsToDevicePixels = true
         };
         if (dashed) r.StrokeDashArray = new DoubleCollection { 5, 4 };
-        System.Windows.Controls.Canvas.SetLeft(r, x);
-        System.Windows.Controls.Canvas.SetTop(r, y);
+        Canvas.SetLeft(r, x);
+        Canvas.SetTop(r, y);
         GuideCanvas.Children.Add(r);
     }
 
@@ -1953,7 +1949,7 @@ public partial class MainWindow : Window
             if (!App.Settings.AutoUpdate) return;
             // Skipped when the last check is under 24 h old. The last <= now test makes a
             // timestamp from the future count as stale, so a clock set back does not block checks.
-            if (DateTime.TryParse(App.Settings.LastUpdateCheck, null, System.Globalization.DateTimeStyles.RoundtripKind, out var last)
+            if (DateTime.TryParse(App.Settings.LastUpdateCheck, null, DateTimeStyles.RoundtripKind, out var last)
                 && (DateTime.UtcNow - last).TotalHours < 24 && last <= DateTime.UtcNow) return;
         }
 
@@ -2179,7 +2175,7 @@ public partial class MainWindow : Window
     private void ShowError(Exception ex)
     {
         // Logged before it is shown, so the log holds the full exception, not only the message.
-        Services.ErrorLog.Write(ex, "Action failed");
+        ErrorLog.Write(ex, "Action failed");
         SetStatus("Error: " + ex.Message);
         WpfMessageBox.Show(this, ex.Message, "MIMEZA ArtworkFix Pro", WpfMessageBoxButton.OK, WpfMessageBoxImage.Error);
     }
