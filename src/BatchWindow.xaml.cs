@@ -18,7 +18,7 @@ namespace ArtworkFixPro;
 
 public partial class BatchWindow : Window
 {
-    private static readonly HashSet<string> Supported = new(System.StringComparer.OrdinalIgnoreCase)
+    private static readonly HashSet<string> Supported = new(StringComparer.OrdinalIgnoreCase)
     {
         ".jpg", ".jpeg", ".png", ".tif", ".tiff", ".bmp", ".gif", ".webp",
         ".pdf", ".ai", ".svg", ".psd", ".eps"
@@ -61,7 +61,7 @@ public partial class BatchWindow : Window
         // An empty saved folder falls back to a folder under My Documents.
         OutBox.Text = !string.IsNullOrEmpty(App.Settings.BatchFolder)
             ? App.Settings.BatchFolder
-            : Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.MyDocuments),
+            : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments),
                 "ArtworkFix Pro output");
     }
 
@@ -72,9 +72,9 @@ public partial class BatchWindow : Window
             // Folders are searched one level deep only, in case-insensitive name order, so files
             // are added in a predictable sequence.
             if (Directory.Exists(p))
-                AddPaths(Directory.EnumerateFiles(p).OrderBy(f => f, System.StringComparer.OrdinalIgnoreCase));
+                AddPaths(Directory.EnumerateFiles(p).OrderBy(f => f, StringComparer.OrdinalIgnoreCase));
             else if (File.Exists(p) && Supported.Contains(Path.GetExtension(p))
-                && !_files.Any(f => string.Equals(f, p, System.StringComparison.OrdinalIgnoreCase)))
+                && !_files.Any(f => string.Equals(f, p, StringComparison.OrdinalIgnoreCase)))
                 _files.Add(p);
         }
         RefreshList();
@@ -117,7 +117,7 @@ public partial class BatchWindow : Window
 
     private void FileList_DragOver(object sender, DragEventArgs e)
     {
-        e.Effects = e.Data.GetDataPresent(DataFormats.FileDrop) ? System.Windows.DragDropEffects.Copy : System.Windows.DragDropEffects.None;
+        e.Effects = e.Data.GetDataPresent(DataFormats.FileDrop) ? DragDropEffects.Copy : DragDropEffects.None;
         e.Handled = true;
     }
 
@@ -135,7 +135,7 @@ public partial class BatchWindow : Window
 
     private void Log(string line)
     {
-        LogBox.AppendText(line + System.Environment.NewLine);
+        LogBox.AppendText(line + Environment.NewLine);
         LogBox.ScrollToEnd();
     }
 
@@ -193,7 +193,7 @@ public partial class BatchWindow : Window
         };
 
         // The preset is cloned so the background run does not share the object bound to PresetBox.
-        var o = new BatchOptions
+        var batch = new BatchOptions
         {
             Preset = preset.Clone(),
             Fix = fix,
@@ -204,7 +204,7 @@ public partial class BatchWindow : Window
         };
         // The folder is remembered before the run starts, so it is kept even if the run is stopped
         // or fails.
-        App.Settings.BatchFolder = o.OutputFolder;
+        App.Settings.BatchFolder = batch.OutputFolder;
 
         LogBox.Clear();
         Bar.Value = 0;
@@ -215,7 +215,7 @@ public partial class BatchWindow : Window
         // The run works on a snapshot, so adding, removing or clearing files while it runs does
         // not change the list being processed.
         var files = _files.ToList();
-        Log($"Product: {preset.Name} ({preset.SizeLabel}), {files.Count} file(s) → {o.OutputFolder}");
+        Log($"Product: {preset.Name} ({preset.SizeLabel}), {files.Count} file(s) → {batch.OutputFolder}");
         if (opts.TrialWatermark) Log("Trial mode: exports carry a watermark.");
 
         List<BatchRow> rows;
@@ -223,7 +223,7 @@ public partial class BatchWindow : Window
         {
             // The batch runs off the UI thread, so progress must be marshalled back through
             // Dispatcher.Invoke before it touches the bar or the log.
-            rows = await Task.Run(() => BatchService.Run(files, o,
+            rows = await Task.Run(() => BatchService.Run(files, batch,
                 (done, total, what) => Dispatcher.Invoke(() =>
                 {
                     // Progress is a fraction because the bar's Maximum is 1, for example 3 of 12
@@ -238,7 +238,7 @@ public partial class BatchWindow : Window
         {
             Log("Stopped."); Finish(); return;
         }
-        catch (System.Exception ex)
+        catch (Exception ex)
         {
             Log("Batch failed: " + ex.Message); Finish(); return;
         }
@@ -253,7 +253,7 @@ public partial class BatchWindow : Window
         var failed = rows.Count(r => r.Failed);
         Log("");
         Log($"Done: {rows.Count - failed} OK, {failed} failed. A summary (batch-report.csv) was saved with the PDFs.");
-        _lastOut = o.OutputFolder;
+        _lastOut = batch.OutputFolder;
         Bar.Value = 1;
         Finish();
         OpenOutBtn.IsEnabled = true;

@@ -42,7 +42,7 @@ namespace ArtworkFixPro
             // Channels are clamped to 0..1 before scaling, so out-of-range values still give a
             // valid byte.
             static byte B(double v) => (byte)Math.Round(Math.Clamp(v, 0.0, 1.0) * 255.0);
-            System.Windows.Media.Color c = u.Kind switch
+            Color c = u.Kind switch
             {
                 "rgb"  => Color.FromRgb(B(u.Values[0]), B(u.Values[1]), B(u.Values[2])),
                 "gray" => Color.FromRgb(B(u.Values[0]), B(u.Values[0]), B(u.Values[0])),
@@ -55,12 +55,12 @@ namespace ArtworkFixPro
             return new SolidColorBrush(c);
         }
 
-        async System.Threading.Tasks.Task LoadAsync()
+        async Task LoadAsync()
         {
             StatusText.Text = "Reading the page…";
             try
             {
-                var (colours, runs) = await System.Threading.Tasks.Task.Run(() =>
+                var (colours, runs) = await Task.Run(() =>
                     PdfEdit.Scan(_src.PdfPath, _src.PageIndex));
 
                 _rows = colours.Select(u => new ColourRow { Use = u, Swatch = SwatchFor(u) }).ToList();
@@ -91,7 +91,7 @@ namespace ArtworkFixPro
                 {
                     // The paragraph scan has its own try block, so a failure here only hides the
                     // Paragraphs box and the rest of the dialog stays usable.
-                    _paras = await System.Threading.Tasks.Task.Run(() =>
+                    _paras = await Task.Run(() =>
                         PdfReflow.Scan(_src.PdfPath, _src.PageIndex));
                     foreach (var p in _paras) ParaList.Items.Add(p);
                     ParaBox.Visibility = _paras.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
@@ -229,7 +229,7 @@ namespace ArtworkFixPro
             Directory.CreateDirectory(dir);
             var baseName = Path.GetFileNameWithoutExtension(_doc.SourcePath);
             string outPath = Path.Combine(dir,
-                $"{baseName}-edited-{System.DateTime.Now:yyyyMMdd-HHmmss}.pdf");
+                $"{baseName}-edited-{DateTime.Now:yyyyMMdd-HHmmss}.pdf");
 
             ApplyBtn.IsEnabled = false;
             StatusText.Text = "Applying…";
@@ -249,13 +249,13 @@ namespace ArtworkFixPro
                     // The paragraph pass runs on the source page and writes a one-page temporary
                     // file, so the colour/text pass then reads that file at page 0. Colour keys
                     // and Find words therefore apply to the re-wrapped text, not the original.
-                    repPara = await System.Threading.Tasks.Task.Run(() =>
+                    repPara = await Task.Run(() =>
                         PdfReflow.Apply(_src.PdfPath, _src.PageIndex, edits, tmpPara));
                     from = tmpPara; pg = 0;
                 }
                 if (swaps.Count > 0 || texts.Count > 0)
                 {
-                    rep = await System.Threading.Tasks.Task.Run(() =>
+                    rep = await Task.Run(() =>
                         PdfEdit.Apply(from, pg, swaps, texts, outPath));
                 }
                 else

@@ -131,7 +131,7 @@ public partial class HotFolderWindow : Window
         try
         {
             _svc = new HotFolderService(inFolder, outFolder, batch, Log);
-            // Three files at a time.
+            // Looks for new files every three seconds.
             _svc.Start(3);
         }
         catch (Exception ex)

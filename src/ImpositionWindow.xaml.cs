@@ -212,7 +212,7 @@ public partial class ImpositionWindow : Window
             double dispW = it.Wmm * scale, dispH = it.Hmm * scale;
             if (useThumb)
             {
-                var img = new Image { Source = _thumb, Stretch = System.Windows.Media.Stretch.Fill };
+                var img = new Image { Source = _thumb, Stretch = Stretch.Fill };
                 // The thumbnail is upright artwork; a rotated slot gets the image sized with width
                 // and height swapped and then turned 90°, so after LayoutTransform it fills the
                 // dispW × dispH footprint.

@@ -57,7 +57,7 @@ public partial class ObjectEditWindow : Window
         Loaded += async (_, _) => await LoadAsync();
         Closed += (_, _) =>
         {
-            try { System.IO.File.Delete(_tmp); } catch { }
+            try { File.Delete(_tmp); } catch { }
         };
     }
 
@@ -122,7 +122,7 @@ public partial class ObjectEditWindow : Window
     {
         var bytes = await Task.Run(() =>
         {
-            using var ms = new MemoryStream(System.IO.File.ReadAllBytes(pdf));
+            using var ms = new MemoryStream(File.ReadAllBytes(pdf));
             using var bmp = PDFtoImage.Conversion.ToImage(ms, page, options: new PDFtoImage.RenderOptions(
                 Dpi: (int)RenderDpi, WithAnnotations: false, WithFormFill: false,
                 WithAspectRatio: false, Rotation: PDFtoImage.PdfRotation.Rotate0,
@@ -694,7 +694,7 @@ public partial class ObjectEditWindow : Window
         {
             // The commit folds in the pending edits, so _work then holds the full result to copy.
             await CommitAsync();
-            System.IO.File.Copy(_work, outPath, overwrite: true);
+            File.Copy(_work, outPath, overwrite: true);
             ResultPath = outPath;
             DialogResult = true;
         }

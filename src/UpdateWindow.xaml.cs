@@ -99,7 +99,7 @@ public partial class UpdateWindow : Window
 
         // Reached only after the installer process started. Every failure path above returns
         // before this point.
-        System.Windows.Application.Current.Shutdown();
+        Application.Current.Shutdown();
     }
 
     private void Fail(string msg)
