@@ -612,8 +612,8 @@ public static class ExportService
             {
                 return false;
             }
-            using var inflater = new System.IO.Compression.ZLibStream(new System.IO.MemoryStream(data), System.IO.Compression.CompressionMode.Decompress);
-            using var expanded = new System.IO.MemoryStream();
+            using var inflater = new System.IO.Compression.ZLibStream(new MemoryStream(data), System.IO.Compression.CompressionMode.Decompress);
+            using var expanded = new MemoryStream();
             inflater.CopyTo(expanded);
             // 65521 is the Adler-32 modulus. a starts at 1 and b at 0, as the checksum defines.
             const uint M = 65521;

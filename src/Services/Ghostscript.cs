@@ -32,8 +32,8 @@ public static class Ghostscript
         if (!TryConfigure() || _binDir == null) return null;
         foreach (var name in new[] { "gswin64c.exe", "gswin32c.exe", "gs.exe" })
         {
-            var p = System.IO.Path.Combine(_binDir, name);
-            if (System.IO.File.Exists(p)) return p;
+            var p = Path.Combine(_binDir, name);
+            if (File.Exists(p)) return p;
         }
         return null;
     }
@@ -80,12 +80,12 @@ public static class Ghostscript
                     {
                         using var v = key.OpenSubKey(versionName);
                         var dll = v?.GetValue("GS_DLL") as string;
-                        if (dll != null && System.IO.File.Exists(dll))
+                        if (dll != null && File.Exists(dll))
                         {
                             // Point ImageMagick at the binaries folder, and remember it so ExePath() can
                             // find the separate executable version of Ghostscript for the EPS converter.
-                            MagickNET.SetGhostscriptDirectory(System.IO.Path.GetDirectoryName(dll));
-                            _binDir = System.IO.Path.GetDirectoryName(dll);
+                            MagickNET.SetGhostscriptDirectory(Path.GetDirectoryName(dll));
+                            _binDir = Path.GetDirectoryName(dll);
                             _available = true;
                             return true;
                         }
@@ -98,15 +98,15 @@ public static class Ghostscript
             foreach (var root in new[] { Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles),
                                          Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86) })
             {
-                var gsRoot = System.IO.Path.Combine(root, "gs");
-                if (!System.IO.Directory.Exists(gsRoot)) continue;
+                var gsRoot = Path.Combine(root, "gs");
+                if (!Directory.Exists(gsRoot)) continue;
                 // Folders under gs are version folders (gs10.02.1), tried newest version first. Only
                 // a bin folder holding gsdll64.dll is accepted.
-                foreach (var dir in System.IO.Directory.GetDirectories(gsRoot)
-                             .OrderByDescending(d => Version.TryParse(System.IO.Path.GetFileName(d).TrimStart('g', 's'), out var n) ? n : null))
+                foreach (var dir in Directory.GetDirectories(gsRoot)
+                             .OrderByDescending(d => Version.TryParse(Path.GetFileName(d).TrimStart('g', 's'), out var n) ? n : null))
                 {
-                    var bin = System.IO.Path.Combine(dir, "bin");
-                    if (System.IO.File.Exists(System.IO.Path.Combine(bin, "gsdll64.dll")))
+                    var bin = Path.Combine(dir, "bin");
+                    if (File.Exists(Path.Combine(bin, "gsdll64.dll")))
                     {
                         MagickNET.SetGhostscriptDirectory(bin);
                         _binDir = bin;

@@ -18,7 +18,7 @@ public sealed class HotFolderService : IDisposable
     /// Extensions are matched without regard to case, so "ART.PDF" is accepted. Anything not listed
     /// is left in the watched folder untouched.
     /// </summary>
-    public static readonly HashSet<string> Supported = new(System.StringComparer.OrdinalIgnoreCase)
+    public static readonly HashSet<string> Supported = new(StringComparer.OrdinalIgnoreCase)
     { ".jpg",".jpeg",".png",".tif",".tiff",".bmp",".gif",".webp",".pdf",".ai",".svg",".psd",".eps" };
 
     private readonly string _input, _output;
@@ -28,7 +28,7 @@ public sealed class HotFolderService : IDisposable
     /// Maps a full path to the size seen on the last poll. A file is only handled once two polls in
     /// a row report the same non-zero size.
     /// </summary>
-    private readonly Dictionary<string, long> _stable = new(System.StringComparer.OrdinalIgnoreCase);
+    private readonly Dictionary<string, long> _stable = new(StringComparer.OrdinalIgnoreCase);
     private System.Threading.Timer? _timer;
     /// <summary>
     /// Set to 1 while a pass runs. Timer callbacks can overlap when a pass takes longer than the
@@ -47,7 +47,7 @@ public sealed class HotFolderService : IDisposable
         _output = Path.GetFullPath(output);
         // The output must be a different folder from the watched one, or the
         // watcher would keep processing its own results.
-        if (string.Equals(_input.TrimEnd('\\'), _output.TrimEnd('\\'), System.StringComparison.OrdinalIgnoreCase))
+        if (string.Equals(_input.TrimEnd('\\'), _output.TrimEnd('\\'), StringComparison.OrdinalIgnoreCase))
             throw new System.ArgumentException("The output folder must be different from the folder being watched.");
         _template = template; _log = log;
     }
@@ -69,9 +69,9 @@ public sealed class HotFolderService : IDisposable
     /// name.
     /// </summary>
     private static bool IsTemporary(string name) =>
-        name.StartsWith("~", System.StringComparison.Ordinal) || name.StartsWith(".", System.StringComparison.Ordinal) ||
-        name.EndsWith(".tmp", System.StringComparison.OrdinalIgnoreCase) || name.EndsWith(".part", System.StringComparison.OrdinalIgnoreCase) ||
-        name.EndsWith(".crdownload", System.StringComparison.OrdinalIgnoreCase);
+        name.StartsWith("~", StringComparison.Ordinal) || name.StartsWith(".", StringComparison.Ordinal) ||
+        name.EndsWith(".tmp", StringComparison.OrdinalIgnoreCase) || name.EndsWith(".part", StringComparison.OrdinalIgnoreCase) ||
+        name.EndsWith(".crdownload", StringComparison.OrdinalIgnoreCase);
 
     private bool IsReady(string file)
     {
@@ -116,7 +116,7 @@ public sealed class HotFolderService : IDisposable
                 Handle(f); done++;
             }
         }
-        catch (System.Exception ex) { _log($"Hot folder error: {ex.Message}"); }
+        catch (Exception ex) { _log($"Hot folder error: {ex.Message}"); }
         finally { Interlocked.Exchange(ref _busy, 0); }
         return done;
     }
@@ -135,7 +135,7 @@ public sealed class HotFolderService : IDisposable
         };
         List<BatchRow> rows;
         try { rows = BatchService.Run(new[] { file }, opts); }
-        catch (System.Exception ex) { rows = new List<BatchRow> { new() { File = name, Failed = true, Result = "FAILED: " + ex.Message } }; }
+        catch (Exception ex) { rows = new List<BatchRow> { new() { File = name, Failed = true, Result = "FAILED: " + ex.Message } }; }
 
         // No rows at all counts as a failure, so the original never lands in Processed without a
         // result.
@@ -182,7 +182,7 @@ public sealed class HotFolderService : IDisposable
             // DefaultIfEmpty guarantees at least one log line per file, even when the batch
             // returned nothing.
             foreach (var r in rows.DefaultIfEmpty(new BatchRow { File = name, Failed = true, Result = "no result" }))
-                sb.Append(string.Join(",", CsvField(System.DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture)), CsvField(name), r.Score.ToString(CultureInfo.InvariantCulture), CsvField(r.Level), CsvField(r.Issues), CsvField(r.Result), CsvField(r.Output))).Append('\n');
+                sb.Append(string.Join(",", CsvField(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture)), CsvField(name), r.Score.ToString(CultureInfo.InvariantCulture), CsvField(r.Level), CsvField(r.Issues), CsvField(r.Result), CsvField(r.Output))).Append('\n');
             // Any error while logging is swallowed, so the log can never stop a file being moved.
             File.AppendAllText(csv, sb.ToString(), new UTF8Encoding(true));
         }

@@ -50,8 +50,8 @@ public static class ImageLoader
             throw new InvalidDataException("This file is empty (0 bytes). Ask the customer to send it again.");
         // Only the listed exception types are turned into friendly messages. Any other exception
         // reaches the caller unchanged.
-        try { return LoadCore(path, ext, System.Math.Max(0, pageIndex), pdfRenderDpi); }
-        catch (System.Exception ex) when (ex is MagickException || ex is System.InvalidOperationException
+        try { return LoadCore(path, ext, Math.Max(0, pageIndex), pdfRenderDpi); }
+        catch (Exception ex) when (ex is MagickException || ex is InvalidOperationException
             || ex is System.ArgumentException || ex is System.FormatException
             || ex is System.OutOfMemoryException || ex is PdfSharp.PdfSharpException)
         {
@@ -76,12 +76,12 @@ public static class ImageLoader
             {
                 using var ms = new MemoryStream(File.ReadAllBytes(path));
                 // Reports at least 1 page even if the count comes back as 0.
-                return System.Math.Max(1, PDFtoImage.Conversion.GetPageCount(ms, true));
+                return Math.Max(1, PDFtoImage.Conversion.GetPageCount(ms, true));
             }
             if (ext == ".tif" || ext == ".tiff")
             {
                 using var frames = new MagickImageCollection(path);
-                return System.Math.Max(1, frames.Count);
+                return Math.Max(1, frames.Count);
             }
         }
         catch { /* fall through to a single page - the caller just gets no switcher */ }
@@ -109,7 +109,7 @@ public static class ImageLoader
                     result.FormatLabel = "SVG (vector)";
                     // The converted file is always one page, so the multi-page note added by
                     // LoadPdf would be misleading.
-                    result.Notes.RemoveAll(n => n.StartsWith("PDF has", System.StringComparison.Ordinal));
+                    result.Notes.RemoveAll(n => n.StartsWith("PDF has", StringComparison.Ordinal));
                     result.Notes.Add("SVG converted to vector: shapes and text stay vector in the exported PDF. SVG has no CMYK, so colours are RGB and a PDF/X export will offer the picture fallback.");
                 }
                 else
@@ -145,7 +145,7 @@ public static class ImageLoader
                     LoadPdf(epsPdf, 0, pdfRenderDpi, result);      // converted EPS is a PDF: real boxes, vector output
                     result.PageCount = 1;
                     result.FormatLabel = "EPS (vector)";
-                    result.Notes.RemoveAll(n => n.StartsWith("PDF has", System.StringComparison.Ordinal));
+                    result.Notes.RemoveAll(n => n.StartsWith("PDF has", StringComparison.Ordinal));
                     result.Notes.Add("EPS converted to vector through Ghostscript: text, shapes and colours stay vector in the exported PDF.");
                 }
                 else
@@ -167,7 +167,7 @@ public static class ImageLoader
                     result.PageCount = frames.Count;
                     // Clamped to the last frame. For example, page 5 of a 3-frame TIFF opens frame
                     // index 2.
-                    var page = System.Math.Min(pageIndex, frames.Count - 1);
+                    var page = Math.Min(pageIndex, frames.Count - 1);
                     result.PageIndex = page;
                     result.Image = (MagickImage)frames[page].Clone();
                     if (frames.Count > 1)
@@ -211,9 +211,9 @@ public static class ImageLoader
     {
         using (var ms = new MemoryStream(File.ReadAllBytes(path)))
         {
-            var pageCount = System.Math.Max(1, PDFtoImage.Conversion.GetPageCount(ms, true));
+            var pageCount = Math.Max(1, PDFtoImage.Conversion.GetPageCount(ms, true));
             result.PageCount = pageCount;
-            var page = System.Math.Min(pageIndex, pageCount - 1);
+            var page = Math.Min(pageIndex, pageCount - 1);
             result.PageIndex = page;
             if (pageCount > 1)
                 result.Notes.Add($"PDF has {pageCount} pages; page {page + 1} is open. Use the Page box to switch.");
@@ -251,10 +251,10 @@ public static class ImageLoader
                     bool hasCrop = crop.Width > 1 && crop.Height > 1;
                     // The rendered area is the CropBox clipped to the MediaBox. All box maths
                     // below is relative to it.
-                    double cx1 = hasCrop ? System.Math.Max(crop.X1, media.X1) : media.X1;
-                    double cy1 = hasCrop ? System.Math.Max(crop.Y1, media.Y1) : media.Y1;
-                    double cx2 = hasCrop ? System.Math.Min(crop.X2, media.X2) : media.X2;
-                    double cy2 = hasCrop ? System.Math.Min(crop.Y2, media.Y2) : media.Y2;
+                    double cx1 = hasCrop ? Math.Max(crop.X1, media.X1) : media.X1;
+                    double cy1 = hasCrop ? Math.Max(crop.Y1, media.Y1) : media.Y1;
+                    double cx2 = hasCrop ? Math.Min(crop.X2, media.X2) : media.X2;
+                    double cy2 = hasCrop ? Math.Min(crop.Y2, media.Y2) : media.Y2;
                     double renderW = cx2 - cx1, renderH = cy2 - cy1;
                     // offsetY is measured down from the media top, because PDF Y grows upward. For
                     // example, media 0,0,612,792 with crop 18,18,594,774 gives a 576x756 render
@@ -265,8 +265,8 @@ public static class ImageLoader
                         // A box under 1 pt, or one that does not overlap the rendered area by at
                         // least 1 pt, is reported as absent rather than as a sliver.
                         if (r.Width < 1 || r.Height < 1) return null;
-                        double lx = System.Math.Max(r.X1, cx1), ly = System.Math.Max(r.Y1, cy1);
-                        double hx = System.Math.Min(r.X2, cx2), hy = System.Math.Min(r.Y2, cy2);
+                        double lx = Math.Max(r.X1, cx1), ly = Math.Max(r.Y1, cy1);
+                        double hx = Math.Min(r.X2, cx2), hy = Math.Min(r.Y2, cy2);
                         if (hx - lx < 1 || hy - ly < 1) return null;
                         // Express it the way the imported image is measured: from the image's own top-left corner,
                         // Y going down - the same orientation the cut-line overlay uses.

@@ -30,8 +30,8 @@ public static class ImpositionService
 
     /// <summary>First-fit grid count along each axis for a given orientation pair.</summary>
     private static (int cols, int rows) GridCount(double iw, double ih, ref Space area)
-        => ((int)System.Math.Floor((area.availW + area.o.GutterMm + ImpositionOptions.FitToleranceMm) / (iw + area.o.GutterMm)),
-            (int)System.Math.Floor((area.availH + area.o.GutterMm + ImpositionOptions.FitToleranceMm) / (ih + area.o.GutterMm)));
+        => ((int)Math.Floor((area.availW + area.o.GutterMm + ImpositionOptions.FitToleranceMm) / (iw + area.o.GutterMm)),
+            (int)Math.Floor((area.availH + area.o.GutterMm + ImpositionOptions.FitToleranceMm) / (ih + area.o.GutterMm)));
 
     /// <summary>
     /// Same first-fit formula as GridCount for one axis. Adding one gutter to the space lets n
@@ -39,7 +39,7 @@ public static class ImpositionService
     /// absorbs rounding when a size fits exactly.
     /// </summary>
     private static int FitCount(double length, double item, ref Space area)
-        => (int)System.Math.Floor((length + area.o.GutterMm + ImpositionOptions.FitToleranceMm) / (item + area.o.GutterMm));
+        => (int)Math.Floor((length + area.o.GutterMm + ImpositionOptions.FitToleranceMm) / (item + area.o.GutterMm));
 
     /// <summary>
     /// Returns a layout with no items when either piece side is zero or negative, when margins and
@@ -58,9 +58,9 @@ public static class ImpositionService
         if (area.availW <= 0 || area.availH <= 0) return result;
 
         var (colsA, rowsA) = GridCount(itemWmm, itemHmm, ref area);
-        int capA = System.Math.Max(0, colsA) * System.Math.Max(0, rowsA);
+        int capA = Math.Max(0, colsA) * Math.Max(0, rowsA);
         var (colsB, rowsB) = GridCount(itemHmm, itemWmm, ref area); // rotated 90°
-        int capB = System.Math.Max(0, colsB) * System.Math.Max(0, rowsB);
+        int capB = Math.Max(0, colsB) * Math.Max(0, rowsB);
 
         // Auto picks the rotated grid only when it holds strictly more; a tie keeps the artwork as
         // drawn.
@@ -108,10 +108,10 @@ public static class ImpositionService
         double totalH = (!sideStrip && extraRows > 0) ? blockH + o.GutterMm + extraRows * extraIh + (extraRows - 1) * o.GutterMm : blockH;
         // Max(0, …) keeps the block pinned to the margin if it is ever wider than the available
         // area instead of shifting it into the margin.
-        double startX = o.MarginMm + System.Math.Max(0, (area.availW - totalW) / 2);
+        double startX = o.MarginMm + Math.Max(0, (area.availW - totalW) / 2);
         // Centring uses the available height, so the gripper strip stays below the block at the
         // bottom of the sheet.
-        double startY = o.MarginMm + System.Math.Max(0, (area.availH - totalH) / 2);
+        double startY = o.MarginMm + Math.Max(0, (area.availH - totalH) / 2);
 
         for (int r = 0; r < rows; r++)
             for (int c = 0; c < cols; c++)
@@ -135,13 +135,13 @@ public static class ImpositionService
     /// returns 0 for an empty layout or non-positive quantity.
     /// </summary>
     public static int SheetsFor(int quantity, ImpositionLayout layout)
-        => layout.Count > 0 && quantity > 0 ? (int)System.Math.Ceiling(quantity / (double)layout.Count) : 0;
+        => layout.Count > 0 && quantity > 0 ? (int)Math.Ceiling(quantity / (double)layout.Count) : 0;
 
     public static void ExportPdf(ArtworkDocument doc, ProductPreset preset, ImpositionOptions o, ImpositionLayout layout, string path, bool trialWatermark)
     {
         double Pt(double mm) => XUnit.FromMillimeter(mm).Point;
         WindowsFontResolver.Register();
-        if (layout.Count == 0) throw new System.InvalidOperationException("Nothing fits on the sheet — enlarge the sheet or reduce margins.");
+        if (layout.Count == 0) throw new InvalidOperationException("Nothing fits on the sheet — enlarge the sheet or reduce margins.");
 
         using var pdf = new PdfDocument();
         pdf.Info.Title = $"{Path.GetFileNameWithoutExtension(doc.SourcePath)} – imposed {layout.Count}-up";
@@ -178,7 +178,7 @@ public static class ImpositionService
             {
                 // Tick length follows the gutter but is held between 1.2 and 2.5 mm, e.g. a 3.175
                 // mm gutter gives 2.22 mm.
-                double inset = Pt(bleed), tick = Pt(System.Math.Min(2.5, System.Math.Max(1.2, o.GutterMm * 0.7))), pad = Pt(0.5);
+                double inset = Pt(bleed), tick = Pt(Math.Min(2.5, Math.Max(1.2, o.GutterMm * 0.7))), pad = Pt(0.5);
                 foreach (double tx in new[] { x + inset, x + w - inset })
                 {
                     g.DrawLine(markPen, tx, y - pad - tick, tx, y - pad);
@@ -198,12 +198,12 @@ public static class ImpositionService
 
         var tiny = new XFont("Arial", 7);
         string footer = $"MIMEZA ArtworkFix Pro · {Path.GetFileName(doc.SourcePath)} · {preset.Name} · {layout.Count}-up · " +
-                        $"sheet {o.SheetWidthMm:0.#}×{o.SheetHeightMm:0.#} mm · utilization {layout.UtilizationPct:0.#}% · {System.DateTime.Now:yyyy-MM-dd HH:mm}";
+                        $"sheet {o.SheetWidthMm:0.#}×{o.SheetHeightMm:0.#} mm · utilization {layout.UtilizationPct:0.#}% · {DateTime.Now:yyyy-MM-dd HH:mm}";
         g.DrawString(footer, tiny, XBrushes.Gray, new XPoint(Pt(o.MarginMm), page.Height.Point - Pt(o.MarginMm + 2)));
 
         if (trialWatermark)
         {
-            var wfont = new XFont("Arial", System.Math.Max(18, page.Width.Point / 14), XFontStyleEx.Bold);
+            var wfont = new XFont("Arial", Math.Max(18, page.Width.Point / 14), XFontStyleEx.Bold);
             var brush = new XSolidBrush(XColor.FromArgb(60, 128, 128, 128));
             var state = g.Save();
             g.TranslateTransform(page.Width.Point / 2, page.Height.Point / 2);
