@@ -575,8 +575,8 @@ public class ArtworkDocument : IDisposable
         int x0 = (int)Math.Max(0, Math.Round(px)), y0 = (int)Math.Max(0, Math.Round(py));
         // The crop is clipped to the image so that a box reaching past the rendered page cannot
         // run out of bounds.
-        uint cropW = (uint)Math.Min(Working.Width - (long)(ulong)x0, Math.Round(pw));
-        uint cropH = (uint)Math.Min(Working.Height - (long)(ulong)y0, Math.Round(ph));
+        uint cropW = (uint)Math.Min(Working.Width - (long)x0, Math.Round(pw));
+        uint cropH = (uint)Math.Min(Working.Height - (long)y0, Math.Round(ph));
         Working.Crop(new MagickGeometry(x0, y0, cropW, cropH));
         Working.ResetPage();
         Vector?.CropTo(x0, y0, cropW, cropH);
@@ -630,8 +630,8 @@ public class ArtworkDocument : IDisposable
             {
                 double boxScale = Dpi / 72;
                 int bx = (int)Math.Max(0, Math.Round(box.X * boxScale)), by = (int)Math.Max(0, Math.Round(box.Y * boxScale));
-                uint bw = (uint)Math.Min(working.Width - (long)(ulong)bx, Math.Round(box.W * boxScale));
-                uint bh = (uint)Math.Min(working.Height - (long)(ulong)by, Math.Round(box.H * boxScale));
+                uint bw = (uint)Math.Min(working.Width - (long)bx, Math.Round(box.W * boxScale));
+                uint bh = (uint)Math.Min(working.Height - (long)by, Math.Round(box.H * boxScale));
                 // Crops smaller than 8 px in either direction are ignored, so a faulty box cannot
                 // reduce the artwork to a sliver.
                 if (bw >= 8 && bh >= 8) { working.Crop(new MagickGeometry(bx, by, bw, bh)); working.ResetPage(); origVector?.CropTo(bx, by, bw, bh); didTrim = true; }
@@ -825,11 +825,11 @@ public class ArtworkDocument : IDisposable
     {
         int dpi = preset.RecommendedDpi;
         uint trimW = (uint)ProductPreset.MmToPx(preset.TrimWidthMm, dpi);
-        int trimH = ProductPreset.MmToPx(preset.TrimHeightMm, dpi);
+        uint trimH = (uint)ProductPreset.MmToPx(preset.TrimHeightMm, dpi);
         // Bleed is kept only when the artwork already spans the bleed box. Otherwise the canvas is
         // the trim size.
         uint bleedPx = (uint)(fit == PreflightService.ArtFit.Bleed ? ProductPreset.MmToPx(preset.BleedMm, dpi) : 0);
-        uint canvasW = trimW + 2 * bleedPx, canvasH = (uint)trimH + 2 * bleedPx;
+        uint canvasW = trimW + 2 * bleedPx, canvasH = trimH + 2 * bleedPx;
         // Content must stay this far from each canvas edge: the bleed, then the safe margin, then
         // 1 px.
         double inset = bleedPx + ProductPreset.MmToPx(preset.SafeMarginMm, dpi) + 1;
