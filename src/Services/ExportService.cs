@@ -376,7 +376,6 @@ public static class ExportService
             }
             if (o.Proof)
             {
-                var small = new XFont("Arial", 8);
                 // The stamp uses local time.
                 string stamp = $"MIMEZA ArtworkFix Pro — client proof — {preset.Name} {preset.SizeLabel} — bleed {preset.BleedMm:0.##} mm — {DateTime.Now:yyyy-MM-dd HH:mm}";
                 DrawMarkText(g, stamp, 8, XBrushes.Gray, new XPoint(originX, page.Height.Point - 14), XStringFormats.TopLeft);
@@ -495,7 +494,7 @@ public static class ExportService
     // is written as #XX; characters above 0xFF become '_'.
     private static string SpotNameForPdf(string name)
     {
-        var sb = new System.Text.StringBuilder();
+        var sb = new StringBuilder();
         string n = name.Trim();
         foreach (char ch in n)
         {
@@ -935,12 +934,6 @@ public static class ExportService
 
         // A raster that is not CMYK goes out as sRGB, grey ones included.
         bool cmyk = ColorService.IsCmyk(img);
-        // Grey images are converted to sRGB because of the grey check. Every other non-CMYK image
-        // is converted by the next block.
-        if (!cmyk && (img.ColorSpace is ColorSpace.Gray or ColorSpace.LinearGray))
-        {
-            ColorService.ToSrgb(img);
-        }
         if (!cmyk)
         {
             ColorService.ToSrgb(img);
