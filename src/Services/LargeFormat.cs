@@ -392,24 +392,24 @@ namespace ArtworkFixPro.Services
             // Trim and finishing marks are offset by the bleed because grommet points are in trim
             // coordinates.
             double tx = ox + bl * sc, ty = oy + bl * sc;
-            double tw = preset.TrimWidthMm * sc, thh = preset.TrimHeightMm * sc;
+            double tw = preset.TrimWidthMm * sc, th = preset.TrimHeightMm * sc;
             var trim = new XPen(XColors.Black, 1.0);
-            g.DrawRectangle(trim, tx, ty, tw, thh);
+            g.DrawRectangle(trim, tx, ty, tw, th);
 
             var hemBrush = new XSolidBrush(XColor.FromArgb(70, 0x1F, 0x5E, 0xA8));
             double hm = fin.HemMm * sc;
             if (hm > 0)
             {
                 if (fin.HemTop) g.DrawRectangle(hemBrush, tx, ty, tw, hm);
-                if (fin.HemBottom) g.DrawRectangle(hemBrush, tx, ty + thh - hm, tw, hm);
-                if (fin.HemLeft) g.DrawRectangle(hemBrush, tx, ty, hm, thh);
-                if (fin.HemRight) g.DrawRectangle(hemBrush, tx + tw - hm, ty, hm, thh);
+                if (fin.HemBottom) g.DrawRectangle(hemBrush, tx, ty + th - hm, tw, hm);
+                if (fin.HemLeft) g.DrawRectangle(hemBrush, tx, ty, hm, th);
+                if (fin.HemRight) g.DrawRectangle(hemBrush, tx + tw - hm, ty, hm, th);
             }
             var pocketBrush = new XSolidBrush(XColor.FromArgb(70, 0xC8, 0x78, 0x1E));
             if (fin.PocketTopMm > 0)
                 g.DrawRectangle(pocketBrush, tx, ty, tw, fin.PocketTopMm * sc);
             if (fin.PocketBottomMm > 0)
-                g.DrawRectangle(pocketBrush, tx, ty + thh - fin.PocketBottomMm * sc, tw, fin.PocketBottomMm * sc);
+                g.DrawRectangle(pocketBrush, tx, ty + th - fin.PocketBottomMm * sc, tw, fin.PocketBottomMm * sc);
 
             var pts = GrommetPoints(fin, preset.TrimWidthMm, preset.TrimHeightMm);
             double gr = Math.Max(1.6, fin.GrommetDiaMm * sc / 2);
@@ -438,13 +438,13 @@ namespace ArtworkFixPro.Services
 
             // Dimensions.
             g.DrawString($"{preset.TrimWidthMm:0.#} mm  ({preset.TrimWidthMm / 25.4:0.##} in)",
-                         small, bodyBrush, new XPoint(tx + tw / 2, ty + thh + 12), XStringFormats.TopCenter);
+                         small, bodyBrush, new XPoint(tx + tw / 2, ty + th + 12), XStringFormats.TopCenter);
             var state = g.Save();
             // The height label is rotated about its own anchor, so it reads upward along the left
             // side; the saved state is restored so later drawing is not rotated.
-            g.RotateAtTransform(-90, new XPoint(tx - 12, ty + thh / 2));
+            g.RotateAtTransform(-90, new XPoint(tx - 12, ty + th / 2));
             g.DrawString($"{preset.TrimHeightMm:0.#} mm  ({preset.TrimHeightMm / 25.4:0.##} in)",
-                         small, bodyBrush, new XPoint(tx - 12, ty + thh / 2), XStringFormats.BottomCenter);
+                         small, bodyBrush, new XPoint(tx - 12, ty + th / 2), XStringFormats.BottomCenter);
             g.Restore(state);
 
             // The schedule itself, in finishing-job language.
