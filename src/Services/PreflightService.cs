@@ -32,7 +32,7 @@ public static class PreflightService
 
         // Fit is the only call that receives the report, so the declared-box notes are added once.
         // The later calls pass null.
-        var (firstTrimFits, hasBleed, isBoxFit) = Fit(doc, preset, report);
+        var (firstTrimFits, hasBleed, boxTurned) = Fit(doc, preset, report);
         report.BleedPresent = hasBleed;
         // Bleed is only asked for when the edges carry ink. A file with clear paper at its edges
         // gets the "No bleed needed" note instead.
@@ -40,11 +40,11 @@ public static class PreflightService
         var relTrim = RelDiff(imgAspect, trimAspect);
         var relTrimRot = RelDiff(imgAspect, 1.0 / trimAspect);
         // Turned the wrong way: either the PDF's trim box is the product turned 90°, or the artwork matches the turned trim much better.
-        var trimBoxFit = isBoxFit || (!firstTrimFits && !hasBleed && trimAspect != 1 && relTrimRot < relTrim * 0.5);
+        var turned = boxTurned || (!firstTrimFits && !hasBleed && trimAspect != 1 && relTrimRot < relTrim * 0.5);
         // Effective DPI is pixels across divided by the printed width. With bleed that is the
         // bleed-box width, and when turned the artwork's width spans the product's height. For
         // example, 2480 px over 8.27 in gives about 300 DPI.
-        var basisW = hasBleed ? (trimBoxFit ? bleedHIn : bleedWIn) : (trimBoxFit ? trimHIn : trimWIn);
+        var basisW = hasBleed ? (turned ? bleedHIn : bleedWIn) : (turned ? trimHIn : trimWIn);
         var effDpiNow = img.Width / basisW;
         report.EffectiveDpi = effDpiNow;
 
@@ -95,12 +95,12 @@ public static class PreflightService
         {
             // The orientation and DPI test is repeated on the original image, because the working
             // copy may have been resampled.
-            var (origTrimFits, origHasBleed, origIsBoxFit) = Fit(doc, preset, null, original: true);
+            var (origTrimFits, origHasBleed, origBoxTurned) = Fit(doc, preset, null, original: true);
             var origImg = doc.Original;
             var origAspect = (double)origImg.Width / origImg.Height;
-            bool origTrimBoxFit = origIsBoxFit || (!origTrimFits && !origHasBleed && trimAspect != 1 &&
+            bool origTurned = origBoxTurned || (!origTrimFits && !origHasBleed && trimAspect != 1 &&
                 RelDiff(origAspect, 1.0 / trimAspect) < RelDiff(origAspect, trimAspect) * 0.5);
-            double origBasisW = origHasBleed ? (origTrimBoxFit ? bleedHIn : bleedWIn) : (origTrimBoxFit ? trimHIn : trimWIn);
+            double origBasisW = origHasBleed ? (origTurned ? bleedHIn : bleedWIn) : (origTurned ? trimHIn : trimWIn);
             double origDpi = origImg.Width / origBasisW;
             // This fires only when the original is below the minimum and the working copy is more
             // than 25% denser, meaning it was enlarged. Below 60% of the minimum it is a Problem;
@@ -116,54 +116,54 @@ public static class PreflightService
         }
 
         // ---- Prepress: PDF inks & print readiness ----
-        var pre = doc.Prepress();
+        var prepress = doc.Prepress();
         // The property pattern also fails on a null result, so when Prepress has nothing readable,
         // all ink checks are skipped.
-        if (pre is { Readable: true })
+        if (prepress is { Readable: true })
         {
-            var missing = pre.MissingFonts.ToList();
+            var missing = prepress.MissingFonts.ToList();
             if (missing.Count > 0)
                 report.Add(IssueSeverity.Warning, "Fonts not embedded",
                     $"The PDF uses {string.Join(", ", missing.Take(6))}{(missing.Count > 6 ? " and " + (missing.Count - 6) + " more" : "")} without embedding {(missing.Count == 1 ? "it" : "them")}. " +
                     "A printer that lacks the font will substitute another one and the text will reflow or change shape.",
                     "Tick Embed missing fonts under Fix PDF artwork on export (this app embeds fonts installed on this computer), or re-export the PDF from the design program with fonts embedded or text converted to outlines.");
-            else if (pre.Fonts.Count > 0)
+            else if (prepress.Fonts.Count > 0)
                 report.Add(IssueSeverity.Info, "Fonts embedded",
-                    $"All {pre.Fonts.Select(f => f.Name).Distinct().Count()} font(s) are embedded in the PDF.", "");
+                    $"All {prepress.Fonts.Select(f => f.Name).Distinct().Count()} font(s) are embedded in the PDF.", "");
 
-            if (pre.RgbOperators > 0)
+            if (prepress.RgbOperators > 0)
                 report.Add(IssueSeverity.Info, "RGB colour in the PDF",
                     "The artwork uses RGB colour. For CMYK print it is converted when you export with a CMYK output colour or a PDF/X standard (black and grey become plain K).",
                     "Choose an Output colour of CMYK, or tick Convert RGB to CMYK under Fix PDF artwork on export.");
 
-            if (pre.HighInkObjects > 0)
+            if (prepress.HighInkObjects > 0)
                 report.Add(IssueSeverity.Warning, "Total ink above 300%",
-                    $"{pre.HighInkObjects} colour(s) use up to {pre.MaxInkPercent:0}% total ink. Heavy ink coverage can dry slowly, smear and set off on press.",
+                    $"{prepress.HighInkObjects} colour(s) use up to {prepress.MaxInkPercent:0}% total ink. Heavy ink coverage can dry slowly, smear and set off on press.",
                     "Choose Limit total ink (300% suits coated stock) under Fix PDF artwork on export.");
 
-            if (pre.WhiteOverprintObjects > 0)
+            if (prepress.WhiteOverprintObjects > 0)
                 report.Add(IssueSeverity.Warning, "White set to overprint",
-                    $"{pre.WhiteOverprintObjects} white object(s) are set to overprint. Overprinting white prints nothing, so that white text or shape will disappear on press.",
+                    $"{prepress.WhiteOverprintObjects} white object(s) are set to overprint. Overprinting white prints nothing, so that white text or shape will disappear on press.",
                     "Turn overprint off for white objects in the design program and export again.");
 
             // Objects that overprint white are reported separately above, so they are subtracted
             // here.
-            if (pre.OverprintObjects > pre.WhiteOverprintObjects)
+            if (prepress.OverprintObjects > prepress.WhiteOverprintObjects)
                 report.Add(IssueSeverity.Info, "Overprint is used",
-                    $"{pre.OverprintObjects - pre.WhiteOverprintObjects} object(s) overprint the colours beneath them. That is normal for black text and spot inks, and ArtworkFix Pro keeps it exactly as supplied. Check it in an overprint preview if the job is colour-critical.", "");
+                    $"{prepress.OverprintObjects - prepress.WhiteOverprintObjects} object(s) overprint the colours beneath them. That is normal for black text and spot inks, and ArtworkFix Pro keeps it exactly as supplied. Check it in an overprint preview if the job is colour-critical.", "");
 
-            if (pre.HairlineStrokes > 0)
+            if (prepress.HairlineStrokes > 0)
                 report.Add(IssueSeverity.Info, "Very thin lines",
-                    $"{pre.HairlineStrokes} line(s) are thinner than 0.25 pt, which may not print or may break up on some presses.",
+                    $"{prepress.HairlineStrokes} line(s) are thinner than 0.25 pt, which may not print or may break up on some presses.",
                     "Make fine lines at least 0.25 pt (0.5 pt for reversed-out lines).");
 
-            if (pre.SpotColours.Count > 0)
+            if (prepress.SpotColours.Count > 0)
                 report.Add(IssueSeverity.Info, "Spot colours",
-                    "Spot ink(s): " + string.Join(", ", pre.SpotColours.Take(8)) + ". They stay spot in vector exports; a picture export or CMYK conversion turns them into process colour.", "");
+                    "Spot ink(s): " + string.Join(", ", prepress.SpotColours.Take(8)) + ". They stay spot in vector exports; a picture export or CMYK conversion turns them into process colour.", "");
 
             // The value of the PDF's Trapped entry is matched as text. Anything other than "True"
             // or "False", including a missing entry, falls to the unknown message.
-            report.Add(IssueSeverity.Info, "Trapping", (pre.Trapped switch
+            report.Add(IssueSeverity.Info, "Trapping", (prepress.Trapped switch
             {
                 "True" => "The PDF says it has already been trapped.",
                 "False" => "The PDF says it has not been trapped; your RIP or printer applies any trapping.",
@@ -171,7 +171,7 @@ public static class PreflightService
             }) + " Tick \"Trap touching colours\" when exporting CMYK, or ask your printer whether they trap in the RIP.", "");
         }
 
-        if (trimBoxFit)
+        if (turned)
         {
             report.Add(IssueSeverity.Warning, "Artwork orientation doesn't match product",
                 $"Artwork is {(img.Width > img.Height ? "landscape" : "portrait")} but {preset.Name} is " +
@@ -205,7 +205,7 @@ public static class PreflightService
 
         // Colour mode and profile are judged from the raster only when prepress could not read the
         // vector PDF. For a readable vector PDF, the prepress checks above cover colour.
-        bool isVectorPdf = doc.Vector != null && pre is { Readable: true };
+        bool isVectorPdf = doc.Vector != null && prepress is { Readable: true };
         if (!isVectorPdf)
         {
             if (img.ColorSpace == ColorSpace.CMYK)
@@ -357,7 +357,7 @@ public static class PreflightService
     /// How the artwork's own page size fits the product size: whether it matches the trim, whether it carries bleed,
     /// and whether the PDF's declared trim box is the product turned 90°. Declared PDF boxes override the size test.
     /// </summary>
-    static (bool TrimFits, bool HasBleed, bool IsBoxFit) Fit(ArtworkDocument doc, ProductPreset preset, PreflightReport? r, bool original = false)
+    static (bool TrimFits, bool HasBleed, bool BoxTurned) Fit(ArtworkDocument doc, ProductPreset preset, PreflightReport? r, bool original = false)
     {
         var img = original ? doc.Original : doc.Working;
         double trimWIn = preset.TrimWidthMm / 25.4, trimHIn = preset.TrimHeightMm / 25.4;
@@ -388,7 +388,7 @@ public static class PreflightService
             bleedFits = relBleed < 0.015 && relBleed < relTrim;
             trimFits = !bleedFits && relTrim < 0.015;
         }
-        bool isBoxFit = false;
+        bool boxTurned = false;
         var boxes = original || doc.IsPristine ? doc.Boxes : null;
         if (boxes?.Trim is { } trim)
         {
@@ -402,7 +402,7 @@ public static class PreflightService
             bool landscapeOk = !portraitOk && RelDiff(trimWMm, preset.TrimHeightMm) < 0.02 && RelDiff(trimHMm, preset.TrimWidthMm) < 0.02;
             // A trim box that matches only when turned 90° marks the artwork as turned the wrong
             // way.
-            isBoxFit = !portraitOk && landscapeOk;
+            boxTurned = !portraitOk && landscapeOk;
             // The file counts as having bleed only when its BleedBox margin covers the product's bleed.
             bool bleedClean = preset.BleedMm <= 0 || margin >= preset.BleedMm * 0.95 - 0.01;
             if (r != null) r.Add(IssueSeverity.Info, "PDF trim and bleed boxes found",
@@ -424,7 +424,7 @@ public static class PreflightService
                 bleedFits = false; trimFits = false;
             }
         }
-        return (trimFits, bleedFits, isBoxFit);
+        return (trimFits, bleedFits, boxTurned);
     }
 
     /// <summary>
