@@ -52,10 +52,10 @@ public static class ImageLoader
         // reaches the caller unchanged.
         try { return LoadCore(path, ext, Math.Max(0, pageIndex), pdfRenderDpi); }
         catch (Exception ex) when (ex is MagickException || ex is InvalidOperationException
-            || ex is System.ArgumentException || ex is System.FormatException
-            || ex is System.OutOfMemoryException || ex is PdfSharp.PdfSharpException)
+            || ex is ArgumentException || ex is FormatException
+            || ex is OutOfMemoryException || ex is PdfSharp.PdfSharpException)
         {
-            if (ex is System.OutOfMemoryException)
+            if (ex is OutOfMemoryException)
                 throw new InvalidDataException("This file is too large to open on this computer (it ran out of memory). " +
                     "Try a smaller version of the artwork.", ex);
             var needsGs = (ext == ".eps" || ext == ".ps") && !Ghostscript.IsAvailable
@@ -136,7 +136,7 @@ public static class ImageLoader
                 // EPS is PostScript, not PDF, so ArtworkFix Pro cannot edit its vectors: Ghostscript
                 // (free) converts it to PDF.
                 if (!Ghostscript.TryConfigure())
-                    throw new System.NotSupportedException(
+                    throw new NotSupportedException(
                         "EPS files need Ghostscript, a free program that is not installed on this computer. " +
                         Ghostscript.MissingMessage);
                 var epsPdf = VectorConverter.EpsToPdf(path, out var epsNote);
@@ -322,8 +322,8 @@ public static class ImageLoader
     public static double DpiOf(MagickImage img)
     {
         var d = img.Density;
-        double dpx = d.X;
-        if (d.Units == DensityUnit.PixelsPerCentimeter) dpx = d.X * 2.54;
-        return dpx > 1 ? dpx : 72;
+        double dpi = d.X;
+        if (d.Units == DensityUnit.PixelsPerCentimeter) dpi = d.X * 2.54;
+        return dpi > 1 ? dpi : 72;
     }
 }
