@@ -161,16 +161,16 @@ public static class ImpositionService
 
         foreach (var it in layout.Items)
         {
-            double x = Pt(it.Xmm), y = Pt(it.Ymm), w = Pt(it.Wmm), hh = Pt(it.Hmm);
-            if (!it.Rotated) g.DrawImage(art, x, y, w, hh);
+            double x = Pt(it.Xmm), y = Pt(it.Ymm), w = Pt(it.Wmm), h = Pt(it.Hmm);
+            if (!it.Rotated) g.DrawImage(art, x, y, w, h);
             else
             {
                 var state = g.Save();
                 // Rotation is about the slot centre, so the art is drawn with swapped width and
                 // height centred at the origin and lands inside the slot after turning 90°.
-                g.TranslateTransform(x + w / 2, y + hh / 2);
+                g.TranslateTransform(x + w / 2, y + h / 2);
                 g.RotateTransform(90);
-                g.DrawImage(art, -hh / 2, -w / 2, hh, w);
+                g.DrawImage(art, -h / 2, -w / 2, h, w);
                 g.Restore(state);
             }
 
@@ -182,9 +182,9 @@ public static class ImpositionService
                 foreach (double tx in new[] { x + inset, x + w - inset })
                 {
                     g.DrawLine(markPen, tx, y - pad - tick, tx, y - pad);
-                    g.DrawLine(markPen, tx, y + hh + pad, tx, y + hh + pad + tick);
+                    g.DrawLine(markPen, tx, y + h + pad, tx, y + h + pad + tick);
                 }
-                foreach (double ty in new[] { y + inset, y + hh - inset })
+                foreach (double ty in new[] { y + inset, y + h - inset })
                 {
                     g.DrawLine(markPen, x - pad - tick, ty, x - pad, ty);
                     g.DrawLine(markPen, x + w + pad, ty, x + w + pad + tick, ty);
@@ -215,7 +215,7 @@ public static class ImpositionService
         pdf.Save(path);
     }
 
-    private static void DrawRegistrationMarks(XGraphics g, ImpositionOptions o, System.Func<double, double> Pt)
+    private static void DrawRegistrationMarks(XGraphics g, ImpositionOptions o, Func<double, double> Pt)
     {
         var pen = new XPen(XColors.Black, 0.35);
         double ringR = Pt(1.5), crossExt = Pt(2.4);
