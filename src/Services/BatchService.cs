@@ -159,14 +159,14 @@ public static class BatchService
     {
         // A single page is copied directly rather than re-saved through PDFsharp.
         if (inputs.Count == 1) { File.Copy(inputs[0], output, overwrite: true); return; }
-        using var d = new PdfSharp.Pdf.PdfDocument();
+        using var merged = new PdfSharp.Pdf.PdfDocument();
         foreach (var f in inputs)
         {
             // Import mode is needed for AddPage to copy pages from one document into another.
             using var one = PdfSharp.Pdf.IO.PdfReader.Open(f, PdfSharp.Pdf.IO.PdfDocumentOpenMode.Import);
-            foreach (PdfSharp.Pdf.PdfPage page in one.Pages) d.AddPage(page);
+            foreach (PdfSharp.Pdf.PdfPage page in one.Pages) merged.AddPage(page);
         }
-        d.Save(output);
+        merged.Save(output);
     }
 
     private static string UniquePath(string dir, string stem, string ext)
@@ -183,11 +183,11 @@ public static class BatchService
     {
         // Every text field is quoted and inner quotes doubled, so commas, quotes and line breaks
         // in messages stay inside one CSV cell.
-        static string Q(string s) => "\"" + s.Replace("\"", "\"\"") + "\"";
+        static string CsvField(string s) => "\"" + s.Replace("\"", "\"\"") + "\"";
         var sb = new System.Text.StringBuilder("file,page,pages,score,level,issues,result,output\n");
         foreach (var r in rows)
-            sb.Append(string.Join(",", Q(r.File), r.Page.ToString(CultureInfo.InvariantCulture), r.Pages.ToString(CultureInfo.InvariantCulture),
-                        r.Score.ToString(CultureInfo.InvariantCulture), Q(r.Level), Q(r.Issues), Q(r.Result), Q(r.Output))).Append('\n');
+            sb.Append(string.Join(",", CsvField(r.File), r.Page.ToString(CultureInfo.InvariantCulture), r.Pages.ToString(CultureInfo.InvariantCulture),
+                        r.Score.ToString(CultureInfo.InvariantCulture), CsvField(r.Level), CsvField(r.Issues), CsvField(r.Result), CsvField(r.Output))).Append('\n');
         // A UTF-8 BOM is written so spreadsheet apps detect the encoding. An existing report in
         // the folder is overwritten.
         File.WriteAllText(Path.Combine(o.OutputFolder, "batch-report.csv"), sb.ToString(), new System.Text.UTF8Encoding(true));
