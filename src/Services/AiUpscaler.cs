@@ -151,11 +151,11 @@ public static class AiUpscaler
         {
             if (src.HasAlpha)
             {
-                var ch = src.Separate(Channels.Alpha);
+                var planes = src.Separate(Channels.Alpha);
                 // The alpha plane is cloned before flattening, because flattening removes it from
                 // the copy; the separated planes are then released.
-                alpha = (MagickImage)ch.First().Clone();
-                foreach (var plane in ch) plane.Dispose();
+                alpha = (MagickImage)planes.First().Clone();
+                foreach (var plane in planes) plane.Dispose();
             }
             using (var flat = (MagickImage)src.Clone())
             {

@@ -48,7 +48,7 @@ public sealed class HotFolderService : IDisposable
         // The output must be a different folder from the watched one, or the
         // watcher would keep processing its own results.
         if (string.Equals(_input.TrimEnd('\\'), _output.TrimEnd('\\'), StringComparison.OrdinalIgnoreCase))
-            throw new System.ArgumentException("The output folder must be different from the folder being watched.");
+            throw new ArgumentException("The output folder must be different from the folder being watched.");
         _template = template; _log = log;
     }
 
@@ -91,7 +91,7 @@ public sealed class HotFolderService : IDisposable
             return true;
         }
         catch (IOException) { return false; }
-        catch (System.UnauthorizedAccessException) { return false; }
+        catch (UnauthorizedAccessException) { return false; }
     }
 
     public int ProcessPending()
