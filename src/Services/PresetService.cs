@@ -198,10 +198,10 @@ public static class ProjectService
                    ?? throw new InvalidDataException("Project metadata is corrupted.");
 
         // The TIFF entry is checked first, matching the name Save uses for CMYK images.
-        var img = zip.GetEntry("working.tif") ?? zip.GetEntry("working.png")
+        var imgEntry = zip.GetEntry("working.tif") ?? zip.GetEntry("working.png")
             ?? throw new InvalidDataException("Project image data is missing.");
         ImageMagick.MagickImage working;
-        using (var s = img.Open())
+        using (var s = imgEntry.Open())
         using (var ms = new MemoryStream())
         {
             // The zip entry stream cannot seek, so it is buffered before Magick.NET reads it.
@@ -213,19 +213,19 @@ public static class ProjectService
             working.Density = new ImageMagick.Density(meta.WorkingDpi, meta.WorkingDpi,
                                                       ImageMagick.DensityUnit.PixelsPerInch);
 
-        // Re-render the proof preview at full quality from the source file
-        ImageMagick.MagickImage preview;
+        // The original is loaded again at full quality from the source file.
+        ImageMagick.MagickImage original;
         try
         {
             // A source file that is missing or cannot be read falls back to a copy of the working
             // image, so the project still opens.
-            preview = File.Exists(meta.SourcePath)
+            original = File.Exists(meta.SourcePath)
                 ? ImageLoader.Load(meta.SourcePath, meta.PageIndex, 300).Image
                 : (ImageMagick.MagickImage)working.Clone();
         }
-        catch { preview = (ImageMagick.MagickImage)working.Clone(); }
+        catch { original = (ImageMagick.MagickImage)working.Clone(); }
 
-        var doc = ArtworkDocument.FromImages(preview, working,
+        var doc = ArtworkDocument.FromImages(original, working,
                                              meta.SourcePath, meta.FormatLabel, meta.FileSizeBytes,
                                              vector: meta.Vector != null ? VectorLayer.FromState(meta.Vector) : null,
                                              originalVector: meta.OriginalVector != null ? VectorLayer.FromState(meta.OriginalVector) : null,
