@@ -46,7 +46,7 @@ namespace ArtworkFixPro.Services
             var t = text.Trim().Replace("\u00A0", "").Replace(" ", "").Replace("\u202F", "");
             // Only well-formed groups count: "3,566" and "1.234.567" lose their separators, while
             // "3,56" stays and then fails as a fraction.
-            if (System.Text.RegularExpressions.Regex.IsMatch(t, @"^\d{1,3}([,.]\d{3})+$"))
+            if (Regex.IsMatch(t, @"^\d{1,3}([,.]\d{3})+$"))
                 t = t.Replace(",", "").Replace(".", "");
             if (!TryParse(t, out var d)
                 || d != Math.Floor(d) || Math.Abs(d) > int.MaxValue)
