@@ -120,7 +120,7 @@ public static class PdfEdit
         if (R(font.Elements["/ToUnicode"]) is PdfDictionary tu && tu.Stream is not null)
         {
             // A map that fails to parse counts as no map.
-            try { toUni = PdfFontEmbedder.ParseToUnicode(System.Text.Encoding.Latin1.GetString(tu.Stream.UnfilteredValue)); }
+            try { toUni = PdfFontEmbedder.ParseToUnicode(Encoding.Latin1.GetString(tu.Stream.UnfilteredValue)); }
             catch { toUni = null; }
         }
 
@@ -290,7 +290,7 @@ public static class PdfEdit
             // do not run together.
             foreach (PdfItem? it in ((PdfArray)page.Contents).Elements)
                 if (R(it) is PdfDictionary cd && cd.Stream is not null)
-                    sb.Append(System.Text.Encoding.Latin1.GetString(cd.Stream.UnfilteredValue)).Append('\n');
+                    sb.Append(Encoding.Latin1.GetString(cd.Stream.UnfilteredValue)).Append('\n');
             // A null dictionary marks the page's own content.
             _items.Add((null, sb.ToString(), res));
 
@@ -313,7 +313,7 @@ public static class PdfEdit
                     // The page's own streams are replaced by one new stream.
                     var ns = new PdfDictionary(_doc);
                     _doc.Internals.AddObject(ns);
-                    ns.CreateStream(System.Text.Encoding.Latin1.GetBytes(n));
+                    ns.CreateStream(Encoding.Latin1.GetBytes(n));
                     page.Elements["/Contents"] = ns.Reference;
                 }
                 else
@@ -322,7 +322,7 @@ public static class PdfEdit
                     // make a reader decode plain bytes.
                     d.Elements.Remove("/Filter");
                     d.Elements.Remove("/DecodeParms");
-                    d.Stream!.Value = System.Text.Encoding.Latin1.GetBytes(n);
+                    d.Stream!.Value = Encoding.Latin1.GetBytes(n);
                 }
             }
         }
@@ -349,7 +349,7 @@ public static class PdfEdit
                 var formRes = R(d.Elements["/Resources"]) as PdfDictionary ?? parent;
                 string content;
                 // A stream whose filter cannot be undone is left out and stays as it is.
-                try { content = System.Text.Encoding.Latin1.GetString(d.Stream.UnfilteredValue); }
+                try { content = Encoding.Latin1.GetString(d.Stream.UnfilteredValue); }
                 catch { return; }
                 _items.Add((d, content, formRes));
                 if (formRes is not null) Gather(formRes, depth + 1);

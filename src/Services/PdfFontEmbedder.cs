@@ -385,7 +385,7 @@ internal static class PdfFontEmbedder
 		{
 			return err;
 		}
-		int maxCode = System.Linq.Enumerable.Max(used);
+		int maxCode = Enumerable.Max(used);
 		// Beyond 0xFFFF a code would not fit the two-byte Identity encoding, and the map array
 		// would grow without bound.
 		if (maxCode > 0xFFFF)
